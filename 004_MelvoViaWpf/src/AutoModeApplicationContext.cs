@@ -1,0 +1,26 @@
+using System.Windows.Forms;
+using MelvoVia.Wpf.Forms;
+
+namespace MelvoVia.Wpf
+{
+    public class AutoModeApplicationContext : ApplicationContext
+    {
+        public AutoModeApplicationContext(ProgramOptions options)
+        {
+            // ExitThread ends this context's message loop, so the application closes once the
+            // executor calls this handler.
+            System.Action exitHandler = () => ExitThread();
+            var projectExecutor = new ProjectExecutor(
+                            options.ProjectFile,
+                            options.HeadlessMode,
+                            options.DisableImages,
+                            options.Browser,
+                            options.BrowserWindowSize,
+                            exitHandler);
+            
+            // The returned task is not awaited; the constructor returns and the message loop keeps
+            // running meanwhile.
+            projectExecutor.ExecuteAsync();
+        }
+    }
+}

@@ -1,0 +1,14 @@
+namespace MelvoVia.DataModel.Wrapper
+
+{
+    /// <summary>
+    /// How new columns are added to a table; Default is the table's starting value.
+    /// </summary>
+    public enum AddColumnMethod
+    {
+        Default,
+        None,
+        SingleColumn,
+        MutipleColumns
+    }
+}

@@ -1,0 +1,14 @@
+namespace MelvoVia.DataModel.Wrapper
+{
+    /// <summary>
+    /// Where captured images are placed.
+    /// </summary>
+    public enum ImageLocation
+    {
+        Data,
+
+        MyPictures,
+
+        Web
+    }
+}

@@ -1,0 +1,12 @@
+namespace MelvoVia.DataModel.Wrapper
+{
+    /// <summary>
+    /// Whether an action loads a new page or only updates part of the current page.
+    /// </summary>
+    public enum ResponseType
+    {
+        NewPage,
+
+        PartialUpdate
+    }
+}

@@ -9,6 +9,8 @@ namespace MelvoVia.DataModel.Browser
 
         Firefox,
 
-        Unknown
+        Unknown,
+
+        DefaultBrowser
     }
 }

@@ -13,6 +13,24 @@ namespace MelvoVia.DataModel.DocumentTree
         File,
         Snapshot,
         Helper,
-        Url
+        Url,
+        Zonal,
+        ImgRcg,
+        Screenshot,
+        Variable,
+        ElementText,
+        ElementValue,
+        AttributeClass,
+        AttributeHRef,
+        AttributeSrc,
+        AttributeHeightWidth,
+        AttributeAlt,
+        Media = Image,
+        Href = Link,
+        HRef = Link,
+        Html = HTML,
+        TagContent = HTML,
+        UserInput = Input,
+        InputValues = Input
     }
 }

@@ -11,6 +11,32 @@ namespace MelvoVia.DataModel.Wrapper
 
         Iterate,
 
-        Return
+        Return,
+
+        Document,
+
+        OpenUrl = Document,
+
+        BrowserCommand = Document,
+
+        DataCollecion,
+
+        Link = DataCollecion,
+
+        LoadPage = DataCollecion,
+
+        Child = DataCollecion,
+
+        Paging,
+
+        Iterator = Paging,
+
+        Click = Paging,
+
+        ParentCollector,
+
+        BrowserBack = ParentCollector,
+
+        Update
     }
 }

@@ -9,6 +9,8 @@ namespace MelvoVia.DataModel.Wrapper
         Default,
         None,
         SingleColumn,
-        MutipleColumns
+        MutipleColumns,
+        AllUniqueValues = SingleColumn,
+        RenameAll = MutipleColumns
     }
 }

@@ -7,7 +7,13 @@ namespace MelvoVia.DataModel.Wrapper
     {
         Click,
 
+        DoClick = Click,
+
+        ExecuteLink = Click,
+
         Hover,
+
+        MouseOver = Hover,
 
         SendKeys,
 
@@ -15,10 +21,30 @@ namespace MelvoVia.DataModel.Wrapper
 
         Javascript,
 
+        ClientScript = Javascript,
+
+        ExecuteScript = Javascript,
+
         ContinuousScroll,
+
+        ScrollToEnd = ContinuousScroll,
+
+        ScrollToBottom = ContinuousScroll,
 
         SmoothScroll,
 
-        Navigate
+        ScrollToPageBottom = SmoothScroll,
+
+        WaitForPageReadyState,
+
+        WaitForAjaxComplete,
+
+        Navigate,
+
+        JumpTo = Navigate,
+
+        OpenPageUrl = Navigate,
+
+        NavigateBack
     }
 }

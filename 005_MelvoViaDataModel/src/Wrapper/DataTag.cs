@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using MelvoVia.DataModel.DocumentTree;
-using MelvoVia.Utilities.Extensions;
 
 namespace MelvoVia.DataModel.Wrapper
 {

@@ -9,6 +9,10 @@ namespace MelvoVia.DataModel.Wrapper
 
         Clear,
 
-        Default
+        Default,
+
+        AddCookies = Keep,
+
+        Refresh = Clear
     }
 }

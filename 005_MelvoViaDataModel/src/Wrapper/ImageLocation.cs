@@ -9,6 +9,12 @@ namespace MelvoVia.DataModel.Wrapper
 
         MyPictures,
 
-        Web
+        Web,
+
+        ProejctFolder = Data,
+
+        Library = MyPictures,
+
+        Zip = Web
     }
 }

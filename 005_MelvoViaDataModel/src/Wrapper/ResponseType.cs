@@ -7,6 +7,18 @@ namespace MelvoVia.DataModel.Wrapper
     {
         NewPage,
 
-        PartialUpdate
+        PageLoad = NewPage,
+
+        PartialUpdate,
+
+        NoResponse,
+
+        Internal,
+
+        Sync,
+
+        FULL,
+
+        EXCLUDE_TEMPLATE
     }
 }

@@ -8,6 +8,8 @@ namespace MelvoVia.DataModel.Wrapper
     {
         AddRows,
         AddColumns,
-        AddTable
+        AddTable,
+        SingleRow = AddColumns,
+        ExportToOne = AddTable
     }
 }

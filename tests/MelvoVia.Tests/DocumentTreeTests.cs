@@ -1,0 +1,48 @@
+using System.Collections.Generic;
+using MelvoVia.DataModel.DocumentTree;
+using Xunit;
+
+namespace MelvoVia.Tests
+{
+    public class DocumentTreeTests
+    {
+        private static TreeNode Node(string tag, params TreeNode[] children)
+        {
+            var node = new TreeNode { TagName = tag };
+            foreach (var child in children)
+            {
+                child.ParentNode = node;
+                node.ChildNodes.Add(child);
+            }
+            return node;
+        }
+
+        [Fact]
+        public void PathOfNodeFindsItAgainAfterPrintAndParse()
+        {
+            var third = Node("li");
+            var root = Node("html", Node("body", Node("ul", Node("li"), Node("li"), third)));
+
+            string xcPath = PathElement.XcPath(third.GetPath());
+            Assert.Equal("/html/body/ul/li[3]", xcPath);
+            Assert.Same(third, root.GetTreeNode(PathElement.ParseXcPath(xcPath)));
+        }
+
+        [Fact]
+        public void ParseReadsAxisAttributesAndIndexAndXcPathWritesThemBack()
+        {
+            var element = PathElement.Parse("FollowingSibling::div#main.item[text=\"a/b\"][2]");
+            Assert.Equal(AxisType.FollowingSibling, element.Axis);
+            Assert.Equal("div", element.TagName);
+            Assert.Equal("main", element.Id);
+            Assert.Equal("item", element.ClassName);
+            Assert.Equal("a/b", element.Data);
+            Assert.Equal(1, element.Index);
+            Assert.Equal("FollowingSibling::div[id=\"main\"][class=\"item\"][text=\"a/b\"][2]", element.XcPath());
+
+            List<PathElement> path = PathElement.ParseXcPath("/html/body/div[text=\"a/b\"]");
+            Assert.Equal(3, path.Count);
+            Assert.False(PathElement.IsXPath(path));
+        }
+    }
+}

@@ -1,5 +1,4 @@
 using MelvoVia.DataAccess.Collector;
-using MelvoVia.DataModel.Constants;
 using MelvoVia.DataModel.Wrapper;
 using MelvoVia.Licensing;
 using MelvoVia.Utilities;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using MelvoVia.DataModel.Wrapper;
-using MelvoVia.FileAccess;
 using MelvoVia.DataModel.CollectedData;
 using MelvoVia.DataModel;
 using log4net;

@@ -3,14 +3,6 @@ using System.Linq;
 
 namespace MelvoVia.WebAccess.Helper
 {
-  public enum UrlType
-  {
-    Invalid,
-    Relative,
-    Unc,
-    File,
-    Absolute
-  }
   public class UrlHelper
   {
     /// <summary>

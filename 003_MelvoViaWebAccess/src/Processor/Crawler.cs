@@ -2,7 +2,6 @@ using MelvoVia.DataAccess;
 using MelvoVia.DataAccess.Collector;
 using MelvoVia.DataModel.DocumentTree;
 using MelvoVia.DataModel.Wrapper;
-using MelvoVia.WebAccess.Extensions;
 using MelvoVia.WebAccess.Helper;
 using log4net;
 using OpenQA.Selenium;

@@ -10,6 +10,11 @@ namespace MelvoVia.WebAccess.Processor
         ElementNotFound,
         MaxActionsExceeded,
         NoResponse,
-        Exception
+        Exception,
+        // Names the editor compares against: a change is Ok, no change is NoResponse, and
+        // NoCompare is the partial update the editor handles like a change.
+        Changed = Ok,
+        Same = NoResponse,
+        NoCompare = PartialUpdateExpectingNewPage
     }
 }

@@ -24,6 +24,10 @@ namespace MelvoVia.WebAccess.Processor
       script = ta.Script;
     }
 
+    public ContinuousScrollAction (TemplateAction ta, double delay) : this (ta, delay, ta.MaxActions, null)
+    {
+    }
+
     /// <summary>
     /// The height is read before each script run. The loop stops when the callback returns false,
     /// when the height has not grown since the last run, or after maxActions runs. The script

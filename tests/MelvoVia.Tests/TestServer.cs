@@ -13,6 +13,7 @@ namespace MelvoVia.Tests
     {
         private readonly HttpListener listener = new HttpListener();
         public string BaseUrl { get; }
+        public string LastCookie { get; private set; }
 
         public TestServer(Func<string, (string contentType, byte[] body)> handler)
         {
@@ -31,6 +32,7 @@ namespace MelvoVia.Tests
             try { context = listener.EndGetContext(result); }
             catch { return; }
             listener.BeginGetContext(Serve, result.AsyncState);
+            LastCookie = context.Request.Headers["Cookie"];
             var (contentType, body) = ((Func<string, (string, byte[])>)result.AsyncState)(context.Request.Url.PathAndQuery);
             context.Response.ContentType = contentType;
             context.Response.OutputStream.Write(body, 0, body.Length);

@@ -88,7 +88,9 @@ namespace MelvoVia.Licensing
                 string message;
                 try
                 {
-                    string url = ConfigurationManager.AppSettings["LicenseServiceUrl"];
+                    // Read from the config file itself: under Mono, System.Web (HttpUtility in the
+                    // local HTTP server) swaps ConfigurationManager.AppSettings for a web configuration.
+                    string url = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings["LicenseServiceUrl"]?.Value;
                     if (string.IsNullOrEmpty(url))
                         throw new ConfigurationErrorsException("The LicenseServiceUrl setting is missing.");
                     using (var client = new WebClient())

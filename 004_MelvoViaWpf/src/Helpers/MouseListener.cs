@@ -56,6 +56,10 @@ namespace MelvoVia.Wpf.Helpers {
             StartHttpCommandDispatcher(p);
         }
 
+        public void HideSelection() {
+            HideSelection(null);
+        }
+
         public void HideSelection(SendOrPostCallback completeMethod) {
             if (Driver == null) {
                 return;

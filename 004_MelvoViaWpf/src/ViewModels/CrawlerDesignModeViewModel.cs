@@ -7,7 +7,6 @@ using System;
 using System.Reflection;
 using System.Windows.Input;
 using MelvoVia.WebAccess.Processor;
-using MelvoVia.WebAccess.Crawler;
 
 namespace MelvoVia.Wpf.ViewModels
 {

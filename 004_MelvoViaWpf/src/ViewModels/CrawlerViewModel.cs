@@ -1,5 +1,4 @@
 using MelvoVia.DataAccess.Collector;
-using MelvoVia.DataModel.Project;
 using MelvoVia.DataModel.Wrapper;
 using MelvoVia.WebAccess;
 using MelvoVia.WebAccess.Processor;
@@ -86,7 +85,7 @@ namespace MelvoVia.Wpf.ViewModels
                         };
 
                         IsWorking = true;
-                        this.DataCollector = Collector.DataCollector.Create(projectContext.Project.DataCollectorType);
+                        this.DataCollector = DataCollector.Create(projectContext.Project.DataCollectorType);
                         Crawler.ProcessProject(driver, projectContext.Project, this.DataCollector, this.crawlerMonitor);
                     }
                     catch

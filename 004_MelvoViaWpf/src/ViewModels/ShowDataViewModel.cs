@@ -150,7 +150,7 @@ namespace MelvoVia.Wpf.ViewModels
             {
                 try
                 {
-                    this.OutputContext = Collector.DataCollector.Open(connectionString).GetOutputContext();
+                    this.OutputContext = DataCollector.Open(connectionString).GetOutputContext();
                     // Replaces the placeholder dataset. If the result is null or has no tables,
                     // the displayed properties stay as they were and no message is shown.
                     collectedDataSet = OutputDataConverter.GetDataSet(connectionString, p => UIAction.Invoke(() => this.ProgressPercentage = p));

@@ -1,6 +1,5 @@
 using MelvoVia.DataAccess;
 using MelvoVia.DataModel.DocumentTree;
-using MelvoVia.DataModel.ErrorHandling;
 using MelvoVia.DataModel.Wrapper;
 using MelvoVia.Wpf.Helpers;
 using MelvoVia.WebAccess;

@@ -4,8 +4,6 @@ using MelvoVia.Wpf.ViewModels;
 using MelvoVia.WebAccess;
 using System.Windows.Threading;
 using System.Windows;
-using MelvoVia.DataModel.DataGroups;
-using MelvoVia.WebAccess.Selector;
 
 namespace MelvoVia.Wpf.Views
 {

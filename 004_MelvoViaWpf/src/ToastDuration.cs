@@ -1,0 +1,8 @@
+namespace MelvoVia.Wpf
+{
+    public enum ToastDuration
+    {
+        Short,
+        Long
+    }
+}

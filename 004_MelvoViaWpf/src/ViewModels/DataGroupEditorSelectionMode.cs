@@ -1,0 +1,8 @@
+namespace MelvoVia.Wpf.ViewModels
+{
+    public enum DataGroupEditorSelectionMode
+    {
+        Off,
+        Set
+    }
+}

@@ -1,0 +1,10 @@
+namespace MelvoVia.Wpf.ViewModels
+{
+    public enum DataTagEditorSelectionMode
+    {
+        Off,
+        Set,
+        Add,
+        AutoAdd
+    }
+}

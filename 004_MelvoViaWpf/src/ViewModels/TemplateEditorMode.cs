@@ -1,0 +1,10 @@
+namespace MelvoVia.Wpf.ViewModels
+{
+    public enum TemplateEditorMode
+    {
+        Off,
+        Auto,
+        Iterator,
+        Prompt
+    }
+}

@@ -64,7 +64,7 @@ namespace MelvoVia.WebAccess.Helper
         try
         {
           var u = new Uri (url);
-          var list = u.Host.Replace ("www.", "").Split ('.').AsEnumerable ().Reverse ().ToList ();
+          var list = u.Host.Replace ("www.", "").Split ('.').Reverse ().ToList ();
           for (int i = 0; i < 2 && i < list.Count; i++)
           {
             Domain = list[i] + (Domain == null ? "" : "." + Domain);

@@ -221,7 +221,7 @@ namespace MelvoVia.Tests
 
             var collector = Fill(project, new List<DataRow> { Row(products, null, "Pen", "tooltip") });
 
-            Assert.Equal(new[] { "Group 1: Name=Pen" }, CollectorPlugin.Received);
+            Assert.Equal(new[] { "Open", "Group 1: Name=Pen", "Close" }, CollectorPlugin.Received);
             Assert.Equal(0, collector.TotalRows());
         }
     }
@@ -244,8 +244,8 @@ namespace MelvoVia.Tests
     public class CollectorPlugin : ICollectorPlugin
     {
         public static readonly List<string> Received = new List<string>();
-        public void Open() { }
-        public void Close() { }
+        public void Open() => Received.Add("Open");
+        public void Close() => Received.Add("Close");
         public void Add(Dictionary<string, string> values, string table, Guid rowId, Guid? parentRowId) =>
             Received.Add(table + ": " + string.Join("|", values.Select(v => v.Key + "=" + v.Value)));
     }

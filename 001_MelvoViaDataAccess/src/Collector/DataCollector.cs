@@ -155,6 +155,7 @@ namespace MelvoVia.DataAccess.Collector
             // This returns after the timeout even if the last save is still running.
             if (resetEvent != null)
                 resetEvent.WaitOne(timeout);
+            plugin?.Close();
         }
         /// <summary>
         /// Every type other than Memory gives a SQL collector.

@@ -185,6 +185,13 @@ namespace MelvoVia.Wpf.Forms
             this.chromeToolStripMenuItem.Text = "Chrome";
             this.chromeToolStripMenuItem.Click += new System.EventHandler(this.UseChromeBrowser);
             // 
+            // firefoxToolStripMenuItem
+            // 
+            this.firefoxToolStripMenuItem.Name = "firefoxToolStripMenuItem";
+            this.firefoxToolStripMenuItem.Size = new System.Drawing.Size(117, 22);
+            this.firefoxToolStripMenuItem.Text = "Firefox";
+            this.firefoxToolStripMenuItem.Click += new System.EventHandler(this.UseFirefoxBrowser);
+            // 
             // deleteCookiesToolStripMenuItem
             // 
             this.deleteCookiesToolStripMenuItem.Name = "deleteCookiesToolStripMenuItem";

@@ -215,6 +215,8 @@ namespace MelvoVia.Wpf.ViewModels
 
         private void UnlinkElement()
         {
+            ElementId = null;
+            RaisePropertyChanged(() => ElementId);
         }
 
         private void UnlinkToEdit()

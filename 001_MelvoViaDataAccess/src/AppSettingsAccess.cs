@@ -18,9 +18,10 @@ namespace MelvoVia.DataAccess
     private static readonly log4net.ILog log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
     /// <summary>
-    /// A missing or unreadable file yields a fresh AppSettings. Errors are logged, never thrown.
+    /// A missing or unreadable file yields a fresh AppSettings. Errors are logged, and thrown only
+    /// when throwOnError is set.
     /// </summary>
-    public static AppSettings Read()
+    public static AppSettings Read(bool throwOnError = false)
     {
       AppSettings appSettings = new AppSettings();
 
@@ -30,7 +31,7 @@ namespace MelvoVia.DataAccess
       {
         if (File.Exists(fileName))
         {
-          using (Stream fs = new FileStream(fileName, FileMode.Open))
+          using (Stream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
           {
             DataContractSerializer ser = new DataContractSerializer(typeof(AppSettings));
             appSettings = (AppSettings)ser.ReadObject(fs);
@@ -40,6 +41,8 @@ namespace MelvoVia.DataAccess
       catch (Exception ex)
       {
         log.Error("Read error. File " + fileName, ex);
+        if (throwOnError)
+          throw;
       }
 
       return appSettings;
@@ -111,9 +114,20 @@ namespace MelvoVia.DataAccess
       }
     }
 
+    /// <summary>
+    /// A settings file that can't be read is left as it is, without this project.
+    /// </summary>
     public static void AddRecentProject(string fileName)
     {
-      AppSettings appSettings = Read();
+      AppSettings appSettings;
+      try
+      {
+        appSettings = Read(true);
+      }
+      catch
+      {
+        return;
+      }
       List<RecentProject> recentProjects = appSettings.RecentProjects;
 
       // Drop any earlier entry for this file so it appears only once.

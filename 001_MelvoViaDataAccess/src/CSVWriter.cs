@@ -32,7 +32,7 @@ namespace MelvoVia.DataAccess
       {
         for (int i = 0; i < table.Columns.Count; i++)
         {
-          WriteItem(stream, table.Columns[i].Caption, quoteall);
+          WriteItem(stream, table.Columns[i].Caption, quoteall, separator);
 
           if (i < table.Columns.Count - 1)
           {
@@ -49,7 +49,7 @@ namespace MelvoVia.DataAccess
       {
         for (int i = 0; i < table.Columns.Count; i++)
         {
-          WriteItem(stream, row[i], quoteall);
+          WriteItem(stream, row[i], quoteall, separator);
 
           if (i < table.Columns.Count - 1)
           {
@@ -66,7 +66,7 @@ namespace MelvoVia.DataAccess
     /// <summary>
     /// Null writes nothing, leaving an empty field between separators.
     /// </summary>
-    private static void WriteItem(TextWriter stream, object item, bool quoteall)
+    private static void WriteItem(TextWriter stream, object item, bool quoteall, string separator)
     {
       if (null == item)
       {
@@ -75,9 +75,9 @@ namespace MelvoVia.DataAccess
 
       string s = item.ToString();
 
-      // Fields are quoted when quoteall is set or they contain a quote, comma, CR or LF. Inner
-      // quotes are doubled, so a"b becomes "a""b".
-      if (quoteall || s.IndexOfAny("\",\n\r".ToCharArray()) > -1)
+      // Fields are quoted when quoteall is set or they contain a quote, comma, CR, LF or the
+      // separator. Inner quotes are doubled, so a"b becomes "a""b".
+      if (quoteall || s.IndexOfAny(("\",\n\r" + separator).ToCharArray()) > -1)
       {
         stream.Write("\""+ s.Replace("\"", "\"\"") +"\"");
       }

@@ -268,7 +268,7 @@ namespace MelvoVia.DataAccess
         catch { newName = tempFile; }
       }
 
-      return new Uri(newName).AbsolutePath;
+      return new Uri(newName).AbsoluteUri;
     }
 
     // Delegates

@@ -49,7 +49,7 @@ namespace MelvoVia.DataAccess
 
                     if (Writer.IsHRef(c))
                     {
-                        builder.Append("<a href=\"" + WebUtility.HtmlEncode(row[c.ColumnName].ToString()) + "\" ></a>");
+                        builder.Append("<a href=\"" + WebUtility.HtmlEncode(row[c.ColumnName].ToString()) + "\" >" + WebUtility.HtmlEncode(row[c.ColumnName].ToString()) + "</a>");
                     }
                     else if (Writer.IsImage(c))
                     {

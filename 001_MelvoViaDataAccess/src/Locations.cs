@@ -356,9 +356,14 @@ namespace MelvoVia.DataAccess
             var currentFolder = new Uri(localFolder)?.ToString();
             // The colon before a port and the ? and & of the query are replaced with dots. The
             // port only appears when Authority includes it, meaning it is not the scheme's
-            // default.
+            // default. A path that names a folder gets the file name index.html. A path that leads
+            // out of the host's folder throws.
             Uri path = new Uri(currentFolder + '/' + uri.Authority.Replace(':', '.') + uri.LocalPath
-                      + ((string.IsNullOrEmpty(uri.Query)) ? "" : uri.Query.Replace('?', '.').Replace('&', '.')));
+                      + ((string.IsNullOrEmpty(uri.Query)) ? (uri.LocalPath.EndsWith("/") ? "index.html" : "") : uri.Query.Replace('?', '.').Replace('&', '.')));
+
+            string hostFolder = Path.GetFullPath(Path.Combine(localFolder, uri.Authority.Replace(':', '.')));
+            if (!Path.GetFullPath(path.LocalPath).StartsWith(hostFolder + Path.DirectorySeparatorChar))
+                throw new ArgumentException("The URL leads out of the folder " + localFolder, nameof(url));
 
             Directory.CreateDirectory(new FileInfo(path.LocalPath).DirectoryName);
 

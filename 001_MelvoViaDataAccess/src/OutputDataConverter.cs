@@ -254,6 +254,7 @@ namespace MelvoVia.DataAccess
                 this.outputColumns = dataCollectorOutput.OutputColumns;
                 this.outputRows = dataCollectorOutput.OutputRows;
                 this.outputItems = dataCollectorOutput.OutputItems;
+                this.TotalRows = this.outputRows.Sum(rows => rows.Count());
             }
         }
 
@@ -352,7 +353,7 @@ namespace MelvoVia.DataAccess
                 {
                     foreach (var single in childData)
                     {
-                        var newRow = new GeneratedRow(childTable.Id);
+                        var newRow = new GeneratedRow(ddd.OutputTableId ?? childTable.Id);
 
                         // A column present on both sides makes Dictionary.Add throw
                         // ArgumentException.
@@ -381,8 +382,8 @@ namespace MelvoVia.DataAccess
                     rootRowItems.ForEach(item =>rootRow.Items.Add(item.Key, item.Value));
                 }
             }
-            // Rows without items are dropped.
-            generatedRows = generatedRows.Where(r => r.Items.Any()).ToList();
+            // Rows without items are dropped, unless they hold child rows.
+            generatedRows = generatedRows.Where(r => r.Items.Any() || r.ChildRows.Any()).ToList();
 
             return generatedRows;
         }

@@ -118,7 +118,7 @@ namespace MelvoVia.DataAccess
 
             try
             {
-                using (Stream s = new FileStream(fileName, FileMode.Open))
+                using (Stream s = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                 {
                     var d = new DataContractSerializer(typeof(Project));
                     project = (Project)d.ReadObject(s);
@@ -130,7 +130,7 @@ namespace MelvoVia.DataAccess
                 var cookiesFileName = GetCookiesFileName(fileName);
 
                 if (File.Exists(cookiesFileName)) {
-                    using (Stream s = new FileStream(cookiesFileName, FileMode.Open))
+                    using (Stream s = new FileStream(cookiesFileName, FileMode.Open, FileAccess.Read))
                     {
                         var d = new DataContractSerializer(typeof(System.Collections.Generic.List<DomainCookie>));
                         project.Cookies = (System.Collections.Generic.List<DomainCookie>)d.ReadObject(s);

@@ -69,8 +69,10 @@ namespace MelvoVia.DataAccess
 
     private static void WriteItem(TextWriter stream, object item, bool quoteall)
     {
-      if (null == item)
+      // Nulls and database nulls are written as NULL.
+      if (null == item || item is DBNull)
       {
+        stream.Write("NULL");
         return;
       }
 

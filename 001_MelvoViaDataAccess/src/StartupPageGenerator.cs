@@ -72,7 +72,7 @@ namespace MelvoVia.DataAccess
 
                     <head>
                     <meta content=""en-ca"" http-equiv=""Content-Language"" />
-                    <me--+ta content=""text/html; charset=utf-8"" http-equiv=""Content-Type"" />
+                    <meta content=""text/html; charset=utf-8"" http-equiv=""Content-Type"" />
                     <title>Data Toolbar - Recent Projects</title>
                                     <style type=""text/css"">
 
@@ -256,9 +256,8 @@ namespace MelvoVia.DataAccess
             {
 
 
-                Image newImage = ResizeImage(Image.FromFile(fileName), width, height);
-
-
+                using (Image image = Image.FromFile(fileName))
+                using (Image newImage = ResizeImage(image, width, height))
                 using (MemoryStream m = new MemoryStream())
                 {
 

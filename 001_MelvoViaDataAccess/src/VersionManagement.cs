@@ -85,13 +85,14 @@ namespace MelvoVia.DataAccess
         /// <summary>
         /// Returns the latest info only when it is strictly newer, and null otherwise. Versions
         /// compare numerically as System.Version: 1.2.9 is less than 1.2.10, though a plain string
-        /// compare would say the opposite. A string Version can't parse makes this throw.
+        /// compare would say the opposite. A missing current version gives null; a string Version
+        /// can't parse makes this throw.
         /// </summary>
         public LatestVersionInfo GetNextVersionInfo()
         {
             UpgradeInfo currentInfo = GetUpgradeInfo();
             LatestVersionInfo latestInfo = GetLatestVersionInfo();
-            if (currentInfo != null && latestInfo != null)
+            if (currentInfo?.CurrentVersion != null && latestInfo != null)
             {
                 if (Compare(currentInfo.CurrentVersion, latestInfo.LatestVersion) < 0)
                 {

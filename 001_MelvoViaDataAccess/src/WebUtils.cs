@@ -34,7 +34,7 @@ namespace MelvoVia.DataAccess
 
         public static async Task<DateTime?> GetLastModifiedDateAsync(string fileUrl)
         {
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             var indexOfLastSlash = fileUrl.LastIndexOf("/");
             var directoryPath = fileUrl.Substring(0, indexOfLastSlash + 1);
             try
@@ -48,9 +48,9 @@ namespace MelvoVia.DataAccess
                 // The regex pattern is based on a typical Apache HTML index page.
                 var fileName = Path.GetFileName(fileUrl);
                 // Matches a date such as "3/14/2021 10:05 PM" followed later by the escaped file
-                // name. Singleline lets .*? cross line breaks, so the first date in the page that
-                // has the name somewhere after it wins.
-                string pattern = @"(\d{1,2}/\d{1,2}/\d{4}\s+\d{1,2}:\d{2} [AP]M).*?" + Regex.Escape(fileName);
+                // name with no other date between them. Singleline lets the gap cross line breaks,
+                // so the date of the file's own entry wins.
+                string pattern = @"(\d{1,2}/\d{1,2}/\d{4}\s+\d{1,2}:\d{2} [AP]M)(?:(?!\d{1,2}/\d{1,2}/\d{4}).)*?" + Regex.Escape(fileName);
                 var match = Regex.Match(content, pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
                 // TryParse uses the current culture, so the order of day and month depends on it.
@@ -93,7 +93,7 @@ namespace MelvoVia.DataAccess
                 using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, requestUri))
                 {
                     int bufferSize = 4096;
-                    using (Stream contentStream = await (await httpClient.SendAsync(request)).Content.ReadAsStreamAsync())
+                    using (Stream contentStream = await (await httpClient.SendAsync(request)).EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
                     {
                         // FileMode.Create overwrites an existing file. The last argument turns on
                         // asynchronous file I/O for CopyToAsync.

@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text;
 using MelvoVia.DataAccess;
 using MelvoVia.DataModel.DocumentTree;
 using MelvoVia.DataModel.Wrapper;
@@ -96,6 +97,44 @@ namespace MelvoVia.Tests
                 string page = File.ReadAllText(StartupPageGenerator.GetRecentProjectsPage(TestServer.FreePort()));
                 Assert.Contains("title=\"" + WebUtility.HtmlEncode(PathHelper.ShortenPath(project, 60)) + "\"", page);
                 Assert.Contains("> shop.example </p>", page);
+
+                // A settings file that can't be read is not replaced by one with this project alone.
+                File.WriteAllText(Locations.ProductSettingsFile, "<AppSettings");
+                AppSettingsAccess.AddRecentProject(project);
+                Assert.Equal("<AppSettings", File.ReadAllText(Locations.ProductSettingsFile));
+            }
+        }
+
+        [Fact]
+        public void DriverUpdateTakesTheDateOfTheFilesOwnEntryAndKeepsTheFileWhenTheDownloadFails()
+        {
+            const string listing = "<pre> 1/2/2020 10:00 AM 100 <A HREF=\"/drivers/a.exe\">a.exe</A><br> 3/14/2021 10:05 PM 200 <A HREF=\"/drivers/b.exe\">b.exe</A><br>" +
+                " 3/15/2021 9:00 AM 300 <A HREF=\"/drivers/c.exe\">c.exe</A><br></pre>";
+            using (var server = new TestServer(path => ("text/html", path == "/drivers/" ? Encoding.UTF8.GetBytes(listing) : path == "/drivers/b.exe" ? new byte[] { 1, 2, 3 } : null)))
+            {
+                foreach (string name in new[] { "b.exe", "c.exe" })
+                {
+                    File.WriteAllBytes(Path.Combine(folder, name), new byte[] { 9, 9, 9 });
+                    File.SetLastWriteTimeUtc(Path.Combine(folder, name), new DateTime(2020, 6, 1));
+                }
+                Assert.True(FileDownloader.UpdateFile(server.BaseUrl + "drivers/b.exe", Path.Combine(folder, "b.exe"), 1).Result);
+                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(folder, "b.exe")));
+                // The server has no c.exe.
+                Assert.False(FileDownloader.UpdateFile(server.BaseUrl + "drivers/c.exe", Path.Combine(folder, "c.exe"), 1).Result);
+                Assert.Equal(new byte[] { 9, 9, 9 }, File.ReadAllBytes(Path.Combine(folder, "c.exe")));
+            }
+        }
+
+        [Fact]
+        public void ImageOfAFolderUrlOrWithAPathInItsQueryIsSavedInsideTheHostsFolder()
+        {
+            using (var server = new TestServer(path => ("image/png", new byte[] { 1, 2 })))
+            {
+                string host = Path.Combine(folder, new Uri(server.BaseUrl).Authority.Replace(':', '.'));
+                Assert.Equal(new Uri(Path.Combine(host, "index.html")).AbsoluteUri, FileDownloader.DownloadFile(server.BaseUrl, folder, ""));
+                string url = server.BaseUrl + "thumb?src=/../../logo.png";
+                Assert.Equal(url, FileDownloader.DownloadFile(url, folder, ""));
+                Assert.Equal(new[] { host }, Directory.GetFileSystemEntries(folder));
             }
         }
 

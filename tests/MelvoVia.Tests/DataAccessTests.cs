@@ -211,6 +211,63 @@ namespace MelvoVia.Tests
         }
 
         [Fact]
+        public void NestedRowsKeepTheirTableRowsWithOnlyChildRowsKeepThemAndProgressStaysWithin100()
+        {
+            var (project, products, details) = ListAndDetails(SaveDataMethod.ExportToOne);
+            // Parts are collected below the details, and crossed into them.
+            var partsTemplate = new Template();
+            partsTemplate.AddDefaultGroup();
+            var parts = partsTemplate.DataGroups[0];
+            parts.DataTags.Add(new DataTag { FieldName = "Part" });
+            project.Template.TemplateActions[0].ChildTemplate.TemplateActions.Add(new TemplateAction { ActionType = ActionType.DataCollecion, ChildTemplate = partsTemplate });
+            project.Init();
+            DataRow pen = Row(products, null, "Pen"), red = Row(details, pen.Id, "red");
+            var collector = Fill(project, new List<DataRow> { pen }, new List<DataRow> { red, Row(details, pen.Id, "blue") }, new List<DataRow> { Row(parts, red.Id, "r1") });
+            var progress = new List<int>();
+            var converter = new OutputDataConverter();
+            converter.ProgressChanged += progress.Add;
+            Assert.Equal(new[] { "Table 1: Row Id|Name / 1|Pen", "Table 2: ParentRow Id|Field|Part / 1|red|r1 / 1|blue|" },
+                converter.Convert(collector).Tables.Cast<DataTable>().Select(t => t.TableName + ": " + Text(t)));
+            Assert.All(progress, p => Assert.InRange(p, 0, 100));
+
+            // A list page that only links to the details: its rows have no items of their own.
+            (project, products, details) = ListAndDetails(SaveDataMethod.ExportToOne);
+            products.DataTags[0].DataCaptureType = DataCaptureType.Helper;
+            Assert.Equal("Table 1: Row Id / 1 / 2\nTable 2: ParentRow Id|Field / 1|red / 1|blue / 2|black",
+                ReadXml(Save(PenAndInk(project, products, details), "data.xml")));
+        }
+
+        [Fact]
+        public void CollectorTakesMoreRowsAtOnceAfterWaitToFinish()
+        {
+            var (project, products, _) = ListAndDetails(SaveDataMethod.AddRows);
+            var collector = Fill(project, new List<DataRow> { Row(products, null, "Pen") });
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            collector.Add(new List<DataRow> { Row(products, null, "Ink") }, new Uri(project.StartUrl), "");
+            collector.Add(new List<DataRow> { Row(products, null, "Cap") }, new Uri(project.StartUrl), "");
+            collector.WaitToFinish();
+            Assert.InRange(watch.Elapsed.TotalSeconds, 0, 30);
+            Assert.Equal(3, collector.TotalRows());
+        }
+
+        [Fact]
+        public void WritersShowLinkTextWriteNullsAsNullAndQuoteFieldsHoldingTheSeparator()
+        {
+            var dataSet = new DataSet();
+            var table = dataSet.Tables.Add("Table 1");
+            table.Columns.Add("Link").ExtendedProperties["DataCaptureType"] = DataCaptureType.Link;
+            table.Columns.Add("Price");
+            table.Rows.Add("http://shop.example/pen", DBNull.Value);
+            foreach (string name in new[] { "data.html", "data.sql" })
+                new DataSaver(dataSet, new OutputSettings { DataFile = Path.Combine(folder, name) }, folder).Save();
+
+            Assert.Contains("<a href=\"http://shop.example/pen\" >http://shop.example/pen</a>", File.ReadAllText(Path.Combine(folder, "data.html"), Encoding.Unicode));
+            Assert.Equal("insert into Table 1 (Link,Price)\nvalues ('http://shop.example/pen',NULL)\n", File.ReadAllText(Path.Combine(folder, "data.sql"), Encoding.Unicode));
+            table.Rows[0]["Price"] = "1;50";
+            Assert.Equal("http://shop.example/pen;\"1;50\"\n", CsvWriter.WriteToString(table, false, false, ";"));
+        }
+
+        [Fact]
         public void PluginNamedByTheProjectGetsTheCollectableRowsInstead()
         {
             var project = new Project { StartUrl = "http://shop.example/list", DataCollectorPlugin = typeof(CollectorPlugin).Assembly.Location };
@@ -281,6 +338,12 @@ namespace MelvoVia.Tests
             Assert.Equal("/.../shop.example/Project.scr.xml", PathHelper.ShortenPath(path, 40));
             Assert.Equal(path, PathHelper.ShortenPath(path, path.Length));
             Assert.Null(PathHelper.ShortenPath(null, 60));
+        }
+
+        [Fact]
+        public void ClearingTheSettingsDatabaseWithoutAConnectionStringFails()
+        {
+            Assert.ThrowsAny<Exception>(() => new MelvoVia.DataAccess.DbContexts.AppSettingsContext().Clear());
         }
 
         [Fact]

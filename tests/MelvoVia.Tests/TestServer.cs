@@ -35,7 +35,10 @@ namespace MelvoVia.Tests
             LastCookie = context.Request.Headers["Cookie"];
             var (contentType, body) = ((Func<string, (string, byte[])>)result.AsyncState)(context.Request.Url.PathAndQuery);
             context.Response.ContentType = contentType;
-            context.Response.OutputStream.Write(body, 0, body.Length);
+            if (body == null)
+                context.Response.StatusCode = 404;
+            else
+                context.Response.OutputStream.Write(body, 0, body.Length);
             context.Response.Close();
         }
 

@@ -152,9 +152,10 @@ namespace MelvoVia.DataAccess.Collector
         }
         public void WaitToFinish()
         {
-            // This returns after the timeout even if the last save is still running.
-            if (resetEvent != null)
-                resetEvent.WaitOne(timeout);
+            // This returns after the timeout even if the last save is still running. A finished
+            // save's signal is given back for the next StartThread.
+            if (resetEvent != null && resetEvent.WaitOne(timeout))
+                resetEvent.Set();
             plugin?.Close();
         }
         /// <summary>

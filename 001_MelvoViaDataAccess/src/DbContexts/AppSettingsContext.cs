@@ -18,8 +18,8 @@ namespace MelvoVia.DataAccess.DbContexts
        public DbSet<RecentProject> ProjectContext { get; set; }
 
        /// <summary>
-       /// Deletes the whole database behind connectionString through CollectedDataContext. Every
-       /// error is swallowed.
+       /// Deletes the whole database behind connectionString through CollectedDataContext. Errors
+       /// are thrown to the caller.
        /// </summary>
        public void Clear()
        {
@@ -32,7 +32,7 @@ namespace MelvoVia.DataAccess.DbContexts
                }
            }
            catch
-           { }
+           { throw; }
        }
 
     }

@@ -29,6 +29,22 @@ namespace MelvoVia.Tests
         }
 
         [Fact]
+        public void CombinedPathReachesADescendantOrAnAncestorOfThePrompt()
+        {
+            var value = Node("span");
+            value.InnerText = "5";
+            var prompt = Node("label", value);
+            var row = Node("div", Node("p"), prompt);
+            var root = Node("html", Node("body", row));
+            root.Init();
+
+            Assert.Same(value, root.GetTreeNode(TreeNode.GetCombinedPath(root, prompt.GetPath(), value.GetPath())));
+            Assert.Same(row, root.GetTreeNode(TreeNode.GetCombinedPath(root, value.GetPath(), row.GetPath())));
+            // The prompt's path as the template editor takes it, with its text on the last step.
+            Assert.Same(value, root.GetTreeNode(TreeNode.GetCombinedPath(root, prompt.GetPath(false, false, true), value.GetPath())));
+        }
+
+        [Fact]
         public void ParseReadsAxisAttributesAndIndexAndXcPathWritesThemBack()
         {
             var element = PathElement.Parse("FollowingSibling::div#main.item[text=\"a/b\"][2]");

@@ -517,7 +517,9 @@ namespace MelvoVia.DataModel.DocumentTree
 
             // Both paths are expected to resolve from this root.
             List<PathElement> resultPath = new List<PathElement>();
-            for (int i = fromPath.Count - 1; i > commonPathIndex + 1; i--)
+            // Up to the common node's child on the fromPath side, or to the common node itself
+            // when toPath ends there.
+            for (int i = fromPath.Count - 1; i > commonPathIndex + (toPath.Count > commonPathIndex + 1 ? 1 : 0); i--)
             {
                 resultPath.Add(new PathElement() { TagName = "..", Index = 0, Axis = AxisType.Parent });
             }
@@ -532,12 +534,15 @@ namespace MelvoVia.DataModel.DocumentTree
                     // nearest matching sibling is 0.
                     resultPath.Add(new PathElement() { TagName = to.TagName, ClassName = to.ClassName, Id = to.Id, Index = System.Math.Abs(siblingIndex) - 1, Axis = (siblingIndex > 0 ? AxisType.FollowingSibling : AxisType.PrecedingSibling) });
                 }
-                else
+                else if (commonNode.GetChild(to) == null)
                 {
+                    // A sibling index of 0 with a resolving step means both name the same node
+                    // (for example, only fromPath carries its Data), which needs no step.
                     resultPath.Add(to.Clone());
                 }
             }
-            for (int i = commonPathIndex + 2; i < toPath.Count; i++)
+            // When fromPath ends at the common node, toPath goes on from the step below it.
+            for (int i = commonPathIndex + (fromPath.Count > commonPathIndex + 1 ? 2 : 1); i < toPath.Count; i++)
             {
                 resultPath.Add(toPath[i].Clone());
             }

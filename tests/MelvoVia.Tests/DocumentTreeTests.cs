@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using MelvoVia.DataModel.DocumentTree;
+using MelvoVia.DataModel.Wrapper;
 using Xunit;
 
 namespace MelvoVia.Tests
@@ -42,6 +43,17 @@ namespace MelvoVia.Tests
             Assert.Same(row, root.GetTreeNode(TreeNode.GetCombinedPath(root, value.GetPath(), row.GetPath())));
             // The prompt's path as the template editor takes it, with its text on the last step.
             Assert.Same(value, root.GetTreeNode(TreeNode.GetCombinedPath(root, prompt.GetPath(false, false, true), value.GetPath())));
+        }
+
+        [Fact]
+        public void ProjectListsTemplatesThatCallEachOtherOnce()
+        {
+            var project = new Project();
+            var detail = new Template();
+            project.Template.TemplateActions.Add(new TemplateAction { ChildTemplate = detail, Template = project.Template });
+            detail.TemplateActions.Add(new TemplateAction { ChildTemplate = project.Template, Template = detail });
+
+            Assert.Equal(new[] { project.Template, detail }, project.GetTemplates());
         }
 
         [Fact]

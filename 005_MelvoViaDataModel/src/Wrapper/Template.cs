@@ -161,20 +161,22 @@ namespace MelvoVia.DataModel.Wrapper
         /// <summary>
         /// Gets all the descendants of this template.
         /// </summary>
+        /// <param name="descendants">The list being filled, shared with the recursive calls.</param>
         /// <returns></returns>
-        public List<Template> GetDescendants()
+        public List<Template> GetDescendants(List<Template> descendants = null)
         {
-            var descendants = new List<Template>();
+            descendants = descendants ?? new List<Template>();
             TemplateActions.ForEach(ta =>
             {
-                // Skipping self-references and templates already listed stops the direct cases of
-                // a template calling itself or reaching the same child twice.
+                // Skipping self-references and templates already listed stops a template calling
+                // itself or reaching the same child twice, and ends a cycle of child templates
+                // (one that leads back here lists this template too).
                 if (ta.ChildTemplate != null && ta.ChildTemplate != this && !descendants.Contains(ta.ChildTemplate))
                 {
                     descendants.Add(ta.ChildTemplate);
-                    // Children's descendants are added without duplicates, so the result lists
-                    // each reachable template once.
-                    descendants.AddRange(ta.ChildTemplate.GetDescendants().Where(t => !descendants.Contains(t)));
+                    // Children's descendants go into the same list, so the result lists each
+                    // reachable template once.
+                    ta.ChildTemplate.GetDescendants(descendants);
                 }
             });
             return descendants;

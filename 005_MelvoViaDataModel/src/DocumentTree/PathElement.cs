@@ -280,7 +280,7 @@ namespace MelvoVia.DataModel.DocumentTree
         {
             // Spaces in the class become dots, so "a b" is written ".a.b". The :eq index stays
             // zero-based, and non-child axes are appended as traversal calls.
-            return TagName + (string.IsNullOrEmpty(Id) ? "" : "#" + Id) + (string.IsNullOrEmpty(ClassName) ? "" : "." + ClassName.Replace(" ", ".")) + AxisToCss(Axis) + (string.IsNullOrEmpty(Data) ? "" : ":contains(\"" + Data.Replace("\"", "&quot") + "\")") + ":eq(" + Index + ")";
+            return TagName + (string.IsNullOrEmpty(Id) ? "" : "#" + Id) + (string.IsNullOrEmpty(ClassName) ? "" : "." + ClassName.Replace(" ", ".")) + AxisToCss(Axis) + (string.IsNullOrEmpty(Data) ? "" : ":contains(\"" + Data.Replace("\"", "\\\"") + "\")") + ":eq(" + Index + ")";
         }
         private string AxisToCss(AxisType axis)
         {
@@ -385,8 +385,8 @@ namespace MelvoVia.DataModel.DocumentTree
         }
         public static bool HasFrames(List<PathElement> path)
         {
-            // Every element must have a non-null TagName.
-            return path.Where(p => p.TagName.ToLower().EndsWith("frame")).Count() > 0;
+            // A step with no TagName, such as one read from bracket filters only, is no frame.
+            return path.Where(p => p.TagName != null && p.TagName.ToLower().EndsWith("frame")).Count() > 0;
         }
         /// <summary>
         /// For each path, collects every prefix that ends at a frame-tagged element, deepest first.

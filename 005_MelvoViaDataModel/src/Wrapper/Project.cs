@@ -77,9 +77,9 @@ namespace MelvoVia.DataModel.Wrapper
 
         [DataMember]
         public List<string> Urls {
-            // A null backing list yields a new empty list that is not stored, so items added to it
-            // are lost.
-            get { return urls ?? new List<string>(); }
+            // A null backing list, as from a project file without Urls, is replaced by a stored
+            // empty list, so items added to it are kept.
+            get { return urls ?? (urls = new List<string>()); }
             set { urls = value; }
         }
 
@@ -200,7 +200,9 @@ namespace MelvoVia.DataModel.Wrapper
             {
                 try
                 {
-                    hostName = new Uri(url).Host.Replace("www.", "");
+                    // Only a leading "www." is dropped.
+                    hostName = new Uri(url).Host;
+                    hostName = hostName.StartsWith("www.") ? hostName.Substring(4) : hostName;
                 }
                 catch
                 {

@@ -95,12 +95,14 @@ namespace MelvoVia.HttpServer
         /// <param name="result">Result.</param>
         public void ProcessRequest(IAsyncResult result)
         {
-            if (this.mListener == null)
+            // The field is read once into a local each time, since Stop may clear it meanwhile.
+            HttpListener listener = this.mListener;
+            if (listener == null)
             {
                 return;
             }
 
-            var context = this.mListener.EndGetContext(result);
+            var context = listener.EndGetContext(result);
             try
             {
                 this.DispatchCommand(context);
@@ -108,12 +110,15 @@ namespace MelvoVia.HttpServer
             catch (Exception ex)
             {
                 log.Error(string.Format("Command failed.\n\n{0}", ex.Message));
+                // Ends the connection, so the client does not wait for a response that never comes.
+                context.Response.Abort();
             }
             finally
             {
-                if (this.mListener != null)
+                listener = this.mListener;
+                if (listener != null)
                 {
-                    this.mListener.BeginGetContext(new AsyncCallback(this.ProcessRequest), null);
+                    listener.BeginGetContext(new AsyncCallback(this.ProcessRequest), null);
                 }
             }
         }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using MelvoVia.DataModel.DocumentTree;
+using MelvoVia.DataModel.Wrapper;
 using Xunit;
 
 namespace MelvoVia.Tests
@@ -26,6 +27,33 @@ namespace MelvoVia.Tests
             string xcPath = PathElement.XcPath(third.GetPath());
             Assert.Equal("/html/body/ul/li[3]", xcPath);
             Assert.Same(third, root.GetTreeNode(PathElement.ParseXcPath(xcPath)));
+        }
+
+        [Fact]
+        public void CombinedPathReachesADescendantOrAnAncestorOfThePrompt()
+        {
+            var value = Node("span");
+            value.InnerText = "5";
+            var prompt = Node("label", value);
+            var row = Node("div", Node("p"), prompt);
+            var root = Node("html", Node("body", row));
+            root.Init();
+
+            Assert.Same(value, root.GetTreeNode(TreeNode.GetCombinedPath(root, prompt.GetPath(), value.GetPath())));
+            Assert.Same(row, root.GetTreeNode(TreeNode.GetCombinedPath(root, value.GetPath(), row.GetPath())));
+            // The prompt's path as the template editor takes it, with its text on the last step.
+            Assert.Same(value, root.GetTreeNode(TreeNode.GetCombinedPath(root, prompt.GetPath(false, false, true), value.GetPath())));
+        }
+
+        [Fact]
+        public void ProjectListsTemplatesThatCallEachOtherOnce()
+        {
+            var project = new Project();
+            var detail = new Template();
+            project.Template.TemplateActions.Add(new TemplateAction { ChildTemplate = detail, Template = project.Template });
+            detail.TemplateActions.Add(new TemplateAction { ChildTemplate = project.Template, Template = detail });
+
+            Assert.Equal(new[] { project.Template, detail }, project.GetTemplates());
         }
 
         [Fact]

@@ -71,8 +71,9 @@ namespace MelvoVia.Wpf.Forms
                         html = File.ReadAllText(file);
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    log.Error(ex);
                 }
                 return html;
             });
@@ -249,9 +250,9 @@ namespace MelvoVia.Wpf.Forms
                 asnDriver.GetPageInfo((obj) =>
                 {
                     var pageInfo = obj as PageInfo;
+                    this.Enabled = true;
                     if (pageInfo != null && !string.IsNullOrEmpty(pageInfo.Url))
                     {
-                        this.Enabled = true;
                         SaveBrowserSettings(pageInfo);
                         // set project file
                         if (fileName == null)

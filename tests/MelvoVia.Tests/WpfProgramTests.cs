@@ -8,8 +8,10 @@ using MelvoVia.DataAccess;
 using MelvoVia.DataModel.DocumentTree;
 using MelvoVia.DataModel.Wrapper;
 using MelvoVia.HttpServer;
+using MelvoVia.WebAccess;
 using MelvoVia.Wpf;
 using MelvoVia.Wpf.Forms;
+using MelvoVia.Wpf.Helpers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -17,7 +19,8 @@ using Xunit;
 namespace MelvoVia.Tests
 {
     /// <summary>
-    /// The program's two modes: the unattended crawl (-c) and the menu the browser extension shows.
+    /// The program's two modes: the unattended crawl (-c) and the menu the browser extension shows;
+    /// the editors' page click listener.
     /// The crawl fills the static MemoryDataCollector, hence the collection.
     /// </summary>
     [Collection("MelvoVia AppData")]
@@ -54,6 +57,19 @@ namespace MelvoVia.Tests
             // No data file is set in the project, so the data goes beside it, named after it.
             Assert.Equal(new[] { "\"Name\"", "\"apple\"", "\"fig\"", "\"banana\"" }, File.ReadAllLines(Path.Combine(folder, "fruit.scr.csv")));
             Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void StoppingAListenerThatIsNotListeningReportsThatItStopped()
+        {
+            // As when the template editor's mode is Off and an action is performed: the action
+            // runs once the stop is reported.
+            using (var driver = new AsyncWebDriver(null))
+            {
+                var stopped = new BlockingCollectionOf<string>();
+                new MouseListener(driver).StopListener(s => stopped.Add("stopped"));
+                Assert.Equal("stopped", stopped.Take());
+            }
         }
 
         [Fact]

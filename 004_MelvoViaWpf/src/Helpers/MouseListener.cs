@@ -86,6 +86,10 @@ namespace MelvoVia.Wpf.Helpers {
                 return;
             }
             if (!listenerActive) {
+                // Nothing to remove, so the caller waiting to go on is told at once.
+                if (completeMethod != null) {
+                    completeMethod(new object());
+                }
                 return;
             }
 
@@ -99,6 +103,9 @@ namespace MelvoVia.Wpf.Helpers {
         }
 
         private void StartHttpCommandDispatcher(int port) {
+            // A start that has not completed yet left its dispatcher running; the page now reports
+            // to the new port only.
+            StopHttpCommandDispatcher();
             // Port 0 is treated as invalid. No dispatcher is started, so no clicks are delivered.
             if (port == 0) {
                 log.Error("Invalid port number");

@@ -191,9 +191,10 @@ namespace MelvoVia.Wpf.ViewModels
 
             // The area path is written back only once the document tree has loaded and holds a
             // node for the path. Otherwise the group keeps its old area, while the other settings
-            // are still saved.
+            // are still saved. A group without an area gets one for the path.
             if (documentTree != null && documentTree.GetTreeNode(PathElement.ParseXcPath(XcPath)) != null)
             {
+                DataGroup.AreaElement = DataGroup.AreaElement ?? new PathContainer();
                 DataGroup.AreaElement.XcPath = XcPath;
             }
 

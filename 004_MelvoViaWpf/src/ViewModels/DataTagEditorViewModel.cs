@@ -611,11 +611,18 @@ namespace MelvoVia.Wpf.ViewModels
                 Node = documentTree.GetTreeNode(path.Path);
                 if (Node != null)
                 {
+                    var requestedNode = Node;
                     var xpath = Node.GetPath();
 
                     driver.GetOuterHtml(new List<List<PathElement>>() { xpath },
                     s =>
                     {
+                        // A later XcPath change has reset or replaced Node, so this result is
+                        // stale and that change's own refresh applies.
+                        if (Node != requestedNode)
+                        {
+                            return;
+                        }
                         List<string> outerHtmlList = s as List<string>;
                         // Html is only replaced when exactly one result comes back; otherwise the
                         // cleared value stays.

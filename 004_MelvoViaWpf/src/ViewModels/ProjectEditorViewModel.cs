@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -492,11 +493,12 @@ namespace MelvoVia.Wpf.ViewModels
             // The /TR value sits inside double quotes, so the quotes around the executable path
             // are removed and replaced by single quotes. Double quotes inside the arguments become
             // single quotes too. Format item 4 is used twice, giving the start date as MM/dd/yyyy
-            // and the start time as HH:mm from the same StartDateTime.
-            string arguments = string.Format(@"/Create  /TR ""'{0}' {1}"" /SC {2} /MO {3}  /SD {4:MM/dd/yyyy} /ST {4:HH:mm} /TN ""{5}""",
+            // and the start time as HH:mm from the same StartDateTime, with these separators in
+            // any culture.
+            string arguments = string.Format(CultureInfo.InvariantCulture, @"/Create  /TR ""'{0}' {1}"" /SC {2} /MO {3}  /SD {4:MM/dd/yyyy} /ST {4:HH:mm} /TN ""{5}""",
                 SchedularCommand.Replace(@"""", ""),
                 SchedularCommandArguments.Replace(@"""", @"'"),
-                schedule.Frequency.ToString().ToUpper(),
+                schedule.Frequency.ToString().ToUpperInvariant(),
                 schedule.Interval,
                 schedule.StartDateTime,
                 StripQuotes(schedule.TaskName));

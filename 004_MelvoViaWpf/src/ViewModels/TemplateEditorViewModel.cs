@@ -1007,7 +1007,7 @@ namespace MelvoVia.Wpf.ViewModels
                         documentTree = s as TreeNode;
                         IsWorking = false;
                         RefreshDataTags(documentTree);
-                        var node2 = documentTree.GetTreeNode(path);
+                        var node2 = documentTree?.GetTreeNode(path);
                         if (node2 != null)
                         {
                             AddSelectedNode(node2);
@@ -1392,7 +1392,7 @@ namespace MelvoVia.Wpf.ViewModels
                     {
                         foreach (var pt in dt.Paths)
                         {
-                            var node = DocumentTree.GetTreeNode(pt.Path);
+                            var node = DocumentTree?.GetTreeNode(pt.Path);
                             if (node != null)
                             {
                                 paths.Add(new KeyValuePair<List<PathElement>, string>(pt.Path, dt.InputStrings.FirstOrDefault()));
@@ -1418,9 +1418,12 @@ namespace MelvoVia.Wpf.ViewModels
 
         public void PerformTemplateAction(TemplateAction templateAction)
         {
+            // SendUserInputPerformTemplateAction stopped the listener, so each early return
+            // restarts it.
             if (documentTree == null)
             {
                 IsWorking = false;
+                listener?.StartListener(MouseClickHandler);
                 ShowMessageBox.Invoke("The page is not ready for the action. \nRetry the action.", MessageBoxButton.OK, MessageBoxResult.OK);
                 return;
             }
@@ -1429,6 +1432,7 @@ namespace MelvoVia.Wpf.ViewModels
             if (action == null)
             {
                 IsWorking = false;
+                listener?.StartListener(MouseClickHandler);
                 return;
             }
 
@@ -1475,11 +1479,8 @@ namespace MelvoVia.Wpf.ViewModels
                                  var navigationItem = NavigationHistory.LastOrDefault();
                                  if (navigationItem != null)
                                  {
+                                     // The page title is popped by UpdatePageInfo below.
                                      NavigationHistory.Remove(navigationItem);
-                                     if (PageTitles.Any())
-                                     {
-                                         PageTitles.Remove(PageTitles.First());
-                                     }
                                      SetActiveTemplate(navigationItem.TemplateAction.Template);
                                  }
                                  break;
@@ -1727,6 +1728,7 @@ namespace MelvoVia.Wpf.ViewModels
             t =>
             {
                 log.Error("Headless browser navigation failed");
+                IsWorking = false;
                 if (headlessDriver != null)
                 {
                     headlessDriver.Stop(false);

@@ -5,6 +5,7 @@ using log4net;
 using System;
 using System.ComponentModel;
 using System.Reflection;
+using System.Windows;
 using System.Windows.Input;
 using WebDriver = OpenQA.Selenium.IWebDriver;
 using System.IO;
@@ -52,8 +53,8 @@ namespace MelvoVia.Wpf.ViewModels
             Messages = "";
             BackgroundWorker bw = new BackgroundWorker();
 
-            // Runs on a worker thread. A failed save is only logged, and the view still closes on
-            // completion.
+            // Runs on a worker thread. A failed save is logged and passed on to the completion,
+            // which shows it before the view closes.
             bw.DoWork += (sender, e) =>
             {
                 try
@@ -78,6 +79,7 @@ namespace MelvoVia.Wpf.ViewModels
                 catch (Exception ex)
                 {
                     log.Error("SaveData failed", ex);
+                    throw;
                 }
             };
 
@@ -86,6 +88,10 @@ namespace MelvoVia.Wpf.ViewModels
                 this.UIAction(() =>
                 {
                     IsWorking = false;
+                    if (e.Error != null)
+                    {
+                        ShowMessageBox(e.Error.Message, MessageBoxButton.OK, MessageBoxResult.OK);
+                    }
                     CloseView();
                 });
             };

@@ -50,6 +50,8 @@ namespace MelvoVia.Wpf.Views
         {
             if (HostForm != null)
             {
+                // Removed first, so a control loaded again is subscribed once.
+                HostForm.FormClosed -= ParentWpfForm_FormClosed;
                 HostForm.FormClosed += ParentWpfForm_FormClosed;
             }
         }
@@ -232,17 +234,20 @@ namespace MelvoVia.Wpf.Views
             {
                 try
                 {
-                    new Process()
+                    using (var process = new Process()
                     {
                         // On .NET Framework, UseShellExecute defaults to true, so documents and
                         // URLs open in their associated application.
                         StartInfo = { FileName = fileName, Arguments = args, CreateNoWindow = true }
-                    }.Start();
+                    })
+                    {
+                        process.Start();
+                    }
                 }
                 catch (Exception ex)
                 {
                     log.Error("Starting process failure ", ex);
-                    MessageBox.Show(ex.Message, HostForm.Text);
+                    MessageBox.Show(ex.Message, HostForm != null ? HostForm.Text : Text);
                 }
             }
         }

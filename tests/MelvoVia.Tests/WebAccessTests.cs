@@ -79,6 +79,19 @@ namespace MelvoVia.Tests
             return done.Task.Result;
         }
 
+        /// <summary>
+        /// Runs work with the driver on its thread and returns its result; what it throws is thrown here.
+        /// </summary>
+        private T On<T>(Func<IWebDriver, T> work)
+        {
+            T result = default(T);
+            Exception error = null;
+            Call(cb => Driver.PerformAction(d => { try { result = work(d); } catch (Exception ex) { error = ex; } }, cb));
+            if (error != null)
+                throw new Exception("on the driver thread", error);
+            return result;
+        }
+
         private static DataTag Tag(string name, string xcPath, DataCaptureType type = DataCaptureType.Text) =>
             new DataTag(PathElement.ParseXcPath(xcPath)) { FieldName = name, DataCaptureType = type };
 
@@ -239,6 +252,39 @@ namespace MelvoVia.Tests
             finally
             {
                 Driver.ExceptionThrown = null;
+            }
+        }
+
+        [Fact]
+        public void AnActionRetriedAfterAnAcceptedAlertReportsItsOwnResult()
+        {
+            using (var server = TestServer.Html(p => Page("Alert", "<p>text</p>")))
+            {
+                var action = new PageAction(new TemplateAction { BrowserCommand = BrowserCommand.ExecuteScript, Script = "document.title = 'done';", Template = new Template { AsyncScriptDelay = 0 } });
+                var result = On(d =>
+                {
+                    d.Navigate().GoToUrl(server.BaseUrl);
+                    // The first alert fails the action's first try; the second is accepted before the retry.
+                    ((IJavaScriptExecutor)d).ExecuteScript("setTimeout(function () { alert('first'); alert('second'); }, 0);");
+                    Thread.Sleep(300);
+                    action.Perform(d);
+                    return new[] { action.Result.ToString(), d.Title };
+                });
+                Assert.Equal(new[] { ActionResult.Ok.ToString(), "done" }, result);
+            }
+        }
+
+        [Fact]
+        public void EmptyUserInputUnchecksACheckedCheckbox()
+        {
+            using (var server = TestServer.Html(p => Page("Box", "<input type=\"checkbox\" checked>")))
+            {
+                Assert.False(On(d =>
+                {
+                    d.Navigate().GoToUrl(server.BaseUrl);
+                    CrawlerAction.PerformWebDriverSendUserInput(d, PathElement.ParseXcPath("/html/body/input[1]"), "");
+                    return d.FindElement(By.TagName("input")).Selected;
+                }));
             }
         }
     }

@@ -42,8 +42,8 @@ namespace MelvoVia.WebAccess.Processor
                 log.Error("Perform Action UnhandledAlertException.", ex);
                 try
                 {
-                    // Accept the alert that blocked the action and run it once more; failures of
-                    // this retry are only logged.
+                    // Accept the alert that blocked the action and run it once more; a failure of
+                    // this retry is logged and reported as Exception.
                     driver.SwitchTo().Alert().Accept();
                     PerformAction(driver);
                     log.Info("Handled alert");
@@ -51,8 +51,8 @@ namespace MelvoVia.WebAccess.Processor
                 catch
                 {
                     log.Info("Unhandled alert");
+                    Result = ActionResult.Exception;
                 }
-                Result = ActionResult.Exception;
             }
             catch (Exception ex)
             {
@@ -164,7 +164,7 @@ namespace MelvoVia.WebAccess.Processor
                 bool error = false;
                 driver.SwitchTo().Window(win);
                 // Waits up to 10 s for a non-empty URL; on timeout Until throws to the caller. A
-                // window whose Url throws is left and the next new one is tried.
+                // window whose Url throws is left at once and the next new one is tried.
                 new WebDriverWait(driver, TimeSpan.FromSeconds(10)).Until(d =>
                      {
                          string url = null;
@@ -176,7 +176,7 @@ namespace MelvoVia.WebAccess.Processor
                          {
                              error = true;
                          }
-                         return !String.IsNullOrEmpty(url);
+                         return error || !String.IsNullOrEmpty(url);
                      }
                 );
                 // Stops at the first window read without error, leaving the driver switched to it.
@@ -264,9 +264,10 @@ namespace MelvoVia.WebAccess.Processor
             }
         }
         /// <summary>
-        /// Empty data clears an input, select picks by visible text, checkboxes are clicked only
-        /// when state differs, other inputs are cleared and typed, any other element is clicked. A
-        /// missing element is only logged; other errors are logged and rethrown.
+        /// Empty data clears an input other than a checkbox, select picks by visible text, checkboxes
+        /// are clicked only when state differs (empty data means unchecked), other inputs are cleared
+        /// and typed, any other element is clicked. A missing element is only logged; other errors
+        /// are logged and rethrown.
         /// </summary>
         public static void PerformWebDriverSendUserInput(IWebDriver driver, List<PathElement> elementPath, string data)
         {
@@ -278,7 +279,7 @@ namespace MelvoVia.WebAccess.Processor
                     log.Error("Send UserInput failed. Web element not found by elementPath.");
                     return;
                 }
-                if(String.IsNullOrEmpty(data) && element.TagName == "input")
+                if(String.IsNullOrEmpty(data) && element.TagName == "input" && !InputTypeGroups.CheckboxTypes.Contains(element.GetAttribute("type")))
                 {
                     try
                     {

@@ -101,8 +101,9 @@ namespace MelvoVia.WebAccess
 
     private void InjectScript (string jsFile, string scriptId)
     {
-      // True when DTB is undefined. The named resource is executed only in that case.
-      var scriptLoaded = (bool)jsExecutor.ExecuteScript ("return typeof DTB === 'undefined';");
+      // True when the script's global (Sizzle for the Sizzle file, DTB otherwise) is undefined. The
+      // named resource is executed only in that case.
+      var scriptLoaded = (bool)jsExecutor.ExecuteScript (jsFile == sizzleScriptFile ? "return typeof Sizzle === 'undefined';" : "return typeof DTB === 'undefined';");
       if (scriptLoaded)
       {
         var script = GetScript (jsFile);
@@ -287,7 +288,7 @@ for (var i = 1; i <= scrollCount; i++) {
 
     public TreeNode GetElementAttributes (IWebElement element)
     {
-      string json = (string)Execute ("DTB.getElementAttributesJson");
+      string json = (string)Execute ("return DTB.getElementAttributesJson (arguments[0]);", element);
       TreeNode doc = DeserializeTree (json);
       return doc;
     }

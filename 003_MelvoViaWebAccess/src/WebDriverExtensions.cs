@@ -62,12 +62,12 @@ namespace MelvoVia.WebAccess
         public static bool SaveElementImage(this IWebDriver driver, IWebElement element, string fileName)
         {
             WebElement webElement = (WebElement)element;
-            // The getter scrolls the element into view, so the viewport coordinates read next
-            // match the visible area that the screenshot shows.
-            var location = webElement.LocationOnScreenOnceScrolledIntoView;
-            var position = webElement.Coordinates.LocationInViewport;
             if (driver != null && element != null && !element.Size.IsEmpty)
             {
+                // The getter scrolls the element into view, so the viewport coordinates read next
+                // match the visible area that the screenshot shows.
+                var location = webElement.LocationOnScreenOnceScrolledIntoView;
+                var position = webElement.Coordinates.LocationInViewport;
                 // Get the size of the element
                 Rectangle rectangle = new Rectangle(position, element.Size);
                 Bitmap screenshot = new Bitmap(new MemoryStream(driver.GetScreenshotAsByteArray()));
@@ -83,12 +83,13 @@ namespace MelvoVia.WebAccess
 
                     // Save the cropped image to a file
                     selectionImage.Save(fileName, ImageFormat.Png);
+                    selectionImage.Dispose();
                 }
                 else
                 {
                     screenshot.Save(fileName, ImageFormat.Png);
                 }
-
+                screenshot.Dispose();
 
                 return true;
             }
@@ -273,7 +274,7 @@ namespace MelvoVia.WebAccess
                     return (state.Equals("complete", StringComparison.InvariantCultureIgnoreCase) || state.Equals("loaded", StringComparison.InvariantCultureIgnoreCase));
                 });
             }
-            catch (TimeoutException)
+            catch (WebDriverTimeoutException)
             {
                 // A timeout is tolerated when the page had at least reached "interactive".
                 if (!state.Equals("interactive", StringComparison.InvariantCultureIgnoreCase))

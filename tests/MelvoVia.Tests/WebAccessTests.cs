@@ -287,5 +287,20 @@ namespace MelvoVia.Tests
                 }));
             }
         }
+
+        [Fact]
+        public void ElementHelpersReadTheGivenElementAndRefuseANullOne()
+        {
+            using (var server = TestServer.Html(p => Page("Link", "<a id=\"go\" href=\"/next\">Go</a>")))
+            {
+                var result = On(d =>
+                {
+                    d.Navigate().GoToUrl(server.BaseUrl);
+                    var node = new ScriptEngine(d).GetElementAttributes(d.FindElement(By.Id("go")));
+                    return new object[] { node.TagName, node.Id, node.HRef, d.SaveElementImage(null, "unused.png") };
+                });
+                Assert.Equal(new object[] { "a", "go", server.BaseUrl + "next", false }, result);
+            }
+        }
     }
 }

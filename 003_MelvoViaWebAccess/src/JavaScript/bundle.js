@@ -1,7 +1,6 @@
 // Writes the DTB resource that MelvoVia.WebAccess.csproj embeds: Sizzle (npm package sizzle), then
-// Compact/MelvoViaScript.js. ScriptEngine injects a script only while DTB is undefined, so Sizzle
-// must come with DTB. Sizzle runs with define and module hidden, so it sets window.Sizzle on AMD
-// pages too. Usage: node bundle.js <output file>
+// Compact/MelvoViaScript.js, so every window that gets DTB has Sizzle too. Sizzle runs with define
+// and module hidden, so it sets window.Sizzle on AMD pages too. Usage: node bundle.js <output file>
 var fs = require('fs');
 var path = require('path');
 

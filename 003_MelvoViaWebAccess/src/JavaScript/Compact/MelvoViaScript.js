@@ -1,6 +1,6 @@
 // DTB: the page-side helpers that MelvoVia.WebAccess.ScriptEngine calls. The build puts Sizzle in
-// front of this file in the embedded resource, because ScriptEngine injects a script only while
-// DTB is undefined. WebDriver runs the resource as a function body, so DTB is set on window.
+// front of this file in the embedded resource, so a window that has DTB has Sizzle too. WebDriver
+// runs the resource as a function body, so DTB is set on window.
 window.DTB = (function () {
   'use strict';
 

@@ -61,9 +61,14 @@ namespace MelvoVia.WebAccess
           driver.SwitchToTopFrame ();
 
           continueProcessing = true;
-          VisitWindow ("");
-
-          driver.SwitchToTopFrame ();
+          try
+          {
+            VisitWindow ("");
+          }
+          finally
+          {
+            driver.SwitchToTopFrame ();
+          }
         }
         catch (InvalidOperationException ex)
         {
@@ -170,8 +175,11 @@ namespace MelvoVia.WebAccess
           }
         }
       }
-      // Must balance the increment at entry so that sibling frames see the right depth.
-      stackPosition--;
+      finally
+      {
+        // Must balance the increment at entry so that sibling frames see the right depth.
+        stackPosition--;
+      }
     }
 
 

@@ -302,5 +302,38 @@ namespace MelvoVia.Tests
                 Assert.Equal(new object[] { "a", "go", server.BaseUrl + "next", false }, result);
             }
         }
+
+        [Fact]
+        public void WindowVisitorReturnsToTheTopAfterAFrameHandlerErrorAndWalksTheFramesAgain()
+        {
+            using (var server = TestServer.Html(p => p == "/" ? Page("Top", "<iframe src=\"/inner\"></iframe>") : Page("Inner", "<p>inner</p>")))
+            {
+                var result = On(d =>
+                {
+                    d.Navigate().GoToUrl(server.BaseUrl);
+                    var paths = new List<string>();
+                    bool failed = false;
+                    var visitor = new WindowVisitor(d)
+                    {
+                        ProcessWindow = (w, path) =>
+                        {
+                            if (path != "" && !failed)
+                            {
+                                failed = true;
+                                throw new InvalidOperationException("handler failed");
+                            }
+                            paths.Add(path);
+                            return true;
+                        }
+                    };
+                    visitor.Visit();
+                    var title = (string)((IJavaScriptExecutor)d).ExecuteScript("return document.title;");
+                    paths.Clear();
+                    visitor.Visit();
+                    return new[] { title, string.Join(";", paths) };
+                });
+                Assert.Equal(new[] { "Top", ";/html/body/iframe" }, result);
+            }
+        }
     }
 }

@@ -346,7 +346,7 @@ for (var i = 1; i <= scrollCount; i++) {
     }
 
     /// <summary>
-    /// cssPath is placed in a double-quoted JavaScript string. Any result that is not an element
+    /// cssPath is placed in a JavaScript string literal. Any result that is not an element
     /// collection gives an empty list.
     /// </summary>
     public List<IWebElement> FindElementsBySizzleCss (string cssPath)
@@ -365,7 +365,8 @@ for (var i = 1; i <= scrollCount; i++) {
 
     string createSizzleSelectorExpression (string cssPath)
     {
-      return "return Sizzle(\"" + cssPath + "\")";
+      // Written as a JSON string, so the quotes of a text filter stay inside the literal.
+      return "return Sizzle(" + JsonConvert.SerializeObject (cssPath) + ")";
     }
 
     private void InjectSizzleIfNeeded ()

@@ -296,10 +296,12 @@ namespace MelvoVia.Tests
                 var result = On(d =>
                 {
                     d.Navigate().GoToUrl(server.BaseUrl);
-                    var node = new ScriptEngine(d).GetElementAttributes(d.FindElement(By.Id("go")));
-                    return new object[] { node.TagName, node.Id, node.HRef, d.SaveElementImage(null, "unused.png") };
+                    var engine = new ScriptEngine(d);
+                    var node = engine.GetElementAttributes(d.FindElement(By.Id("go")));
+                    var byText = engine.FindElementBySizzleCss(PathElement.SizzlePath(PathElement.ParseXcPath("/html/body/a[text=\"Go\"]")));
+                    return new object[] { node.TagName, node.Id, node.HRef, d.SaveElementImage(null, "unused.png"), byText?.GetAttribute("id") };
                 });
-                Assert.Equal(new object[] { "a", "go", server.BaseUrl + "next", false }, result);
+                Assert.Equal(new object[] { "a", "go", server.BaseUrl + "next", false, "go" }, result);
             }
         }
 

@@ -42,7 +42,7 @@ namespace MelvoVia.WebAccess.Helper
         try
         {
           var u = new Uri (url);
-          domain = u.Host.Replace ("www.", "");
+          domain = u.Host.StartsWith ("www.") ? u.Host.Substring (4) : u.Host;
         }
         catch
         {
@@ -64,7 +64,7 @@ namespace MelvoVia.WebAccess.Helper
         try
         {
           var u = new Uri (url);
-          var list = u.Host.Replace ("www.", "").Split ('.').Reverse ().ToList ();
+          var list = (u.Host.StartsWith ("www.") ? u.Host.Substring (4) : u.Host).Split ('.').Reverse ().ToList ();
           for (int i = 0; i < 2 && i < list.Count; i++)
           {
             Domain = list[i] + (Domain == null ? "" : "." + Domain);

@@ -41,8 +41,7 @@ namespace MelvoVia.WebAccess.Helper
       {
         try
         {
-          var u = new Uri (url);
-          domain = u.Host.StartsWith ("www.") ? u.Host.Substring (4) : u.Host;
+          domain = MelvoVia.DataModel.Wrapper.Project.GetHostNameFromUrl (url);
         }
         catch
         {
@@ -63,8 +62,7 @@ namespace MelvoVia.WebAccess.Helper
       {
         try
         {
-          var u = new Uri (url);
-          var list = (u.Host.StartsWith ("www.") ? u.Host.Substring (4) : u.Host).Split ('.').Reverse ().ToList ();
+          var list = GetDomain (url).Split ('.').Reverse ().ToList ();
           for (int i = 0; i < 2 && i < list.Count; i++)
           {
             Domain = list[i] + (Domain == null ? "" : "." + Domain);

@@ -36,8 +36,8 @@ namespace MelvoVia.DataModel.DocumentTree
         {
             if (obj is PathElement)
             {
-                PathElement path = (PathElement)obj;
-                return IsSameTypeAs(path) && Index == path.Index;
+                PathElement other = (PathElement)obj;
+                return IsSameTypeAs(other) && Index == other.Index;
             }
             return base.Equals(obj);
         }
@@ -55,19 +55,19 @@ namespace MelvoVia.DataModel.DocumentTree
             }
             return false;
         }
-        public bool IsSameTypeAs(NodeContent pe)
+        public bool IsSameTypeAs(NodeContent node)
         {
-            if (pe == null)
+            if (node == null)
             {
                 return false;
             }
             // Against a live node, an empty Id, ClassName or Data on this element acts as a
             // wildcard, but the tag must always match. Class is compared as a whole string, so "a
             // b" does not match "a".
-            if ((TagName ?? "").ToLower() == (pe.TagName ?? "").ToLower() &&
-                ((Data ?? "").ToLower() == (pe.GetNodeData() ?? "").ToLower() || (Data ?? "") == "") &&
-                ((Id ?? "").ToLower() == (pe.Id ?? "").ToLower() || (Id ?? "") == "") &&
-                ((ClassName ?? "").ToLower() == (pe.ClassName ?? "").ToLower() || (ClassName ?? "") == "")
+            if ((TagName ?? "").ToLower() == (node.TagName ?? "").ToLower() &&
+                ((Data ?? "").ToLower() == (node.GetNodeData() ?? "").ToLower() || (Data ?? "") == "") &&
+                ((Id ?? "").ToLower() == (node.Id ?? "").ToLower() || (Id ?? "") == "") &&
+                ((ClassName ?? "").ToLower() == (node.ClassName ?? "").ToLower() || (ClassName ?? "") == "")
                 )
             {
                 return true;
@@ -91,8 +91,7 @@ namespace MelvoVia.DataModel.DocumentTree
             List<List<PathElement>> newPaths = new List<List<PathElement>>();
             foreach (List<PathElement> path in paths)
             {
-                List<PathElement> newPath = Clone(path);
-                newPaths.Add(newPath);
+                newPaths.Add(Clone(path));
             }
             return newPaths;
         }
@@ -111,7 +110,6 @@ namespace MelvoVia.DataModel.DocumentTree
         /// </summary>
         public static List<PathElement> Clone(List<PathElement> path, int startPosition, int numberOfElements)
         {
-            int i = 0;
             List<PathElement> newPath = new List<PathElement>();
             if (startPosition >= path.Count)
             {
@@ -119,9 +117,7 @@ namespace MelvoVia.DataModel.DocumentTree
             }
             for (int j = startPosition; j < startPosition + numberOfElements && j < path.Count; j++)
             {
-                PathElement pe = path[j];
-                newPath.Add(pe.Clone());
-                i++;
+                newPath.Add(path[j].Clone());
             }
             return newPath;
         }
@@ -134,8 +130,7 @@ namespace MelvoVia.DataModel.DocumentTree
             Dictionary<string, List<PathElement>> newPaths = new Dictionary<string, List<PathElement>>();
             foreach (var pair in paths)
             {
-                var dtPath = Clone(pair.Value);
-                newPaths.Add(pair.Key, dtPath);
+                newPaths.Add(pair.Key, Clone(pair.Value));
             }
             return newPaths;
         }
@@ -148,7 +143,7 @@ namespace MelvoVia.DataModel.DocumentTree
         {
             PathElement pathElement = new PathElement();
             xelement = xelement.Trim();
-            string path;
+            string shorthand;
             string axis = System.Enum.GetName(typeof(AxisType), AxisType.Child);
             var attrs = new Dictionary<string, string>();
 
@@ -242,17 +237,17 @@ namespace MelvoVia.DataModel.DocumentTree
                     }
                 }
                 // The shorthand part is whatever precedes the first "[".
-                path = Regex.Match(xelement, @"^([^[]*)\[").Groups[1].Value;
+                shorthand = Regex.Match(xelement, @"^([^[]*)\[").Groups[1].Value;
             }
             else
             {
-                path = xelement;
+                shorthand = xelement;
             }
 
             // "div#main.item" gives tag div, id main and class item. Only one class is read, and
             // the id must come before it. Text starting with "#" or "." matches nothing, so
             // TagName stays null.
-            var groups = Regex.Match(path, @"^(?<tag>[^#.]+)(?<id>#[^.]+)?(?<class>[.][^.#]+)?").Groups;
+            var groups = Regex.Match(shorthand, @"^(?<tag>[^#.]+)(?<id>#[^.]+)?(?<class>[.][^.#]+)?").Groups;
             // Shorthand id and class, when present, override values taken from brackets.
             pathElement.TagName = !string.IsNullOrEmpty(groups["tag"].Value) ? groups["tag"].Value : pathElement.TagName;
             pathElement.ClassName = !string.IsNullOrEmpty(groups["class"].Value) ? groups["class"].Value.Replace(".", "") : pathElement.ClassName;
@@ -309,11 +304,11 @@ namespace MelvoVia.DataModel.DocumentTree
         /// Every element is prefixed with "/", so a non-empty result starts with "/". A null or
         /// empty list gives "".
         /// </summary>
-        public static string XcPath(List<PathElement> Path)
+        public static string XcPath(List<PathElement> path)
         {
             StringBuilder sb = new StringBuilder();
-            if (Path != null)
-                foreach (PathElement pathElement in Path)
+            if (path != null)
+                foreach (PathElement pathElement in path)
                 {
                     sb.Append("/" + pathElement.ToString());
                 }
@@ -322,17 +317,17 @@ namespace MelvoVia.DataModel.DocumentTree
         /// <summary>
         /// Throws when any element carries an id, class or text filter, or uses a non-child axis.
         /// </summary>
-        public static string XPath(List<PathElement> Path)
+        public static string XPath(List<PathElement> path)
         {
-            if (!IsXPath(Path))
+            if (!IsXPath(path))
             {
-                throw new Exception("Path is not strict XPath: " + PathElement.XcPath(Path));
+                throw new Exception("Path is not strict XPath: " + PathElement.XcPath(path));
             }
-            return PathElement.XcPath(Path);
+            return PathElement.XcPath(path);
         }
-        public static bool IsXPath(List<PathElement> Path)
+        public static bool IsXPath(List<PathElement> path)
         {
-            return Path.Where(e => !string.IsNullOrEmpty(e.ClassName) || !string.IsNullOrEmpty(e.Id) || !string.IsNullOrEmpty(e.Data) || e.Axis != AxisType.Child).Count() == 0;
+            return path.Where(e => !string.IsNullOrEmpty(e.ClassName) || !string.IsNullOrEmpty(e.Id) || !string.IsNullOrEmpty(e.Data) || e.Axis != AxisType.Child).Count() == 0;
         }
         public static List<PathElement> ParseXcPath(string xpath)
         {
@@ -428,11 +423,11 @@ namespace MelvoVia.DataModel.DocumentTree
             return framePaths;
         }
 
-        public static string SizzlePath(List<PathElement> Path)
+        public static string SizzlePath(List<PathElement> path)
         {
             StringBuilder sb = new StringBuilder();
-            if(Path != null)
-                foreach (PathElement pathElement in Path)
+            if(path != null)
+                foreach (PathElement pathElement in path)
                 {
                     // Steps are joined with ">", the direct-child combinator.
                     if (sb.Length == 0)

@@ -143,8 +143,7 @@ namespace MelvoVia.DataModel.DocumentTree
         /// <returns></returns>
         public string GetNodeData()
         {
-            var captureType = GetDefaultDataCaptureType(TagName, InputType);
-            return GetNodeData(captureType);
+            return GetNodeData(GetDefaultDataCaptureType(TagName, InputType));
         }
 
         /// <summary>
@@ -249,16 +248,16 @@ namespace MelvoVia.DataModel.DocumentTree
         /// Returns the first option line starting with "*" with that mark removed, or null when
         /// none is marked or the value is empty.
         /// </summary>
-        private string ExtractSelectedValue(string InputValue)
+        private string ExtractSelectedValue(string options)
         {
-            if (!string.IsNullOrEmpty(InputValue))
+            if (!string.IsNullOrEmpty(options))
             {
-                var str = InputValue.Split(new string[] { "\n" }, StringSplitOptions.None);
-                var selitem = str.Where(s => s.StartsWith("*")).FirstOrDefault();
+                var lines = options.Split(new string[] { "\n" }, StringSplitOptions.None);
+                var selectedLine = lines.Where(s => s.StartsWith("*")).FirstOrDefault();
                 // The length check is redundant after StartsWith, so a lone "*" gives an empty
                 // string, not null.
-                if (selitem != null && selitem.Length > 0)
-                    return selitem.Substring(1);
+                if (selectedLine != null && selectedLine.Length > 0)
+                    return selectedLine.Substring(1);
             }
             return null;
         }

@@ -169,25 +169,25 @@ namespace MelvoVia.DataModel.DocumentTree
         /// Rows match when every item in the first has a same-tag item in the second with the same
         /// data; invalid items compare as null, so two invalid values are equal.
         /// </summary>
-        public static bool AreEqual(DataRow dp1, DataRow dp2)
+        public static bool AreEqual(DataRow row1, DataRow row2)
         {
-            if (dp1 == dp2)
+            if (row1 == row2)
                 return true;
-            if ((dp1 == null) || (dp2 == null))
+            if ((row1 == null) || (row2 == null))
                 return false;
             // With equal counts, items matched one way are enough; duplicate tag ids in one row
             // can still make unequal rows match.
-            if (dp1.DataItems.Count != dp2.DataItems.Count)
+            if (row1.DataItems.Count != row2.DataItems.Count)
                 return false;
 
-            foreach (var di1 in dp1.DataItems)
+            foreach (var di1 in row1.DataItems)
             {
-                var flag = false;
-                foreach (var di2 in dp2.DataItems)
+                var tagFound = false;
+                foreach (var di2 in row2.DataItems)
                 {
                     if (di1.DataTagId == di2.DataTagId)
                     {
-                        flag = true;
+                        tagFound = true;
                         // Every item sharing the tag must agree, not just the first one found.
                         var d1 = di1.IsInvalid ? null : di1.Data;
                         var d2 = di2.IsInvalid ? null : di2.Data;
@@ -195,7 +195,7 @@ namespace MelvoVia.DataModel.DocumentTree
                             return false;
                     }
                 }
-                if (!flag)
+                if (!tagFound)
                     return false;
             }
             return true;
@@ -205,24 +205,24 @@ namespace MelvoVia.DataModel.DocumentTree
         /// Lists match when they have the same count and every row of the first has an equal row in
         /// the second; rows are not paired off, so duplicates can hide a difference.
         /// </summary>
-        public static bool AreEqual(List<DataRow> drg1, List<DataRow> drg2)
+        public static bool AreEqual(List<DataRow> rows1, List<DataRow> rows2)
         {
-            if (drg1 == drg2)
+            if (rows1 == rows2)
                 return true;
-            if ((drg1 == null) || (drg2 == null))
+            if ((rows1 == null) || (rows2 == null))
                 return false;
-            if (drg1.Count != drg2.Count)
+            if (rows1.Count != rows2.Count)
                 return false;
 
-            foreach (var dr1 in drg1)
+            foreach (var dr1 in rows1)
             {
-                var flag = false;
-                foreach (var dr2 in drg2)
+                var hasEqualRow = false;
+                foreach (var dr2 in rows2)
                 {
                     if (DataRow.AreEqual(dr1, dr2))
-                        flag = true;
+                        hasEqualRow = true;
                 }
-                if (!flag)
+                if (!hasEqualRow)
                     return false;
             }
             return true;

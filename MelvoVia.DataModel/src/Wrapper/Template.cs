@@ -190,23 +190,23 @@ namespace MelvoVia.DataModel.Wrapper
         {
             // Returns the next free "Group N" name, one above the highest number in use; e.g.
             // "Group 1" and "Group 4" give "Group 5".
-            const string templateGroupName = "Group";
-            var num = 1;
+            const string groupNamePrefix = "Group";
+            var nextNumber = 1;
             foreach (var g in DataGroups)
             {
-                if (!string.IsNullOrEmpty(g.GroupName) && g.GroupName.StartsWith(templateGroupName))
+                if (!string.IsNullOrEmpty(g.GroupName) && g.GroupName.StartsWith(groupNamePrefix))
                 {
-                    var sub = g.GroupName.Remove(0, templateGroupName.Length);
-                    var s = 0;
-                    // A suffix that does not parse leaves s at 0, so names like "Groupings" never
-                    // raise the number.
-                    int.TryParse(sub.Trim(), out s);
-                    if (s >= num)
-                        num = s + 1;
+                    var suffix = g.GroupName.Remove(0, groupNamePrefix.Length);
+                    var groupNumber = 0;
+                    // A suffix that does not parse leaves groupNumber at 0, so names like "Groupings"
+                    // never raise the number.
+                    int.TryParse(suffix.Trim(), out groupNumber);
+                    if (groupNumber >= nextNumber)
+                        nextNumber = groupNumber + 1;
                 }
             }
             // The "#0" format prints the number with no grouping or padding.
-            return templateGroupName + " " + num.ToString("#0");
+            return groupNamePrefix + " " + nextNumber.ToString("#0");
         }
 
         /// <summary>

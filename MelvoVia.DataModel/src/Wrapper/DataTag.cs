@@ -50,7 +50,7 @@ namespace MelvoVia.DataModel.Wrapper
         public int Priority { get; set; }
 
         /// <summary>
-        /// The refular expression filter that filters out unwanted data form the data value
+        /// The regular expression filter that filters out unwanted data from the data value
         /// </summary>
         [DataMember]
         public string Filter { get; set; } // for filtering out unwanted targeted data
@@ -108,15 +108,15 @@ namespace MelvoVia.DataModel.Wrapper
 
                     if (r.GetGroupNames().Length > 1)
                     {
-                        int groupId = 0;
+                        int groupIndex = 0;
                         foreach (Group g in m.Groups)
                         {
-                            if (groupId > 0 && g.Success)
+                            if (groupIndex > 0 && g.Success)
                             {
                                 result += g.Value;
                                 break;
                             }
-                            groupId++;
+                            groupIndex++;
                         }
                     }
                     else
@@ -219,7 +219,7 @@ namespace MelvoVia.DataModel.Wrapper
         /// </summary>
         public DataTag Clone()
         {
-            DataTag dt = new DataTag
+            return new DataTag
             {
                 Id = this.Id,
                 FieldName = this.FieldName,
@@ -235,17 +235,16 @@ namespace MelvoVia.DataModel.Wrapper
                 InputValuesFile = this.InputValuesFile
                 
             };
-            return dt;
         }
 
-        public static List<DataTag> Clone(List<DataTag> odts)
+        public static List<DataTag> Clone(List<DataTag> dataTags)
         {
-            List<DataTag> cl = new List<DataTag>();
-            foreach (DataTag dt in odts)
+            List<DataTag> clones = new List<DataTag>();
+            foreach (DataTag dt in dataTags)
             {
-                cl.Add(dt.Clone());
+                clones.Add(dt.Clone());
             }
-            return cl;
+            return clones;
         }
 
 
@@ -311,30 +310,30 @@ namespace MelvoVia.DataModel.Wrapper
         public static List<PathElement> GetCommonPath(List<DataTag> dataTags)
         {
             List<PathElement> commonPath = new List<PathElement>();
-            int sp = GetShortestPathLength(dataTags);
-            for (int i = 0; i < sp; i++)
+            int shortestPathLength = GetShortestPathLength(dataTags);
+            for (int i = 0; i < shortestPathLength; i++)
             {
-                PathElement pecom = null;
+                PathElement commonElement = null;
                 foreach (var path in dataTags.SelectMany(dt => dt.Paths))
                 {
                     var pathElem = path.Path[i];
-                    if (pecom == null)
+                    if (commonElement == null)
                     {
-                        pecom = pathElem.Clone();
+                        commonElement = pathElem.Clone();
                     }
                     else
                     {
-                        if (pecom.IsEqualTo(pathElem) == false)
+                        if (commonElement.IsEqualTo(pathElem) == false)
                         {
-                            pecom = null;
+                            commonElement = null;
                             break;
                         }
                     }
                 }
 
-                if (pecom == null) break;
+                if (commonElement == null) break;
 
-                commonPath.Add(pecom);
+                commonPath.Add(commonElement);
 
             }
             return commonPath;

@@ -120,7 +120,7 @@ namespace MelvoVia.DataModel.Wrapper
         /// </summary>
         public TemplateAction Clone()
         {
-            var clt = new TemplateAction
+            return new TemplateAction
                                {
                                    Id = this.Id,
                                    BrowserCommand = this.BrowserCommand,
@@ -135,7 +135,6 @@ namespace MelvoVia.DataModel.Wrapper
 							       MaxActions = this.MaxActions,
                                    ActionDelay = this.ActionDelay,
                                    Script = this.Script};
-            return clt;
         }
 
         public static List<TemplateAction> Clone(List<TemplateAction> actions)

@@ -80,7 +80,6 @@ namespace MelvoVia.DataModel.DocumentTree
             TagName = TagName == null ? "" : TagName;
             InputType = InputType == "" ? null : InputType;
             HRef = HRef == "" ? null : HRef;
-            InputType = InputType == "" ? null : InputType;
             Source = Source == "" ? null : Source;
             Id = Id == "" ? null : Id;
             Name = Name == "" ? null : Name;
@@ -123,16 +122,16 @@ namespace MelvoVia.DataModel.DocumentTree
                     // Block children are separated by a newline and inline ones by a space, unless
                     // the text already ends that way. For example, inline "a" then block "b" gives
                     // "a b\n", which trims to "a b".
-                    string brIfAny = "";
+                    string separator = "";
                     if (child.IsBlock && !child.InnerText.EndsWith(Environment.NewLine))
                     {
-                        brIfAny = Environment.NewLine;
+                        separator = Environment.NewLine;
                     }
                     if (!child.IsBlock && !child.InnerText.EndsWith(Environment.NewLine) && !child.InnerText.EndsWith(" "))
                     {
-                        brIfAny = " ";
+                        separator = " ";
                     }
-                    text += child.InnerText + brIfAny;
+                    text += child.InnerText + separator;
                 }
 
                 if (priorChild != null)
@@ -324,8 +323,7 @@ namespace MelvoVia.DataModel.DocumentTree
             TreeNode node = this;
             for (int i = 1; i < path.Count; i++)
             {
-                PathElement pe = path[i];
-                node = node.GetChild(pe);
+                node = node.GetChild(path[i]);
                 if (node == null)
                 {
                     break;
@@ -347,7 +345,7 @@ namespace MelvoVia.DataModel.DocumentTree
             TreeNode childNode = null;
             if (pe.Axis == AxisType.FollowingSibling)
             {
-                int ctr = 0;
+                int matchCount = 0;
                 TreeNode nextSibling = NextNode;
                 while (nextSibling != null)
                 {
@@ -356,19 +354,19 @@ namespace MelvoVia.DataModel.DocumentTree
                         nextSibling = nextSibling.NextNode;
                         continue;
                     }
-                    if (ctr == pe.Index)
+                    if (matchCount == pe.Index)
                     {
                         childNode = nextSibling;
                         break;
                     }
-                    ctr++;
+                    matchCount++;
 
                     nextSibling = nextSibling.NextNode;
                 }
             }
             else if (pe.Axis == AxisType.PrecedingSibling)
             {
-                int ctr = 0;
+                int matchCount = 0;
                 TreeNode priorSibling = PreviousNode;
                 while (priorSibling != null)
                 {
@@ -377,31 +375,31 @@ namespace MelvoVia.DataModel.DocumentTree
                         priorSibling = priorSibling.PreviousNode;
                         continue;
                     }
-                    if (ctr == pe.Index)
+                    if (matchCount == pe.Index)
                     {
                         childNode = priorSibling;
                         break;
                     }
-                    ctr++;
+                    matchCount++;
 
                     priorSibling = priorSibling.PreviousNode;
                 }
             }
             else if (pe.Axis == AxisType.Child)
             {
-                int ctr = 0;
+                int matchCount = 0;
                 foreach (TreeNode child in ChildNodes)
                 {
                     if (!pe.IsSameTypeAs(child))
                     {
                         continue;
                     }
-                    if (ctr == pe.Index)
+                    if (matchCount == pe.Index)
                     {
                         childNode = child;
                         break;
                     }
-                    ctr++;
+                    matchCount++;
                 }
             }
 
@@ -469,10 +467,10 @@ namespace MelvoVia.DataModel.DocumentTree
             while (tryPath.Count > 1)
             {
                 tryPath.RemoveAt(tryPath.Count - 1);
-                TreeNode pNode = GetTreeNode(tryPath);
-                if (pNode != null)
+                TreeNode prefixNode = GetTreeNode(tryPath);
+                if (prefixNode != null)
                 {
-                    TreeNode match = pNode.FindMatch(targetPe);
+                    TreeNode match = prefixNode.FindMatch(targetPe);
                     if (match != null)
                     {
                         return match;
@@ -549,15 +547,15 @@ namespace MelvoVia.DataModel.DocumentTree
             return resultPath;
         }
         /// <summary>
-        /// The absolute dtPath followed by the relative steps to ddPath.
+        /// The absolute fromPath followed by the relative steps to toPath.
         /// </summary>
-        public static List<PathElement> GetCombinedPath(TreeNode docTree, List<PathElement> dtPath, List<PathElement> ddPath)
+        public static List<PathElement> GetCombinedPath(TreeNode docTree, List<PathElement> fromPath, List<PathElement> toPath)
         {
-            List<PathElement> ddPathRelative = docTree.GetRelativePath(dtPath, ddPath);
-            List<PathElement> ddPathNew = new List<PathElement>();
-            ddPathNew.AddRange(dtPath);
-            ddPathNew.AddRange(ddPathRelative);
-            return ddPathNew;
+            List<PathElement> relativePath = docTree.GetRelativePath(fromPath, toPath);
+            List<PathElement> combinedPath = new List<PathElement>();
+            combinedPath.AddRange(fromPath);
+            combinedPath.AddRange(relativePath);
+            return combinedPath;
         }
         /// <summary>
         /// Strict ancestor test: a node is never its own successor.

@@ -97,9 +97,9 @@ namespace MelvoVia.DataModel.ApplicationSettings
             return $"{X},{Y},{Width},{Height}";
         }
 
-        public static string ConvertToString(int X, int Y, int Width, int Height)
+        public static string ConvertToString(int x, int y, int width, int height)
         {
-            return $"{X},{Y},{Width},{Height}";
+            return $"{x},{y},{width},{height}";
         }
 
         /// <summary>

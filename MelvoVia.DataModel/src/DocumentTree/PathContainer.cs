@@ -54,12 +54,12 @@ namespace MelvoVia.DataModel.DocumentTree
 
         public static List<PathContainer> Clone(List<PathContainer> paths)
         {
-            var np = new List<PathContainer>();
+            var clones = new List<PathContainer>();
             foreach (var p in paths)
             {
-                np.Add(p.Clone());
+                clones.Add(p.Clone());
             }
-            return np;
+            return clones;
         }
     }
 }

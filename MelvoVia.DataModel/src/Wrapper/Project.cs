@@ -63,7 +63,7 @@ namespace MelvoVia.DataModel.Wrapper
                 {
                     try
                     {
-                        var tmpUri = new Uri(value);
+                        new Uri(value);
                     }
                     catch (Exception ex)
                     {
@@ -117,7 +117,7 @@ namespace MelvoVia.DataModel.Wrapper
                 templates.Add(this.Template);
                 // Descendants are added only when their Id is not already listed, so a template
                 // reached through several actions appears once.
-                templates.AddRange(this.Template.GetDescendants().Where(descTemp => (!templates.Exists(temp => temp.Id == descTemp.Id))));
+                templates.AddRange(this.Template.GetDescendants().Where(descendant => (!templates.Exists(template => template.Id == descendant.Id))));
             }
             return templates.Distinct().ToList();
         }

@@ -96,7 +96,7 @@ namespace MelvoVia.DataModel.Wrapper
                                };
             // Re-points each cloned tag at the new group, since DataTag.Clone always leaves
             // DataGroup null.
-            dg.DataTags.ToList().ForEach(dt => dt.DataGroup = dg);
+            dg.DataTags.ForEach(dt => dt.DataGroup = dg);
             return dg;
            
         }

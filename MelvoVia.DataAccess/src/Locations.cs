@@ -178,7 +178,7 @@ namespace MelvoVia.DataAccess
             }
         }
 
-        public static String CasheFolder
+        public static String CacheFolder
         {
             get
             {
@@ -190,32 +190,32 @@ namespace MelvoVia.DataAccess
             }
         }
 
-        public static String DataCasheFolder
+        public static String DataCacheFolder
         {
             get
             {
-                String path = Path.Combine(CasheFolder, "Data");
+                String path = Path.Combine(CacheFolder, "Data");
                 Directory.CreateDirectory(path);
                 return path;
             }
         }
 
 
-        public static String ImagesCasheFolder
+        public static String ImagesCacheFolder
         {
             get
             {
-                String path = Path.Combine(CasheFolder, "Images");
+                String path = Path.Combine(CacheFolder, "Images");
                 Directory.CreateDirectory(path);
                 return path;
             }
         }
 
-        public static String SnapshotsCasheFolder
+        public static String SnapshotsCacheFolder
         {
             get
             {
-                String path = Path.Combine(ImagesCasheFolder, "Snapshots");
+                String path = Path.Combine(ImagesCacheFolder, "Snapshots");
                 Directory.CreateDirectory(path);
                 return path;
             }
@@ -225,7 +225,7 @@ namespace MelvoVia.DataAccess
         {
             get
             {
-                String path = Path.Combine(CasheFolder, "Tests");
+                String path = Path.Combine(CacheFolder, "Tests");
                 Directory.CreateDirectory(path);
                 return path;
             }

@@ -18,7 +18,7 @@ namespace MelvoVia.DataAccess.Collector
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private string imagesFolder = Locations.ImagesCasheFolder;
+        private string imagesFolder = Locations.ImagesCacheFolder;
 
         protected DataModel.Wrapper.ImageLocation ImageLocation;
         public string ImagesFolder

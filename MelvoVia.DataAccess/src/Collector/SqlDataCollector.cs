@@ -22,7 +22,7 @@ namespace MelvoVia.DataAccess.Collector
         /// A new database file in the data cache folder.
         /// </summary>
         public SqlDataCollector()
-            : this(ConnectionManager.GetConnectionString(Locations.GetNewFilename(Locations.DataCasheFolder, "CollectedData", "sdf")))
+            : this(ConnectionManager.GetConnectionString(Locations.GetNewFilename(Locations.DataCacheFolder, "CollectedData", "sdf")))
         {
         }
 

@@ -839,7 +839,7 @@ namespace MelvoVia.WebAccess.Processor
                 {
                     try
                     {
-                        string actualPath = Locations.GetNewFilename(Locations.SnapshotsCasheFolder, "image", "png");
+                        string actualPath = Locations.GetNewFilename(Locations.SnapshotsCacheFolder, "image", "png");
 
                         if (driver.SaveElementImage(element, actualPath))
                         {

@@ -66,19 +66,19 @@ namespace MelvoVia.DataAccess
 
         public event Action<int> ProgressChanged;
         
-        public static DataSet GetDataSet(string connectionString, Action<int> ProgressChanged)
+        public static DataSet GetDataSet(string connectionString, Action<int> progressChanged)
         {
             var converter = new OutputDataConverter();
-            if (ProgressChanged != null)
+            if (progressChanged != null)
             {
-                converter.ProgressChanged += ProgressChanged;
+                converter.ProgressChanged += progressChanged;
             }
 
             var dataSet = converter.Convert(connectionString);
 
-            if (ProgressChanged != null)
+            if (progressChanged != null)
             {
-                converter.ProgressChanged -= ProgressChanged;
+                converter.ProgressChanged -= progressChanged;
             }
 
             return dataSet;
@@ -89,7 +89,7 @@ namespace MelvoVia.DataAccess
         /// has a hash set.
         /// </summary>
         Dictionary<Guid?, DataTable> dataTables = new Dictionary<Guid?, DataTable>();
-        Dictionary<Guid?, HashSet<string>> hashTables = new Dictionary<Guid?, HashSet<string>>();
+        Dictionary<Guid?, HashSet<string>> seenRowKeysByTable = new Dictionary<Guid?, HashSet<string>>();
 
         public OutputDataConverter()
         {
@@ -132,7 +132,7 @@ namespace MelvoVia.DataAccess
             foreach (var record in records)
             {
                 var target = GetDataTable(record.OutputTableId);
-                var hashTable = hashTables[record.OutputTableId];
+                var seenRowKeys = seenRowKeysByTable[record.OutputTableId];
                 var drow = target.NewRow();
 
                 int rowIndex = 0;
@@ -161,7 +161,7 @@ namespace MelvoVia.DataAccess
 
                         if (outputColumns.Keys.Contains(item.Key.ColumnId))
                         {
-                            dataColumn.ExtendedProperties.Add("DataCaptureType", outputColumns[item.Key.ColumnId].DataCaptureType);
+                            dataColumn.ExtendedProperties.Add("DataCaptureType", outputColumn.DataCaptureType);
                         }
                     }
 
@@ -174,11 +174,11 @@ namespace MelvoVia.DataAccess
 
                 // The duplicate key includes the "Row Id" and "ParentRow Id" text. Identical
                 // values under different parents therefore stay as separate rows.
-                var drs = DataRowToString(drow);
-                var exists = hashTable.Contains(drs);
+                var rowKey = DataRowToString(drow);
+                var exists = seenRowKeys.Contains(rowKey);
                 if (!exists)
                 {
-                    hashTables[record.OutputTableId].Add(drs);
+                    seenRowKeysByTable[record.OutputTableId].Add(rowKey);
                 }
 
                 // A duplicate that has children is still added, so its children have a parent row
@@ -238,7 +238,7 @@ namespace MelvoVia.DataAccess
             // uses the null key.
             var dataTable = new DataTable("Table " + (dataTables.Count + 1).ToString());
             dataTables.Add(tableId, dataTable);
-            hashTables.Add(tableId, new HashSet<string>());
+            seenRowKeysByTable.Add(tableId, new HashSet<string>());
             return dataTable;
         }
 
@@ -291,14 +291,14 @@ namespace MelvoVia.DataAccess
 
                     for (var i = 0; i < childData.Count; i++)
                     {
-                        var row1 = childData[i];
+                        var childRow = childData[i];
                         switch (childTable.AddColumnMethod)
                         {
                             case DataModel.Wrapper.AddColumnMethod.None:
                                 break;
                             case DataModel.Wrapper.AddColumnMethod.AllUniqueValues:
                             default:
-                                foreach (var item in row1.Items)
+                                foreach (var item in childRow.Items)
                                 {
                                     if (concatenatedRow.Items.ContainsKey(item.Key))
                                     {
@@ -312,11 +312,10 @@ namespace MelvoVia.DataAccess
 
                                 break;
                             case DataModel.Wrapper.AddColumnMethod.RenameAll:
-                                var index = i + 1;
                                 // The format "_#00" gives "_01", "_02" and so on, and "_123" past
                                 // 99. For example, "Price" becomes "Price_01".
-                                var columnPostfix = index.ToString("_#00");
-                                foreach (var item in row1.Items)
+                                var columnPostfix = (i + 1).ToString("_#00");
+                                foreach (var item in childRow.Items)
                                 {
                                     concatenatedRow.Items.Add(new GeneratedColumn(item.Key.ColumnId, item.Key.ColumnName + columnPostfix), item.Value);
                                 }
@@ -349,18 +348,18 @@ namespace MelvoVia.DataAccess
                     childData.Add(new GeneratedRow(childTable.Id));
                 }
 
-                foreach (var ddd in generatedRows)
+                foreach (var generatedRow in generatedRows)
                 {
-                    foreach (var single in childData)
+                    foreach (var childRow in childData)
                     {
-                        var newRow = new GeneratedRow(ddd.OutputTableId ?? childTable.Id);
+                        var newRow = new GeneratedRow(generatedRow.OutputTableId ?? childTable.Id);
 
                         // A column present on both sides makes Dictionary.Add throw
                         // ArgumentException.
-                        ddd.Items.ToList().ForEach(item => newRow.Items.Add(item.Key, item.Value));
-                        single.Items.ToList().ForEach(item => newRow.Items.Add(item.Key, item.Value));
-                        newRow.ChildRows.AddRange(ddd.ChildRows);
-                        newRow.ChildRows.AddRange(single.ChildRows);
+                        generatedRow.Items.ToList().ForEach(item => newRow.Items.Add(item.Key, item.Value));
+                        childRow.Items.ToList().ForEach(item => newRow.Items.Add(item.Key, item.Value));
+                        newRow.ChildRows.AddRange(generatedRow.ChildRows);
+                        newRow.ChildRows.AddRange(childRow.ChildRows);
                         newGeneratedRows.Add(newRow);
                     }
                 }

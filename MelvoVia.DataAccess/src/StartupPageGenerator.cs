@@ -24,14 +24,14 @@ namespace MelvoVia.DataAccess
         /// Port of the last generated page. 0 means no page has been generated yet, so the
         /// parameterless overload returns null.
         /// </summary>
-        private static int current_port = 0;
+        private static int currentPort = 0;
         private static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
         public static string GetRecentProjectsPage()
         {
-            if (current_port > 0)
+            if (currentPort > 0)
             {
-                return GetRecentProjectsPage(current_port);
+                return GetRecentProjectsPage(currentPort);
             }
             return null;
         }
@@ -43,17 +43,17 @@ namespace MelvoVia.DataAccess
         /// </summary>
         public static string GetRecentProjectsPage(int port)
         {
-            current_port = port;
+            currentPort = port;
             try
             {
                 List<RecentProject> recentProjects = AppSettingsAccess.Read().RecentProjects;
 
-                string HTML_markup = "";
+                string htmlMarkup = "";
                 // An empty list gets a page that redirects at once to the tutorial instead of the
                 // project grid.
                 if (recentProjects != null && recentProjects.Any() == false)
                 {
-                    HTML_markup = @"<html>
+                    htmlMarkup = @"<html>
                     <head>
                     <title>Data Toolbar</title>
                     <meta http-equiv=""refresh"" content=""0; URL=http://www.vendor.example/tutorial.html"">
@@ -66,7 +66,7 @@ namespace MelvoVia.DataAccess
                 else
                 {
 
-                HTML_markup = @"
+                htmlMarkup = @"
                     <!DOCTYPE html PUBLIC ""-//W3C//DTD XHTML 1.0 Transitional//EN"" ""http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd"">
                     <html xmlns=""http://www.w3.org/1999/xhtml"">
 
@@ -144,20 +144,20 @@ namespace MelvoVia.DataAccess
                     <script src=""https://ajax.googleapis.com/ajax/libs/jquery/1.9.1/jquery.min.js""></script>
                     <script src=""http://cdnjs.cloudflare.com/ajax/libs/toastr.js/2.0.2/js/toastr.min.js""></script> ";
 
-                 var updateInfo = new VersionManagement();
-                 var latestVersionInfo = updateInfo.GetNextVersionInfo();
-                 var currentVersionInfo = updateInfo.GetUpgradeInfo();
+                 var versionManagement = new VersionManagement();
+                 var latestVersionInfo = versionManagement.GetNextVersionInfo();
+                 var currentVersionInfo = versionManagement.GetUpgradeInfo();
 
                 // The banner appears only when GetNextVersionInfo found a strictly newer version.
                 // Its values come from downloaded XML, so they are HTML-encoded.
                 if (latestVersionInfo != null && currentVersionInfo != null)
                 {
-                    HTML_markup += Environment.NewLine + $@" <div class=""upgrade""><a style=""text-align:center;"" href=""{WebUtility.HtmlEncode(latestVersionInfo.DownloadUrl)}"">You have got version {WebUtility.HtmlEncode(currentVersionInfo.CurrentVersion)} of Data Toolbar for Chrome and Firefox. Updated version {WebUtility.HtmlEncode(latestVersionInfo.LatestVersion)} is now available.</a> </div> ";
+                    htmlMarkup += Environment.NewLine + $@" <div class=""upgrade""><a style=""text-align:center;"" href=""{WebUtility.HtmlEncode(latestVersionInfo.DownloadUrl)}"">You have got version {WebUtility.HtmlEncode(currentVersionInfo.CurrentVersion)} of Data Toolbar for Chrome and Firefox. Updated version {WebUtility.HtmlEncode(latestVersionInfo.LatestVersion)} is now available.</a> </div> ";
 
                 }
 
 
-                HTML_markup += @"<h2 style=""text-align:center;"">Recent Projects</h2>
+                htmlMarkup += @"<h2 style=""text-align:center;"">Recent Projects</h2>
                     <div class=""container"">";
 
 
@@ -170,7 +170,7 @@ namespace MelvoVia.DataAccess
                     // example C:\p\shop.xml and C:\p\shop.png.
                     var imageFileName = p.ProjectFile.Replace(Path.GetExtension(p.ProjectFile), ".png");
 
-                    string projectName = new Uri(p.ProjectFile).AbsoluteUri;
+                    string projectFileUri = new Uri(p.ProjectFile).AbsoluteUri;
 
                     // A project is listed only if it has a thumbnail, at least one data tag, and a
                     // start URL with a non-empty host.
@@ -183,30 +183,30 @@ namespace MelvoVia.DataAccess
                             // If CreateBase64Image fails it returns null, which leaves a data URI
                             // with an empty payload.
                             var base64image = "data:image/png;base64," + CreateBase64Image(imageFileName, width, height);
-                            var imageSource = new Uri(proj.StartUrl).Host;
+                            var startUrlHost = new Uri(proj.StartUrl).Host;
 
-                            var dispayedProjName = PathHelper.ShortenPath(p.ProjectFile, 60);
+                            var displayedProjectName = PathHelper.ShortenPath(p.ProjectFile, 60);
 
-                            if (!String.IsNullOrEmpty(imageSource))
+                            if (!String.IsNullOrEmpty(startUrlHost))
                             {
 
                                 // Doubled braces are literal braces for String.Format. Values
                                 // placed inside the JavaScript in onclick go through
                                 // JsStringEncode, and plain text and title go through HtmlEncode.
-                                HTML_markup += String.Format(
+                                htmlMarkup += String.Format(
                                 @"<div class=""float "" style=""width:{4}px, height:{5}px"">
                         <a href=""javascript:"" onclick=""{{sendHttpCommand('openproject','{0}'); toastr.info('Loading project {6}');}}"" title=""{3}"" >
                         <img src=""{1}"" 
                         class=""thumbnail siteitem""/><br />
                         <p class=""siteitem title""> {2} </p>
                         </a>
-                        </div>", JsStringEncode(projectName), base64image, WebUtility.HtmlEncode(imageSource), WebUtility.HtmlEncode(dispayedProjName), width, height, JsStringEncode(imageSource));
+                        </div>", JsStringEncode(projectFileUri), base64image, WebUtility.HtmlEncode(startUrlHost), WebUtility.HtmlEncode(displayedProjectName), width, height, JsStringEncode(startUrlHost));
                             }
                         }
                     }
 
                 }
-                HTML_markup += @"
+                htmlMarkup += @"
                 </div>
                  <div class=""container"">
                 <a style=""text-align:center;"" href=""http://www.vendor.example/tutorial.html"">Tutorial</a>
@@ -218,7 +218,7 @@ namespace MelvoVia.DataAccess
 
 
                 // Rewritten in full on every call.
-                File.WriteAllText(Locations.RecentProjectsPage, HTML_markup);
+                File.WriteAllText(Locations.RecentProjectsPage, htmlMarkup);
 
 
 
@@ -258,13 +258,13 @@ namespace MelvoVia.DataAccess
 
                 using (Image image = Image.FromFile(fileName))
                 using (Image newImage = ResizeImage(image, width, height))
-                using (MemoryStream m = new MemoryStream())
+                using (MemoryStream stream = new MemoryStream())
                 {
 
-                    newImage.Save(m, System.Drawing.Imaging.ImageFormat.Png);
+                    newImage.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
 
                     // Convert Image to byte[]
-                    byte[] imageBytes = m.ToArray();
+                    byte[] imageBytes = stream.ToArray();
 
                     // Convert byte[] to Base64 String
                     return Convert.ToBase64String(imageBytes);
@@ -299,12 +299,12 @@ namespace MelvoVia.DataAccess
                 graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
                 graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
 
-                using (var wrapMode = new System.Drawing.Imaging.ImageAttributes())
+                using (var imageAttributes = new System.Drawing.Imaging.ImageAttributes())
                 {
                     // Mirroring the source at its edges gives bicubic sampling real pixels beyond
                     // the border, which avoids a faint dark fringe around the thumbnail.
-                    wrapMode.SetWrapMode(System.Drawing.Drawing2D.WrapMode.TileFlipXY);
-                    graphics.DrawImage(image, destRect, 0, 0, image.Width, image.Height, GraphicsUnit.Pixel, wrapMode);
+                    imageAttributes.SetWrapMode(System.Drawing.Drawing2D.WrapMode.TileFlipXY);
+                    graphics.DrawImage(image, destRect, 0, 0, image.Width, image.Height, GraphicsUnit.Pixel, imageAttributes);
                 }
             }
 

@@ -17,9 +17,9 @@ namespace MelvoVia.DataAccess
         public static string GetDefaultProjectFilename(string url)
         {
             var hostname = Project.GetHostNameFromUrl(url);
-            var filename = Path.Combine(Locations.DefaultProjectsFolder, hostname);
-            Directory.CreateDirectory(filename);
-            return Path.Combine(filename, "Project.scr.xml");
+            var projectFolder = Path.Combine(Locations.DefaultProjectsFolder, hostname);
+            Directory.CreateDirectory(projectFolder);
+            return Path.Combine(projectFolder, "Project.scr.xml");
         }
 
         /// <summary>

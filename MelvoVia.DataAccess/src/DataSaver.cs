@@ -68,11 +68,11 @@ namespace MelvoVia.DataAccess
 
     public static void Save(DataCollector dc)
     {
-      var oc = new OutputDataConverter();
-      DataSet ds = oc.Convert(dc);
-      var oContext = dc.GetOutputContext();
-      var ds2 = new DataSaver(ds, oContext.OutputSettings, oContext.DownloadFolder);
-      ds2.Save();
+      var converter = new OutputDataConverter();
+      DataSet ds = converter.Convert(dc);
+      var outputContext = dc.GetOutputContext();
+      var saver = new DataSaver(ds, outputContext.OutputSettings, outputContext.DownloadFolder);
+      saver.Save();
       // The saver worked on its own copy, so this only empties the converted set.
       ds.Clear();
     }
@@ -187,7 +187,7 @@ namespace MelvoVia.DataAccess
     {
       string targetImageFolder = Locations.GetPermanentImageDirectory(this.settings.ImageLocation, this.settings.KeepOriginalImageNames, this.settings.DataFile);
       bool keepName = this.settings.KeepOriginalImageNames;
-      var urlName = new Dictionary<string, string>();
+      var copiedUrls = new Dictionary<string, string>();
       int imageCounter = 0;
       foreach (DataTable table in this.dataSet.Tables)
       {
@@ -199,23 +199,23 @@ namespace MelvoVia.DataAccess
             if (!string.IsNullOrEmpty(url) && url.StartsWith("file:"))
             {
               string newUrl = null;
-              foreach (string imUrl in url.Split(new string[] { Environment.NewLine }, StringSplitOptions.None))
+              foreach (string imageUrl in url.Split(new string[] { Environment.NewLine }, StringSplitOptions.None))
               {
 
                 string copiedUrl = null;
                 // A URL seen before reuses its first copy, so a repeated image is copied once and
                 // keeps one number.
-                if (urlName.ContainsKey(imUrl))
+                if (copiedUrls.ContainsKey(imageUrl))
                 {
-                  copiedUrl = urlName[imUrl];
+                  copiedUrl = copiedUrls[imageUrl];
                 }
                 else
                 {
                   // Counts only distinct URLs across all tables, so the third new image becomes
                   // DTB00003.
                   imageCounter++;
-                  copiedUrl = CopyDownloadedFile(imUrl, downloadFolder, targetImageFolder, keepName, imageCounter);
-                  urlName.Add(imUrl, copiedUrl);
+                  copiedUrl = CopyDownloadedFile(imageUrl, downloadFolder, targetImageFolder, keepName, imageCounter);
+                  copiedUrls.Add(imageUrl, copiedUrl);
                 }
                 if (copiedUrl != null)
                 {
@@ -242,9 +242,7 @@ namespace MelvoVia.DataAccess
 
       if (!keepOriginalName)
       {
-        string extension = null;
-
-        extension = Path.GetExtension(tempFile);
+        string extension = Path.GetExtension(tempFile);
 
         // Counter 42 with ".png" gives "DTB00042.png", padded to five digits.
         newName = Path.Combine(permanentImageFolder, "DTB" + imageCounter.ToString("00000") + extension);

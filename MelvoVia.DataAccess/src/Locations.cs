@@ -105,8 +105,7 @@ namespace MelvoVia.DataAccess
                 var subfolder = major > 0 ? $"/Chrome.{major}" : "";
 
 
-                var url = $"https://www.vendor.example/downloads/drivers{subfolder}/chromedriver.exe";
-                return url;
+                return $"https://www.vendor.example/downloads/drivers{subfolder}/chromedriver.exe";
             }
         }
 
@@ -114,8 +113,7 @@ namespace MelvoVia.DataAccess
         {
             get
             {
-                var url = $"https://www.vendor.example/downloads/drivers/geckodriver.exe";
-                return url;
+                return "https://www.vendor.example/downloads/drivers/geckodriver.exe";
             }
         }
 
@@ -173,8 +171,7 @@ namespace MelvoVia.DataAccess
             {
                 // No CreateDirectory here, because reading UpdatesFolder already created the
                 // folder.
-                String path = Path.Combine(UpdatesFolder, "latestversion.xml");
-                return path;
+                return Path.Combine(UpdatesFolder, "latestversion.xml");
             }
         }
 
@@ -315,13 +312,13 @@ namespace MelvoVia.DataAccess
 
             int i = 0;
 
-            String frm = Path.Combine(folder, defaultName);
-            while (Directory.Exists(frm))
+            String candidate = Path.Combine(folder, defaultName);
+            while (Directory.Exists(candidate))
             {
                 i++;
-                frm = Path.Combine(folder, defaultName + i.ToString());
+                candidate = Path.Combine(folder, defaultName + i.ToString());
             }
-            return frm;
+            return candidate;
 
         }
 
@@ -333,20 +330,20 @@ namespace MelvoVia.DataAccess
         public static String GetNewNumericFolder(String path)
         {
             string formatOfDigits = "#0000";
-            int k = 0;
-            String frm = "";
+            int number = 0;
+            String folder = "";
 
 
             do
             {
-                k++;
-                frm = Path.Combine(Path.Combine(path, DateTime.Today.ToString("yyyy-MM-dd")), k.ToString(formatOfDigits));
+                number++;
+                folder = Path.Combine(Path.Combine(path, DateTime.Today.ToString("yyyy-MM-dd")), number.ToString(formatOfDigits));
 
-            } while (Directory.Exists(frm));
+            } while (Directory.Exists(folder));
 
 
-            Directory.CreateDirectory(frm);
-            return frm;
+            Directory.CreateDirectory(folder);
+            return folder;
 
         }
 
@@ -405,11 +402,11 @@ namespace MelvoVia.DataAccess
         /// Empties the folder but keeps the folder itself. Each failing file or subfolder is
         /// skipped so the rest still get deleted, and a missing folder is a silent no-op.
         /// </summary>
-        public static void ClearFolder(String FolderName)
+        public static void ClearFolder(String folderName)
         {
             try
             {
-                DirectoryInfo dir = new DirectoryInfo(FolderName);
+                DirectoryInfo dir = new DirectoryInfo(folderName);
 
                 foreach (FileInfo fi in dir.GetFiles())
                 {

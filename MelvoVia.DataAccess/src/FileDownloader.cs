@@ -26,8 +26,7 @@ namespace MelvoVia.DataAccess
                     }
                 }
 
-                var imageUri = new Uri(localImagePath);
-                return imageUri.AbsoluteUri;
+                return new Uri(localImagePath).AbsoluteUri;
             }
             catch { }
 
@@ -48,8 +47,7 @@ namespace MelvoVia.DataAccess
                         // e.g. "Chrome.123/" becomes "Chrome/".
                         string pattern = @"Chrome\.\d+\/";
                         string replacement = "Chrome/";
-                        string newUrl = System.Text.RegularExpressions.Regex.Replace(onlineUrl, pattern, replacement);
-                        onlineUrl = newUrl;
+                        onlineUrl = System.Text.RegularExpressions.Regex.Replace(onlineUrl, pattern, replacement);
                     }
                 }
 

@@ -19,8 +19,7 @@ namespace MelvoVia.DataAccess
                 throw new ArgumentNullException("targetTable");
             }
 
-            StringBuilder builder;
-            builder = new StringBuilder();
+            var builder = new StringBuilder();
             builder.Append("<html xmlns='http://www.w3.org/1999/xhtml'>");
             builder.Append("<head>");
             builder.Append("<title>");

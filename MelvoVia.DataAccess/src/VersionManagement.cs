@@ -47,8 +47,7 @@ namespace MelvoVia.DataAccess
             BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += (o, e) =>
             {
-                VersionManagement versionManagement = new VersionManagement();
-                versionManagement.RefreshLatestVersionInfo();
+                new VersionManagement().RefreshLatestVersionInfo();
             };
 
             worker.RunWorkerAsync();
@@ -115,9 +114,7 @@ namespace MelvoVia.DataAccess
 
         private Int32 Compare(string ver1, string ver2)
         { 
-            var v1 = new Version(ver1);
-            var v2 = new Version(ver2);
-            return v1.CompareTo(v2);
+            return new Version(ver1).CompareTo(new Version(ver2));
         }
 
         private LatestVersionInfo GetLatestVersionInfo()

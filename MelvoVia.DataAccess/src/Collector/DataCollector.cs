@@ -161,9 +161,9 @@ namespace MelvoVia.DataAccess.Collector
         /// <summary>
         /// Every type other than Memory gives a SQL collector.
         /// </summary>
-        public static DataCollector Create(DataModel.Wrapper.DataCollectorType dct)
+        public static DataCollector Create(DataModel.Wrapper.DataCollectorType collectorType)
         {
-            if (dct == DataModel.Wrapper.DataCollectorType.Memory)
+            if (collectorType == DataModel.Wrapper.DataCollectorType.Memory)
                 return new MemoryDataCollector();
 
             return new SqlDataCollector();

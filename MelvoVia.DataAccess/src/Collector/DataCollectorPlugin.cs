@@ -42,20 +42,20 @@ namespace MelvoVia.DataAccess.Collector
             System.Reflection.Assembly pluginAssembly = Assembly.LoadFrom(fileName);
 
             // Get the interface definition
-            Type pluginInterface = pluginAssembly.GetTypes().Where(mytype => mytype.Name == "ICollectorPlugin").FirstOrDefault();
+            Type pluginInterface = pluginAssembly.GetTypes().Where(type => type.Name == "ICollectorPlugin").FirstOrDefault();
             // The interface is matched by simple name in any namespace, and the first match is
             // used.
             if (pluginInterface == null)
                 throw new Exception("ICollectorPlugin interface is not defined in the specified dll");
 
             // get the type that implements it
-            Type t = pluginAssembly.GetTypes().Where(mytype => System.Linq.Enumerable.Contains(mytype.GetInterfaces(), pluginInterface)).FirstOrDefault();
-            if (t == null)
+            Type pluginType = pluginAssembly.GetTypes().Where(type => type.GetInterfaces().Contains(pluginInterface)).FirstOrDefault();
+            if (pluginType == null)
                 throw new Exception("No class that implements ICollectorPlugin in the specified dll");
 
             // The implementing type needs a public parameterless constructor.
-            dynamic obj = Activator.CreateInstance(t);
-            return new DataCollectorPlugin(obj, tables, nonContentElements);
+            dynamic pluginInstance = Activator.CreateInstance(pluginType);
+            return new DataCollectorPlugin(pluginInstance, tables, nonContentElements);
         }
         /// <summary>
         /// Pass data to the plugin.

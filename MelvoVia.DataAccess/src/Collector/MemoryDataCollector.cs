@@ -147,15 +147,15 @@ namespace MelvoVia.DataAccess.Collector
             // Counts rows, not printed items, so rows whose items are all empty still advance it.
             int count = 0;
             Console.WriteLine("Total Rows: " + TotalRows());
-            foreach (OutputRow or in outputRows)
+            foreach (OutputRow outputRow in outputRows)
             {
-                foreach (OutputItem oi in or.OutputItems)
+                foreach (OutputItem outputItem in outputRow.OutputItems)
                 {
-                    if (!string.IsNullOrEmpty(oi.Data))
+                    if (!string.IsNullOrEmpty(outputItem.Data))
                     {
                         // Only the first four characters of each id are shown, enough to tell rows
                         // apart by eye. Top-level rows print "Null".
-                        Console.WriteLine((or.ParentOutputRow_Id == null ? "Null " : or.ParentOutputRow_Id.ToString().Substring(0, 4)) + " \t" + or.Id.ToString().Substring(0, 4) + " \t" + or.OutputTable.TableName + ": " + count + " \t" + oi.OutputColumn.ColumnName + " = " + oi.Data);
+                        Console.WriteLine((outputRow.ParentOutputRow_Id == null ? "Null " : outputRow.ParentOutputRow_Id.ToString().Substring(0, 4)) + " \t" + outputRow.Id.ToString().Substring(0, 4) + " \t" + outputRow.OutputTable.TableName + ": " + count + " \t" + outputItem.OutputColumn.ColumnName + " = " + outputItem.Data);
                     }
 
                 }
@@ -193,7 +193,7 @@ namespace MelvoVia.DataAccess.Collector
             // Keyed by parent id, so top-level rows sit under the null key and children can be
             // found from their parent's id.
             dco.OutputRows = (Lookup<Guid?, OutputRow>)convertedRows.ToLookup(r => r.ParentOutputRow_Id, r => (OutputRow) r);
-            var outputItems = outputRows.SelectMany(or => or.OutputItems).ToList();
+            var outputItems = outputRows.SelectMany(outputRow => outputRow.OutputItems).ToList();
             // Items are re-pointed to the column instances held in dco.OutputColumns, so the
             // output shares one object per column.
             outputItems.ForEach(it => it.OutputColumn = dco.OutputColumns[it.OutputColumn.Id]);

@@ -153,12 +153,12 @@ for (var i = 1; i <= scrollCount; i++) {
     {
       // Both values are formatted into a JavaScript literal, so windowPath must not contain a
       // single quote.
-      Execute (string.Format ("if (!(typeof DTB === 'undefined')) DTB.addListerners({0},'{1}');", port, windowPath));
+      Execute (string.Format ("if (!(typeof DTB === 'undefined')) DTB.addListeners({0},'{1}');", port, windowPath));
     }
 
     public void RemoveListeners ()
     {
-      Execute ("if (!(typeof DTB === 'undefined')) DTB.removeListerners();");
+      Execute ("if (!(typeof DTB === 'undefined')) DTB.removeListeners();");
     }
 
     public void HideSelection ()

@@ -174,8 +174,8 @@ window.DTB = (function () {
 
   // The hovered element is outlined; a click is kept from the page and its path, behind the
   // frame path windowPath, goes to MouseListener's HttpCommandDispatcher on the port.
-  function addListerners(port, windowPath) {
-    removeListerners();
+  function addListeners(port, windowPath) {
+    removeListeners();
     listeners = {
       mouseover: function (event) {
         showSelection(event.target);
@@ -194,7 +194,7 @@ window.DTB = (function () {
     }
   }
 
-  function removeListerners() {
+  function removeListeners() {
     if (listeners) {
       for (var type in listeners) {
         document.removeEventListener(type, listeners[type], true);
@@ -209,8 +209,8 @@ window.DTB = (function () {
     getElementAttributesJson: getElementAttributesJson,
     getPathTo: getPathTo,
     decorateDocumentText: decorateDocumentText,
-    addListerners: addListerners,
-    removeListerners: removeListerners,
+    addListeners: addListeners,
+    removeListeners: removeListeners,
     hideSelection: hideSelection
   };
 })();

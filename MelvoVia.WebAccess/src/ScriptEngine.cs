@@ -29,9 +29,9 @@ namespace MelvoVia.WebAccess
     string dtbScriptFile = "MelvoVia.WebAccess.JavaScript.Compact.MelvoViaScript.js";
 
 
-    public ScriptEngine(IWebDriver drv)
+    public ScriptEngine(IWebDriver webDriver)
     {
-      driver = drv;
+      driver = webDriver;
       jsExecutor = driver as IJavaScriptExecutor;
       if (jsExecutor == null)
       {
@@ -103,8 +103,8 @@ namespace MelvoVia.WebAccess
     {
       // True when the script's global (Sizzle for the Sizzle file, DTB otherwise) is undefined. The
       // named resource is executed only in that case.
-      var scriptLoaded = (bool)jsExecutor.ExecuteScript (jsFile == sizzleScriptFile ? "return typeof Sizzle === 'undefined';" : "return typeof DTB === 'undefined';");
-      if (scriptLoaded)
+      var scriptMissing = (bool)jsExecutor.ExecuteScript (jsFile == sizzleScriptFile ? "return typeof Sizzle === 'undefined';" : "return typeof DTB === 'undefined';");
+      if (scriptMissing)
       {
         var script = GetScript (jsFile);
         driver.ExecuteJavaScript (script);
@@ -187,16 +187,14 @@ for (var i = 1; i <= scrollCount; i++) {
 
     public string GetPath (IWebElement element)
     {
-      string path = (string)Execute ("return DTB.getPathTo (arguments[0]);", element);
-      return path;
+      return (string)Execute ("return DTB.getPathTo (arguments[0]);", element);
     }
 
 
     public IWebElement GetElement (string xcPath)
     {
       var path = PathElement.ParseXcPath (xcPath);
-      var element = GetElement (path);
-      return element;
+      return GetElement (path);
     }
     /// <summary>
     /// A path may cross frames. Each frame or iframe step that is not the last one is found in the
@@ -281,16 +279,13 @@ for (var i = 1; i <= scrollCount; i++) {
       // Decorate runs in the same window before the tree is read.
       Decorate ();
       string json = (string)Execute ("return DTB.getDocumentTreeJson();");
-      TreeNode doc = DeserializeTree (json);
-
-      return doc;
+      return DeserializeTree (json);
     }
 
     public TreeNode GetElementAttributes (IWebElement element)
     {
       string json = (string)Execute ("return DTB.getElementAttributesJson (arguments[0]);", element);
-      TreeNode doc = DeserializeTree (json);
-      return doc;
+      return DeserializeTree (json);
     }
 
     TreeNode DeserializeTree (string json)
@@ -352,8 +347,7 @@ for (var i = 1; i <= scrollCount; i++) {
     public List<IWebElement> FindElementsBySizzleCss (string cssPath)
     {
       InjectSizzleIfNeeded ();
-      string jsExecutionString = createSizzleSelectorExpression (cssPath);
-      var result = jsExecutor.ExecuteScript (jsExecutionString);
+      var result = jsExecutor.ExecuteScript (createSizzleSelectorExpression (cssPath));
 
       if (result is ReadOnlyCollection<IWebElement>)
       {
@@ -371,8 +365,7 @@ for (var i = 1; i <= scrollCount; i++) {
 
     private void InjectSizzleIfNeeded ()
     {
-      bool sizzleLoaded = SizzleLoaded ();
-      if (!sizzleLoaded)
+      if (!SizzleLoaded ())
       {
         InjectSizzle ();
       }
@@ -386,8 +379,7 @@ for (var i = 1; i <= scrollCount; i++) {
       bool loaded = false;
       try
       {
-        var res = jsExecutor.ExecuteScript ("return Sizzle()!=null");
-        loaded = (bool)res;
+        loaded = (bool)jsExecutor.ExecuteScript ("return Sizzle()!=null");
       }
       catch
       {
@@ -431,12 +423,12 @@ for (var i = 1; i <= scrollCount; i++) {
 
       return Regex.Replace (input,
           blockComments + "|" + lineComments + "|" + strings + "|" + verbatimStrings,
-          me =>
+          match =>
           {
-            if (me.Value.StartsWith ("/*") || me.Value.StartsWith ("//"))
-              return me.Value.StartsWith ("//") ? Environment.NewLine : "";
+            if (match.Value.StartsWith ("/*") || match.Value.StartsWith ("//"))
+              return match.Value.StartsWith ("//") ? Environment.NewLine : "";
             // Keep the literal strings
-            return me.Value;
+            return match.Value;
           },
           RegexOptions.Singleline);
 

@@ -129,27 +129,27 @@ namespace MelvoVia.WebAccess.Processor
 
             foreach (DataTag dt in dataTags)
             {
-                bool isHiddenState = true;
+                bool isInvalid = true;
                 TreeNode node = GetTreeNode(dt);
                 string data = null;
-                List<PathElement> paths = new List<PathElement>();
+                List<PathElement> path = new List<PathElement>();
                 if (node != null)
                 {
                     data = DataTag.GetProcessedData(node.GetNodeData(dt.DataCaptureType),dt.Filter);
-                    paths = node.GetPath();
+                    path = node.GetPath();
                     // A hidden node is invalid unless the tag allows hidden state.
-                    isHiddenState = node.IsHidden && !dt.AllowHiddenState;
+                    isInvalid = node.IsHidden && !dt.AllowHiddenState;
 
                     // A node outside the area is always invalid, even when it holds data.
                     if (!node.IsSuccessorOf(areaNode))
                     {
-                        isHiddenState = true;
+                        isInvalid = true;
                     }
 
                     // A required tag with a filter is invalid when the filtered data is blank.
                     if (dt.Required && !string.IsNullOrWhiteSpace(dt.Filter) && string.IsNullOrWhiteSpace(data))
                     {
-                        isHiddenState = true;
+                        isInvalid = true;
                     }
                 }
 
@@ -160,9 +160,9 @@ namespace MelvoVia.WebAccess.Processor
                     DataTagId=dt.Id,                    
                     FieldName = dt.FieldName,
                     Data = data,
-                    Path = paths,
+                    Path = path,
                     DataCaptureType=dt.DataCaptureType,
-                    IsInvalid=isHiddenState,
+                    IsInvalid=isInvalid,
                     Node=node
                 });
             }
@@ -276,37 +276,37 @@ namespace MelvoVia.WebAccess.Processor
             // would be out of range.
             for (int i = 0; i < shortestPathLength; i++)
             {
-                PathElement currentPath = null;
+                PathElement commonElement = null;
                 bool diffFound = false;
                 foreach (var path in dataTags.SelectMany(dt=>dt.Paths))
                 {
                     PathElement element = path.Path[i];
-                    if (currentPath == null)
+                    if (commonElement == null)
                     {
-                        currentPath = element.Clone();
+                        commonElement = element.Clone();
                     }
                     else
                     {
                         // Equal elements keep the common prefix going. The same type with a
                         // different index marks a possible repeater. A different type ends the
                         // prefix, and this position is not added.
-                        if (!currentPath.IsEqualTo(element))
+                        if (!commonElement.IsEqualTo(element))
                         {
-                            if (currentPath.IsSameTypeAs(element))
+                            if (commonElement.IsSameTypeAs(element))
                                 diffFound = true;
                             else
                             {
-                                currentPath = null;
+                                commonElement = null;
                                 break;
                             }
                         }
                     }
                 }
 
-                if (currentPath == null)
+                if (commonElement == null)
                     break;
                 else
-                    commonPath.Add(currentPath);
+                    commonPath.Add(commonElement);
                 
                 if (diffFound)
                 {
@@ -315,13 +315,13 @@ namespace MelvoVia.WebAccess.Processor
                     // more siblings.
                     if (GetSiblingsCount(commonPath, i) >= dataTags.Count * 2)
                     {
-                        var tts = GetOffsetStatistics(dataTags, i);
+                        var offsetStatistics = GetOffsetStatistics(dataTags, i);
                         // If the number of distinct offsets equals the tag count, this position is
                         // dropped from the common path and scanning stops. Otherwise it stays as
                         // the last common element, which becomes the deepest repeater.
-                        if (tts.Count == dataTags.Count)
+                        if (offsetStatistics.Count == dataTags.Count)
                         {
-                            commonPath.Remove(currentPath);
+                            commonPath.Remove(commonElement);
                             break;
                         }
                         else
@@ -333,7 +333,7 @@ namespace MelvoVia.WebAccess.Processor
                     {
                         // Too few siblings means the difference is not a repeater, so the common
                         // path ends just before this position.
-                        commonPath.Remove(currentPath);
+                        commonPath.Remove(commonElement);
                         break;
                     }
                 }
@@ -389,22 +389,22 @@ namespace MelvoVia.WebAccess.Processor
 
         private static int GetMinIndex(List<DataTag> dataTags, int repeaterPosition)
         {
-            PathElement lastElement = null;
+            PathElement firstElement = null;
             int minIndex = 0;
             foreach (var path in dataTags.SelectMany(dt => dt.Paths))
             {
                 PathElement element = path.Path[repeaterPosition];
 
-                if (lastElement == null)
+                if (firstElement == null)
                 {
                     minIndex = element.Index;
-                    lastElement = element;
+                    firstElement = element;
                 }
                 else
                 {
                     // All paths must have the same element type at the repeater position,
                     // otherwise an exception is thrown.
-                    if (!element.IsSameTypeAs(lastElement))
+                    if (!element.IsSameTypeAs(firstElement))
                         throw new Exception("Procedure GetOffsetStatistics cannot be called used for repeater with muliple tag types");
 
                     if (element.Index < minIndex)

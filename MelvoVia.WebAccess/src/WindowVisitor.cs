@@ -89,12 +89,12 @@ namespace MelvoVia.WebAccess
         continueProcessing = RaiseProcessWindow (windowPath);
         if (continueProcessing && stackPosition <= maxStackPosition)
         {
-          long iframeLen = (long)scriptEngine.Execute ("return window.frames.length;");
+          long frameCount = (long)scriptEngine.Execute ("return window.frames.length;");
 
-          for (int frameCount = 0; frameCount < iframeLen && continueProcessing; frameCount++)
+          for (int frameIndex = 0; frameIndex < frameCount && continueProcessing; frameIndex++)
           {
-            // frameCount indexes the iframe list followed by the frame list.
-            var cmd = string.Format ("var a = Array.prototype.slice.call(document.getElementsByTagName('iframe')); var  b = Array.prototype.slice.call(document.getElementsByTagName('frame')); var c = a.concat(b); return c[{0}];", frameCount);
+            // frameIndex indexes the iframe list followed by the frame list.
+            var cmd = string.Format ("var a = Array.prototype.slice.call(document.getElementsByTagName('iframe')); var  b = Array.prototype.slice.call(document.getElementsByTagName('frame')); var c = a.concat(b); return c[{0}];", frameIndex);
             var frame = (IWebElement)scriptEngine.Execute (cmd);
 
             // Hidden frames are not entered.
@@ -106,25 +106,25 @@ namespace MelvoVia.WebAccess
               {
                 if (SkipFrames)
                 {
-                  var path = frame.GetAttribute ("src");
+                  var src = frame.GetAttribute ("src");
                   var title = frame.GetAttribute ("title");
-                  var thisUrl = driver.Url;
+                  var currentUrl = driver.Url;
                   if (title != null && title.ToLower() == "advertisement")
                   {
-                    log.Debug("Advertisement skipped src="+UrlHelper.GetDomain(path));
+                    log.Debug("Advertisement skipped src="+UrlHelper.GetDomain(src));
                     continue;
                   }
                   // Frames with a javascript: src are always skipped. The domain comparison
                   // applies only when stackPosition exceeds 2.
-                  if (path != null)
+                  if (src != null)
                   {
                     if (
-                      path.StartsWith ("javascript:")
+                      src.StartsWith ("javascript:")
                       || (
                       stackPosition > 2
-                      && UrlHelper.GetUrlType (path) == Helper.UrlType.Absolute
+                      && UrlHelper.GetUrlType (src) == Helper.UrlType.Absolute
 
-                      && UrlHelper.GetSecondLevelDomain (path).ToLower () != UrlHelper.GetSecondLevelDomain (thisUrl).ToLower ()
+                      && UrlHelper.GetSecondLevelDomain (src).ToLower () != UrlHelper.GetSecondLevelDomain (currentUrl).ToLower ()
                       )
                       )
                     {
@@ -135,20 +135,20 @@ namespace MelvoVia.WebAccess
 
                 // The path is built in the parent document before switching, and it extends the
                 // parent's own path.
-                var pathTotFrame = windowPath + scriptEngine.GetPath (frame);
+                var pathToFrame = windowPath + scriptEngine.GetPath (frame);
                 driver.SwitchTo ().Frame (frame);
 
-                VisitWindow (pathTotFrame);
+                VisitWindow (pathToFrame);
 
                 // Returning to the parent lets the next sibling lookup run in this window.
                 driver.SwitchTo ().ParentFrame ();
               }
-              catch (WebDriverException webdrv)
+              catch (WebDriverException ex)
               {
-                log.Error ("Visit frame failed", webdrv);
+                log.Error ("Visit frame failed", ex);
                 // A WebException inside stops the whole walk. Other driver errors skip only this
                 // frame.
-                if (webdrv.InnerException != null && webdrv.InnerException is System.Net.WebException)
+                if (ex.InnerException != null && ex.InnerException is System.Net.WebException)
                 {
                   continueProcessing = false;
                   break;
@@ -164,12 +164,12 @@ namespace MelvoVia.WebAccess
           }
         }
       }
-      catch (WebDriverException webdrv)
+      catch (WebDriverException ex)
       {
-        log.Error ("Visit window failed", webdrv);
-        if (webdrv.InnerException != null)
+        log.Error ("Visit window failed", ex);
+        if (ex.InnerException != null)
         {
-          if (webdrv.InnerException is System.Net.WebException || webdrv.InnerException is System.Net.Sockets.SocketException)
+          if (ex.InnerException is System.Net.WebException || ex.InnerException is System.Net.Sockets.SocketException)
           {
             continueProcessing = false;
           }
@@ -192,10 +192,10 @@ namespace MelvoVia.WebAccess
       {
         return true;
       }
-      var we = scriptEngine.GetElement (windowPath);
-      if (we != null)
+      var frameElement = scriptEngine.GetElement (windowPath);
+      if (frameElement != null)
       {
-        driver.SwitchTo ().Frame (we);
+        driver.SwitchTo ().Frame (frameElement);
         return true;
       }
       return false;

@@ -43,11 +43,11 @@ namespace MelvoVia.WebAccess.Processor
 
             // Null or empty addresses are skipped. A failure on one address sets the result to
             // false, but the remaining addresses still run.
-            foreach (string u in toProcess.Where(u => !string.IsNullOrEmpty(u)))
+            foreach (string url in toProcess.Where(url => !string.IsNullOrEmpty(url)))
             {
                 try
                 {
-                    crawler.ProcessUrl(u, project.DomainCookiesHandling, project.Cookies);
+                    crawler.ProcessUrl(url, project.DomainCookiesHandling, project.Cookies);
 
                     // Cancellation is checked only after an address is fully processed.
                     if (crawlerMonitor != null && crawlerMonitor.CrawlingCancelled)
@@ -79,7 +79,7 @@ namespace MelvoVia.WebAccess.Processor
 
         #endregion Public methods
 
-        #region Private typess
+        #region Private types
 
         /// <summary>
         /// One value to type into one data item's path, tagged with the item's DataTagId.
@@ -101,7 +101,7 @@ namespace MelvoVia.WebAccess.Processor
             public TreeNode Node { get; set; }
         }
 
-        #endregion Private typess
+        #endregion Private types
 
         #region Private fields
 
@@ -139,12 +139,12 @@ namespace MelvoVia.WebAccess.Processor
 
         #region Private methods
 
-        private Crawler(IWebDriver driver, Template template, DataCollector collector, CrawlerMonitor crawlerMonitor, Guid? parentDataRowID)
+        private Crawler(IWebDriver driver, Template template, DataCollector collector, CrawlerMonitor crawlerMonitor, Guid? parentDataRowId)
         {
             this.template = template;
             this.driver = driver;
             this.dataCollector = collector;
-            this.parentDataRowId = parentDataRowID;
+            this.parentDataRowId = parentDataRowId;
             this.crawlerMonitor = crawlerMonitor;
 
             this.pagingHelper = new PagingHelper(template);
@@ -205,7 +205,7 @@ namespace MelvoVia.WebAccess.Processor
 
                 this.Report($"{Environment.NewLine}{driver.Title}{Environment.NewLine}{driver.Url}");
 
-                ExecuteNoneElementActions(ActionType.Document);
+                ExecuteNonElementActions(ActionType.Document);
 
                 List<DataRow> data;
                 TreeNode docTree;
@@ -318,7 +318,7 @@ namespace MelvoVia.WebAccess.Processor
             while (nextPageExists);
 
             // Page-level DataCollecion actions run once, after the last page has been processed.
-            ExecuteNoneElementActions(ActionType.DataCollecion);
+            ExecuteNonElementActions(ActionType.DataCollecion);
         }
 
         private void ExecuteElementActions(List<DataRow> data, ActionType actionType,
@@ -349,7 +349,7 @@ namespace MelvoVia.WebAccess.Processor
                         // it. From the second element on, the tree is reloaded and the node at the
                         // same index is looked up again, because the old node may no longer be
                         // valid.
-                        bool isUniqueList = action.ActionType == ActionType.DataCollecion &&
+                        bool isSameTabList = action.ActionType == ActionType.DataCollecion &&
                             !action.OpenNewTab &&
                             action.Element != null &&
                             action.Element.DataGroup.IsList;
@@ -369,7 +369,7 @@ namespace MelvoVia.WebAccess.Processor
 
                                 //For a link list we may need to recalculate elements.  For the first
                                 //elemnet url remain the same
-                                if (i > 0 && isUniqueList)
+                                if (i > 0 && isSameTabList)
                                 {
                                     var newDataNode = GetDocumentTree();
 
@@ -543,7 +543,7 @@ namespace MelvoVia.WebAccess.Processor
         /// <summary>
         /// Page opening actions like waiting for page loading, pressing nvaigation buttons
         /// </summary>
-        private void ExecuteNoneElementActions(ActionType actionType)
+        private void ExecuteNonElementActions(ActionType actionType)
         {
             if (CrawlingCancelled)
                 return;
@@ -765,17 +765,17 @@ namespace MelvoVia.WebAccess.Processor
                 return;
             }
 
-            string countersString = "Input Values: ";
+            string message = "Input Values: ";
 
             // A tag id with no matching tag gives an entry with an empty field name, "=value; ".
             inputItems.ToList().ForEach(r =>
-                countersString +=
+                message +=
                     this.template.DataGroups.SelectMany(dg => dg.DataTags)
                         .Where(dt => dt.Id == r.DataTagId)
                         .Select(dt => dt.FieldName)
                         .FirstOrDefault() + "=" + r.Data.ToString() + "; ");
 
-            Report(countersString);
+            Report(message);
         }
 
         private void Report(string message)
@@ -926,15 +926,13 @@ namespace MelvoVia.WebAccess.Processor
 
             // The iframe-aware loader is used as soon as any tag path of any group contains a
             // frame.
-            bool useIframe = PathElement.GetFrames(
+            bool hasFrames = PathElement.GetFrames(
                     this.template.DataGroups.SelectMany(g => g.DataTags)
                     .SelectMany(dt => dt.Paths)
                     .Select(pc => pc.Path).ToList())
                     .Count > 0;
 
-            dataNode = TreeLoader.GetDocumentTree(driver, useIframe);
-
-            return dataNode;
+            return TreeLoader.GetDocumentTree(driver, hasFrames);
         }
 
         #endregion Private methods

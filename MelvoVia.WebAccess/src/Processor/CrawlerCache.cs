@@ -27,7 +27,7 @@ namespace MelvoVia.WebAccess.Processor
                 if(item.Node!=null)
                 {
                     var nodeContent = new NodeContent();
-                    NodeContent.CopyContent((NodeContent)(item.Node), nodeContent);
+                    NodeContent.CopyContent(item.Node, nodeContent);
                     sb.Append(nodeContent.ConvertToString());
                 }
             }
@@ -41,9 +41,7 @@ namespace MelvoVia.WebAccess.Processor
 
             string rowAsString = ConvertToString(drow);
 
-            bool bRes = uniquenessDict.ContainsKey(rowAsString);
-
-            return bRes;
+            return uniquenessDict.ContainsKey(rowAsString);
         }
 
         private bool Add(DataRow drow)
@@ -72,7 +70,7 @@ namespace MelvoVia.WebAccess.Processor
                 // Only rows of list groups are cached, and only when none of their items is bound
                 // to a template action other than Update.
                 if (dg != null && dg.IsList &&
-                     !dr.DataItems.Exists(di => template.TemplateActions.Exists(ta => ta.Element != null && ((DataField)(ta.Element)).Id == di.DataTagId && ta.ActionType != ActionType.Update)))
+                     !dr.DataItems.Exists(di => template.TemplateActions.Exists(ta => ta.Element != null && ta.Element.Id == di.DataTagId && ta.ActionType != ActionType.Update)))
                     Add(dr);
             }
         }

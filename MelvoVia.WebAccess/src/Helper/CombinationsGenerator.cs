@@ -18,13 +18,10 @@ namespace MelvoVia.WebAccess.Helper
 
       if (IsIndependentCollection (collectionOfSeries))
       {
-        var retList= GenerateIndependentCombinations (collectionOfSeries);
-
-        return retList;
+        return GenerateIndependentCombinations (collectionOfSeries);
       }
 
-     var retList2= GenerateLinkedCombinations (collectionOfSeries);
-      return retList2;
+      return GenerateLinkedCombinations (collectionOfSeries);
     }
 
     private static List<List<T>> GenerateLinkedCombinations<T> (List<List<T>> collectionOfSeries)
@@ -54,11 +51,11 @@ namespace MelvoVia.WebAccess.Helper
     {
       // A Join with always-true keys builds the cross product, with the first series varying
       // slowest.
-      var res= collectionOfSeries.Take (1).FirstOrDefault ().Select (i => new List<T> { i }).ToList ();
+      var combinations= collectionOfSeries.Take (1).FirstOrDefault ().Select (i => new List<T> { i }).ToList ();
 
-      foreach (var lst in collectionOfSeries.Skip (1))
+      foreach (var series in collectionOfSeries.Skip (1))
       {
-        res = res.Join (lst,
+        combinations = combinations.Join (series,
           combination => true,
           i => true,
           (combination, i) => new List<T> (combination)
@@ -66,7 +63,7 @@ namespace MelvoVia.WebAccess.Helper
           ).ToList ();
       }
 
-      return res;
+      return combinations;
     }
 
     /// <summary>

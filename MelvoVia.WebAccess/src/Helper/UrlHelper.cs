@@ -9,21 +9,21 @@ namespace MelvoVia.WebAccess.Helper
     /// Invalid when Uri cannot parse the input. Absolute covers every absolute URI that is not a
     /// file URI.
     /// </summary>
-    public static UrlType GetUrlType (string p)
+    public static UrlType GetUrlType (string url)
     {
-      if (!Uri.TryCreate (p, UriKind.RelativeOrAbsolute, out Uri u))
+      if (!Uri.TryCreate (url, UriKind.RelativeOrAbsolute, out Uri uri))
       {
         return UrlType.Invalid;
       }
 
-      if (!u.IsAbsoluteUri)
+      if (!uri.IsAbsoluteUri)
       {
         return UrlType.Relative;
       }
 
-      if (u.IsFile)
+      if (uri.IsFile)
       {
-        if (u.IsUnc)
+        if (uri.IsUnc)
         {
           return UrlType.Unc;
         }
@@ -57,22 +57,22 @@ namespace MelvoVia.WebAccess.Helper
     /// </summary>
     public static string GetSecondLevelDomain (string url)
     {
-      String Domain = null;
+      String domain = null;
       if (url != null && GetUrlType (url) == UrlType.Absolute)
       {
         try
         {
-          var list = GetDomain (url).Split ('.').Reverse ().ToList ();
-          for (int i = 0; i < 2 && i < list.Count; i++)
+          var labels = GetDomain (url).Split ('.').Reverse ().ToList ();
+          for (int i = 0; i < 2 && i < labels.Count; i++)
           {
-            Domain = list[i] + (Domain == null ? "" : "." + Domain);
+            domain = labels[i] + (domain == null ? "" : "." + domain);
           }
         }
         catch
         {
         }
       }
-      return Domain;
+      return domain;
 
     }
 

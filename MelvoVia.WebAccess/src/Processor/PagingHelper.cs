@@ -20,7 +20,7 @@ namespace MelvoVia.WebAccess.Processor
         private int nextPageCounter;
         private Template template;
 
-        private PathElement peNext;
+        private PathElement nextPageElement;
 
         public bool NumericPaging { get { return numericPaging; } set { numericPaging = value; } }
 
@@ -32,16 +32,16 @@ namespace MelvoVia.WebAccess.Processor
             nextPageCounter = 0;
 
             // Get index of first page is there is a click for next page
-            TemplateAction taFirstNextPageAction = template.TemplateActions
+            TemplateAction nextPageAction = template.TemplateActions
                 .Where(t => t.ActionType == ActionType.Click && t.Element != null).FirstOrDefault();
 
-            if (taFirstNextPageAction != null && taFirstNextPageAction.Element.Paths.Any())
+            if (nextPageAction != null && nextPageAction.Element.Paths.Any())
             {
-                PathContainer firstPath = taFirstNextPageAction.Element.Paths.First();
-                peNext = firstPath.Path.LastOrDefault();
+                PathContainer firstPath = nextPageAction.Element.Paths.First();
+                nextPageElement = firstPath.Path.LastOrDefault();
                 // Paging counts as numeric only when that element's Data parses as an integer.
                 // Otherwise the path is never changed.
-                if (peNext != null && int.TryParse(peNext.Data, out originalNextPageNumber))
+                if (nextPageElement != null && int.TryParse(nextPageElement.Data, out originalNextPageNumber))
                 {
                     log.Debug("Numeric paging. First page link " + originalNextPageNumber);
                     numericPaging = true;
@@ -51,19 +51,19 @@ namespace MelvoVia.WebAccess.Processor
 
         public void ModifyNextElementPath()
         {
-            if (NumericPaging && peNext != null)
+            if (NumericPaging && nextPageElement != null)
             {
                 // With a first link of 2 and a counter of 3, this writes "5". It changes the
                 // template's own path element, so call RestoreNextElementPath afterwards.
-                peNext.Data = (originalNextPageNumber + nextPageCounter).ToString();
+                nextPageElement.Data = (originalNextPageNumber + nextPageCounter).ToString();
             }
         }
 
         public void RestoreNextElementPath()
         {
-            if (NumericPaging && peNext != null)
+            if (NumericPaging && nextPageElement != null)
             {
-                peNext.Data = originalNextPageNumber.ToString();
+                nextPageElement.Data = originalNextPageNumber.ToString();
             }
         }
 

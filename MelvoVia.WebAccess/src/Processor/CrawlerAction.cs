@@ -68,20 +68,20 @@ namespace MelvoVia.WebAccess.Processor
         {
             if (asyncDriver != null)
             {
-                Action<IWebDriver> act = delegate(IWebDriver s)
+                Action<IWebDriver> action = delegate(IWebDriver webDriver)
                 {
-                    if (s != null)
+                    if (webDriver != null)
                     {
                         Result = ActionResult.Ok;
-                        Perform(s);
+                        Perform(webDriver);
                     }
                 };
-                System.Threading.SendOrPostCallback cb = delegate(object s)
+                System.Threading.SendOrPostCallback callback = delegate(object s)
                 {
                     if (completeMethod != null)
                         completeMethod(Result);
                 };
-                asyncDriver.PerformAction(act, cb);
+                asyncDriver.PerformAction(action, callback);
             }
         }
         /// <summary>
@@ -94,8 +94,8 @@ namespace MelvoVia.WebAccess.Processor
             {
                 driver.FindElement(By.CssSelector("body")).SendKeys(Keys.Control + "t");
                 Thread.Sleep(100);
-                List<string> wins = driver.WindowHandles.ToList();
-                driver.SwitchTo().Window(wins.LastOrDefault());
+                List<string> handles = driver.WindowHandles.ToList();
+                driver.SwitchTo().Window(handles.LastOrDefault());
                 driver.Url = url;
                 Thread.Sleep(100);
             }
@@ -113,12 +113,12 @@ namespace MelvoVia.WebAccess.Processor
             // Anchor fixed at page centre with the largest 32-bit z-index, 2147483647, and target
             // _blank, so a real click opens a new tab.
             string script = String.Format("var d=document,a=d.createElement('a'); a.id='{1}'; a.style.zIndex=2147483647; a.style.position='fixed'; a.style.left='50%'; a.style.top='50%'; a.target='_blank';a.href=arguments[0];a.innerHTML='Open Page';d.body.appendChild(a);return a", url, newId);
-            var res = ((IJavaScriptExecutor)driver).ExecuteScript(script, url);
+            var anchor = ((IJavaScriptExecutor)driver).ExecuteScript(script, url);
             Thread.Sleep(100);
             // If the script returns no element, nothing is clicked and no error is raised.
-            if (res is IWebElement)
+            if (anchor is IWebElement)
             {
-                IWebElement element = (IWebElement)res;
+                IWebElement element = (IWebElement)anchor;
                 try
                 {
                     PerformWebDriverClick(driver, element, null);
@@ -206,7 +206,7 @@ namespace MelvoVia.WebAccess.Processor
                         element = TreeLoader.GetElement(driver, elementPath);
                     log.Debug("Direct click failed. Scroll and click again");
                     // Reading this property scrolls the element into view; the value is not used.
-                    var x = ((WebElement)element).LocationOnScreenOnceScrolledIntoView;
+                    _ = ((WebElement)element).LocationOnScreenOnceScrolledIntoView;
                     Actions action = new Actions(driver);
                     action.MoveToElement(element).Perform();
                     element.Click();
@@ -310,23 +310,23 @@ namespace MelvoVia.WebAccess.Processor
                 else
                 if (element.TagName.ToLower() == "select")
                 {
-                    SelectElement se = new SelectElement(element);
-                    if (se != null)
+                    SelectElement selectElement = new SelectElement(element);
+                    if (selectElement != null)
                     {
                         // partialMatch false: the option's visible text must match data exactly.
-                        se.SelectByText(data, false);
+                        selectElement.SelectByText(data, false);
                     }
                 }
                 else if (element.TagName == "input")
                 {
-                    var s = element.GetAttribute("type");
-                    if (InputTypeGroups.CheckboxTypes.Contains(s))
+                    var inputType = element.GetAttribute("type");
+                    if (InputTypeGroups.CheckboxTypes.Contains(inputType))
                     {
                         // Compared as "true" or empty, e.g. data "True" against a box whose
                         // checked reads "true" needs no click; any other data means unchecked.
-                        string res = (element.GetAttribute("checked") ?? "").ToLower();
+                        string checkedState = (element.GetAttribute("checked") ?? "").ToLower();
                         string userInput = (data ?? "").ToLower() == "true" ? "true" : "";
-                        if (res != userInput)
+                        if (checkedState != userInput)
                             PerformWebDriverClick(driver, element, elementPath);
                     }
                     else

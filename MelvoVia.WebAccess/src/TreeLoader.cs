@@ -84,12 +84,12 @@ namespace MelvoVia.WebAccess.Processor
                         delegate (IWebDriver webDriver, string windowPath)
                         {
                             ScriptEngine scriptEngine = new ScriptEngine(driver);
-                            TreeNode partTree = scriptEngine.GetDocumentTree();
+                            TreeNode windowTree = scriptEngine.GetDocumentTree();
                             // The first window processed becomes the root, and later frame trees
                             // hang below nodes in it.
                             if (documentTree == null)
                             {
-                                documentTree = partTree;
+                                documentTree = windowTree;
                             }
                             else
                             {
@@ -101,8 +101,8 @@ namespace MelvoVia.WebAccess.Processor
                                 {
                                     // Both links are set so that upward and downward navigation
                                     // agree.
-                                    partTree.ParentNode = parentNode;
-                                    parentNode.ChildNodes.Add(partTree);
+                                    windowTree.ParentNode = parentNode;
+                                    parentNode.ChildNodes.Add(windowTree);
                                 }
                                 else
                                 {

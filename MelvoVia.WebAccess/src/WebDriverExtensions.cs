@@ -306,7 +306,7 @@ namespace MelvoVia.WebAccess
             }
         }
 
-        public static void InitChromePopMenu(this IWebDriver driver, string  menuJson)
+        public static void InitPopupMenu(this IWebDriver driver, string  menuJson)
         {
             // Fixed two-second pause before posting. menuJson is pasted into the script verbatim,
             // so it must be a valid object literal.

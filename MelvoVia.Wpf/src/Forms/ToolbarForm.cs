@@ -412,7 +412,7 @@ namespace MelvoVia.Wpf.Forms
                                     if (settings.WebBrowserType == WebBrowserType.Chrome ||
                                         settings.WebBrowserType == WebBrowserType.Firefox)
                                     {
-                                        driver.InitChromePopMenu(menuJson);
+                                        driver.InitPopupMenu(menuJson);
                                     }
                                 }, null);
                             }

@@ -83,7 +83,7 @@ var element = document.getElementById(""container_footer""); element.scrollIntoV
     /// The new action is added to the parent's TemplateActions before it is returned. It allows up
     /// to 10 scroll runs.
     /// </summary>
-    public static TemplateAction CreateTemplateAction (Template parentTempate)
+    public static TemplateAction CreateTemplateAction (Template parentTemplate)
     {
       var ta = new TemplateAction ()
       {
@@ -91,12 +91,12 @@ var element = document.getElementById(""container_footer""); element.scrollIntoV
         ChildTemplate = null,
         BrowserCommand = BrowserCommand.ScrollToEnd,
         Element = null,
-        Template = parentTempate,
+        Template = parentTemplate,
         MaxActions = 10,
         Script = DefaultScript,
         ResponseType = ResponseType.Internal
       };
-      parentTempate.TemplateActions.Add (ta);
+      parentTemplate.TemplateActions.Add (ta);
       return ta;
     }
   }

@@ -18,17 +18,17 @@ namespace MelvoVia.Wpf.Forms
             this.components = new System.ComponentModel.Container();
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ToolbarForm));
             this.contextMenuStrip1 = new System.Windows.Forms.ContextMenuStrip(this.components);
-            this.toolStripMenuItem4 = new System.Windows.Forms.ToolStripMenuItem();
+            this.newToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.defaultProjectToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.customProjectToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.defaultToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.defaultProjectToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
-            this.customProjectToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
-            this.toolStripMenuItem5 = new System.Windows.Forms.ToolStripMenuItem();
-            this.defaultProjectToolStripMenuItem2 = new System.Windows.Forms.ToolStripMenuItem();
-            this.customProjectToolStripMenuItem2 = new System.Windows.Forms.ToolStripMenuItem();
+            this.openToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.openDefaultProjectToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.openCustomProjectToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.openForCurrentPageToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.currentPageDefaultProjectToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.currentPageCustomProjectToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripMenuItem2 = new System.Windows.Forms.ToolStripSeparator();
-            this.recentToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+            this.recentProjectsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripMenuItem3 = new System.Windows.Forms.ToolStripSeparator();
             this.viewProductFolderToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.toolStripSeparator1 = new System.Windows.Forms.ToolStripSeparator();
@@ -42,7 +42,7 @@ namespace MelvoVia.Wpf.Forms
             this.recentToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.splitContainer = new System.Windows.Forms.SplitContainer();
             this.labelVersion = new System.Windows.Forms.Label();
-            this.label1 = new System.Windows.Forms.Label();
+            this.labelTitle = new System.Windows.Forms.Label();
             this.buttonMelvoVia = new System.Windows.Forms.Button();
             this.buttonDropdown = new System.Windows.Forms.Button();
             this.contextMenuStrip1.SuspendLayout();
@@ -55,11 +55,11 @@ namespace MelvoVia.Wpf.Forms
             // contextMenuStrip1
             // 
             this.contextMenuStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
-            this.toolStripMenuItem4,
-            this.defaultToolStripMenuItem,
-            this.toolStripMenuItem5,
+            this.newToolStripMenuItem,
+            this.openToolStripMenuItem,
+            this.openForCurrentPageToolStripMenuItem,
             this.toolStripMenuItem2,
-            this.recentToolStripMenuItem1,
+            this.recentProjectsToolStripMenuItem,
             this.toolStripMenuItem3,
             this.viewProductFolderToolStripMenuItem,
             this.toolStripSeparator1,
@@ -72,14 +72,14 @@ namespace MelvoVia.Wpf.Forms
             this.contextMenuStrip1.Size = new System.Drawing.Size(260, 226);
             this.contextMenuStrip1.Opening += new System.ComponentModel.CancelEventHandler(this.contextMenuStrip1_Opening);
             // 
-            // toolStripMenuItem4
+            // newToolStripMenuItem
             // 
-            this.toolStripMenuItem4.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.newToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.defaultProjectToolStripMenuItem,
             this.customProjectToolStripMenuItem});
-            this.toolStripMenuItem4.Name = "toolStripMenuItem4";
-            this.toolStripMenuItem4.Size = new System.Drawing.Size(259, 22);
-            this.toolStripMenuItem4.Text = "New";
+            this.newToolStripMenuItem.Name = "newToolStripMenuItem";
+            this.newToolStripMenuItem.Size = new System.Drawing.Size(259, 22);
+            this.newToolStripMenuItem.Text = "New";
             // 
             // defaultProjectToolStripMenuItem
             // 
@@ -95,62 +95,62 @@ namespace MelvoVia.Wpf.Forms
             this.customProjectToolStripMenuItem.Text = "Custom Project...";
             this.customProjectToolStripMenuItem.Click += new System.EventHandler(this.NewCustomProject);
             // 
-            // defaultToolStripMenuItem
+            // openToolStripMenuItem
             // 
-            this.defaultToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
-            this.defaultProjectToolStripMenuItem1,
-            this.customProjectToolStripMenuItem1});
-            this.defaultToolStripMenuItem.Name = "defaultToolStripMenuItem";
-            this.defaultToolStripMenuItem.Size = new System.Drawing.Size(259, 22);
-            this.defaultToolStripMenuItem.Text = "Open";
+            this.openToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.openDefaultProjectToolStripMenuItem,
+            this.openCustomProjectToolStripMenuItem});
+            this.openToolStripMenuItem.Name = "openToolStripMenuItem";
+            this.openToolStripMenuItem.Size = new System.Drawing.Size(259, 22);
+            this.openToolStripMenuItem.Text = "Open";
             // 
-            // defaultProjectToolStripMenuItem1
+            // openDefaultProjectToolStripMenuItem
             // 
-            this.defaultProjectToolStripMenuItem1.Name = "defaultProjectToolStripMenuItem1";
-            this.defaultProjectToolStripMenuItem1.Size = new System.Drawing.Size(165, 22);
-            this.defaultProjectToolStripMenuItem1.Text = "Default Project";
-            this.defaultProjectToolStripMenuItem1.Click += new System.EventHandler(this.OpenDefaultProject);
+            this.openDefaultProjectToolStripMenuItem.Name = "openDefaultProjectToolStripMenuItem";
+            this.openDefaultProjectToolStripMenuItem.Size = new System.Drawing.Size(165, 22);
+            this.openDefaultProjectToolStripMenuItem.Text = "Default Project";
+            this.openDefaultProjectToolStripMenuItem.Click += new System.EventHandler(this.OpenDefaultProject);
             // 
-            // customProjectToolStripMenuItem1
+            // openCustomProjectToolStripMenuItem
             // 
-            this.customProjectToolStripMenuItem1.Name = "customProjectToolStripMenuItem1";
-            this.customProjectToolStripMenuItem1.Size = new System.Drawing.Size(165, 22);
-            this.customProjectToolStripMenuItem1.Text = "Custom Project...";
-            this.customProjectToolStripMenuItem1.Click += new System.EventHandler(this.OpenCustomProject);
+            this.openCustomProjectToolStripMenuItem.Name = "openCustomProjectToolStripMenuItem";
+            this.openCustomProjectToolStripMenuItem.Size = new System.Drawing.Size(165, 22);
+            this.openCustomProjectToolStripMenuItem.Text = "Custom Project...";
+            this.openCustomProjectToolStripMenuItem.Click += new System.EventHandler(this.OpenCustomProject);
             // 
-            // toolStripMenuItem5
+            // openForCurrentPageToolStripMenuItem
             // 
-            this.toolStripMenuItem5.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
-            this.defaultProjectToolStripMenuItem2,
-            this.customProjectToolStripMenuItem2});
-            this.toolStripMenuItem5.Name = "toolStripMenuItem5";
-            this.toolStripMenuItem5.Size = new System.Drawing.Size(259, 22);
-            this.toolStripMenuItem5.Text = "Open for the Current Page";
+            this.openForCurrentPageToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.currentPageDefaultProjectToolStripMenuItem,
+            this.currentPageCustomProjectToolStripMenuItem});
+            this.openForCurrentPageToolStripMenuItem.Name = "openForCurrentPageToolStripMenuItem";
+            this.openForCurrentPageToolStripMenuItem.Size = new System.Drawing.Size(259, 22);
+            this.openForCurrentPageToolStripMenuItem.Text = "Open for the Current Page";
             // 
-            // defaultProjectToolStripMenuItem2
+            // currentPageDefaultProjectToolStripMenuItem
             // 
-            this.defaultProjectToolStripMenuItem2.Name = "defaultProjectToolStripMenuItem2";
-            this.defaultProjectToolStripMenuItem2.Size = new System.Drawing.Size(165, 22);
-            this.defaultProjectToolStripMenuItem2.Text = "Default Project";
-            this.defaultProjectToolStripMenuItem2.Click += new System.EventHandler(this.OpenDefaultProjectFromCurrentUrl);
+            this.currentPageDefaultProjectToolStripMenuItem.Name = "currentPageDefaultProjectToolStripMenuItem";
+            this.currentPageDefaultProjectToolStripMenuItem.Size = new System.Drawing.Size(165, 22);
+            this.currentPageDefaultProjectToolStripMenuItem.Text = "Default Project";
+            this.currentPageDefaultProjectToolStripMenuItem.Click += new System.EventHandler(this.OpenDefaultProjectFromCurrentUrl);
             // 
-            // customProjectToolStripMenuItem2
+            // currentPageCustomProjectToolStripMenuItem
             // 
-            this.customProjectToolStripMenuItem2.Name = "customProjectToolStripMenuItem2";
-            this.customProjectToolStripMenuItem2.Size = new System.Drawing.Size(165, 22);
-            this.customProjectToolStripMenuItem2.Text = "Custom Project...";
-            this.customProjectToolStripMenuItem2.Click += new System.EventHandler(this.OpenCustomProjectFromCurrentUrl);
+            this.currentPageCustomProjectToolStripMenuItem.Name = "currentPageCustomProjectToolStripMenuItem";
+            this.currentPageCustomProjectToolStripMenuItem.Size = new System.Drawing.Size(165, 22);
+            this.currentPageCustomProjectToolStripMenuItem.Text = "Custom Project...";
+            this.currentPageCustomProjectToolStripMenuItem.Click += new System.EventHandler(this.OpenCustomProjectFromCurrentUrl);
             // 
             // toolStripMenuItem2
             // 
             this.toolStripMenuItem2.Name = "toolStripMenuItem2";
             this.toolStripMenuItem2.Size = new System.Drawing.Size(256, 6);
             // 
-            // recentToolStripMenuItem1
+            // recentProjectsToolStripMenuItem
             // 
-            this.recentToolStripMenuItem1.Name = "recentToolStripMenuItem1";
-            this.recentToolStripMenuItem1.Size = new System.Drawing.Size(259, 22);
-            this.recentToolStripMenuItem1.Text = "Recent Projects";
+            this.recentProjectsToolStripMenuItem.Name = "recentProjectsToolStripMenuItem";
+            this.recentProjectsToolStripMenuItem.Size = new System.Drawing.Size(259, 22);
+            this.recentProjectsToolStripMenuItem.Text = "Recent Projects";
             // 
             // toolStripMenuItem3
             // 
@@ -240,7 +240,7 @@ namespace MelvoVia.Wpf.Forms
             this.splitContainer.Panel1.BackgroundImage = global::MelvoVia.Wpf.Properties.Resources.bigdata;
             this.splitContainer.Panel1.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Center;
             this.splitContainer.Panel1.Controls.Add(this.labelVersion);
-            this.splitContainer.Panel1.Controls.Add(this.label1);
+            this.splitContainer.Panel1.Controls.Add(this.labelTitle);
             this.splitContainer.Panel1.Font = new System.Drawing.Font("Verdana", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.splitContainer.Panel1.ForeColor = System.Drawing.SystemColors.ControlText;
             this.splitContainer.Panel1MinSize = 0;
@@ -266,20 +266,20 @@ namespace MelvoVia.Wpf.Forms
             this.labelVersion.TabIndex = 3;
             this.labelVersion.TextAlign = System.Drawing.ContentAlignment.TopRight;
             // 
-            // label1
+            // labelTitle
             // 
-            this.label1.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+            this.labelTitle.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.label1.AutoSize = true;
-            this.label1.Font = new System.Drawing.Font("Verdana", 28F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(204)));
-            this.label1.ForeColor = System.Drawing.Color.AliceBlue;
-            this.label1.Location = new System.Drawing.Point(8, 113);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(223, 46);
-            this.label1.TabIndex = 2;
-            this.label1.Text = "MelvoVia";
-            this.label1.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+            this.labelTitle.AutoSize = true;
+            this.labelTitle.Font = new System.Drawing.Font("Verdana", 28F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(204)));
+            this.labelTitle.ForeColor = System.Drawing.Color.AliceBlue;
+            this.labelTitle.Location = new System.Drawing.Point(8, 113);
+            this.labelTitle.Name = "labelTitle";
+            this.labelTitle.Size = new System.Drawing.Size(223, 46);
+            this.labelTitle.TabIndex = 2;
+            this.labelTitle.Text = "MelvoVia";
+            this.labelTitle.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
             // 
             // buttonMelvoVia
             // 
@@ -339,28 +339,28 @@ namespace MelvoVia.Wpf.Forms
         }
 
         private System.Windows.Forms.ContextMenuStrip contextMenuStrip1;
-        private System.Windows.Forms.ToolStripMenuItem defaultToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem openToolStripMenuItem;
         private System.Windows.Forms.Button buttonMelvoVia;
         private System.Windows.Forms.Button buttonDropdown;
         private System.Windows.Forms.ToolStripMenuItem recentToolStripMenuItem;
         private System.Windows.Forms.ToolStripSeparator toolStripMenuItem2;
-        private System.Windows.Forms.ToolStripMenuItem recentToolStripMenuItem1;
+        private System.Windows.Forms.ToolStripMenuItem recentProjectsToolStripMenuItem;
         private System.Windows.Forms.ToolStripSeparator toolStripMenuItem3;
         private System.Windows.Forms.ToolStripMenuItem deleteCookiesToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem toolStripMenuItem4;
+        private System.Windows.Forms.ToolStripMenuItem newToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem defaultProjectToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem customProjectToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem defaultProjectToolStripMenuItem1;
-        private System.Windows.Forms.ToolStripMenuItem customProjectToolStripMenuItem1;
-        private System.Windows.Forms.ToolStripMenuItem toolStripMenuItem5;
-        private System.Windows.Forms.ToolStripMenuItem defaultProjectToolStripMenuItem2;
-        private System.Windows.Forms.ToolStripMenuItem customProjectToolStripMenuItem2;
+        private System.Windows.Forms.ToolStripMenuItem openDefaultProjectToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem openCustomProjectToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem openForCurrentPageToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem currentPageDefaultProjectToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem currentPageCustomProjectToolStripMenuItem;
         private System.Windows.Forms.ToolStripSeparator toolStripSeparator1;
         private System.Windows.Forms.ToolStripMenuItem browserToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem chromeToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem firefoxToolStripMenuItem;
         private System.Windows.Forms.SplitContainer splitContainer;
-        private System.Windows.Forms.Label label1;
+        private System.Windows.Forms.Label labelTitle;
         private System.Windows.Forms.ToolStripMenuItem viewProductFolderToolStripMenuItem;
         private System.Windows.Forms.ToolStripSeparator toolStripMenuItem1;
         private System.Windows.Forms.ToolStripMenuItem enterLicenseToolStripMenuItem;

@@ -203,13 +203,13 @@ namespace MelvoVia.Wpf.Forms
 
             // remove existing menu items
             var toRemove = new List<ToolStripItem>();
-            foreach (var item in recentToolStripMenuItem1.DropDownItems)
+            foreach (var item in recentProjectsToolStripMenuItem.DropDownItems)
             {
                 toRemove.Add((ToolStripItem)item);
             }
             toRemove.ForEach(item =>
             {
-                recentToolStripMenuItem1.DropDownItems.Remove(item);
+                recentProjectsToolStripMenuItem.DropDownItems.Remove(item);
                 item.Dispose();
             });
 
@@ -222,7 +222,7 @@ namespace MelvoVia.Wpf.Forms
                     {
                         n++;
                         string name = CreateMenuText(n, prj);
-                        recentToolStripMenuItem1.DropDownItems.Add(name, null, (s, a) =>
+                        recentProjectsToolStripMenuItem.DropDownItems.Add(name, null, (s, a) =>
                         {
                             StartProject(prj.ProjectFile, false, false);
                         });

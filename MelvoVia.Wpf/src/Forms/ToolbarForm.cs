@@ -31,7 +31,7 @@ namespace MelvoVia.Wpf.Forms
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private AsyncWebDriver asnDriver = null;
+        private AsyncWebDriver asyncDriver = null;
         private IntPtr browserWindowHandle = IntPtr.Zero;
         private WindowSettings lastBrowserSettings = new WindowSettings();
         private int port;
@@ -78,8 +78,7 @@ namespace MelvoVia.Wpf.Forms
                 return html;
             });
 
-            var url = string.Format("http://localhost:{0}/startpage", port);
-            StartWebBrowser(url);
+            StartWebBrowser(string.Format("http://localhost:{0}/startpage", port));
             RefreshVersionInfo();
             CreateExtensionMenu();
         }
@@ -106,7 +105,7 @@ namespace MelvoVia.Wpf.Forms
             menu.AddMenuItem("Recent Projects", () =>
             {
                 // project selection page
-                asnDriver.Navigate(string.Format("http://localhost:{0}/startpage", port), null, null);
+                asyncDriver.Navigate(string.Format("http://localhost:{0}/startpage", port), null, null);
             });
             menu.AddSeparator();
             menu.AddMenuItem("View Melvovia Folder in File Explorer", () =>
@@ -154,16 +153,14 @@ namespace MelvoVia.Wpf.Forms
             VersionManagement.RefreshLatestVersionInfoAsync();
         }
 
-        private void SaveBrowserSettings(PageInfo pi)
+        private void SaveBrowserSettings(PageInfo pageInfo)
         {
-            var pos = pi.Position;
-            var size = pi.Size;
             var windowSettings = new WindowSettings
             {
-                X = pi.Position.X,
-                Y = pi.Position.Y,
-                Width = pi.Size.Width,
-                Height = pi.Size.Height
+                X = pageInfo.Position.X,
+                Y = pageInfo.Position.Y,
+                Width = pageInfo.Size.Width,
+                Height = pageInfo.Size.Height
             };
             if (lastBrowserSettings == null || lastBrowserSettings.X != windowSettings.X || lastBrowserSettings.Y != windowSettings.Y ||
                 lastBrowserSettings.Width != windowSettings.Width || lastBrowserSettings.Height != windowSettings.Height)
@@ -180,10 +177,10 @@ namespace MelvoVia.Wpf.Forms
         {
             StopHttpCommandDispatcher();
 
-            if (asnDriver != null)
+            if (asyncDriver != null)
             {
-                asnDriver.Dispose();
-                asnDriver = null;
+                asyncDriver.Dispose();
+                asyncDriver = null;
             }
         }
 
@@ -213,32 +210,31 @@ namespace MelvoVia.Wpf.Forms
                 item.Dispose();
             });
 
-            int n = 0;
+            int number = 0;
             if (settings.RecentProjects != null)
             {
-                foreach (var prj in settings.RecentProjects.OrderByDescending((p) => p.LastUsed).Take(10))
+                foreach (var recentProject in settings.RecentProjects.OrderByDescending((p) => p.LastUsed).Take(10))
                 {
-                    if (File.Exists(prj.ProjectFile))
+                    if (File.Exists(recentProject.ProjectFile))
                     {
-                        n++;
-                        string name = CreateMenuText(n, prj);
-                        recentProjectsToolStripMenuItem.DropDownItems.Add(name, null, (s, a) =>
+                        number++;
+                        recentProjectsToolStripMenuItem.DropDownItems.Add(CreateMenuText(number, recentProject), null, (s, a) =>
                         {
-                            StartProject(prj.ProjectFile, false, false);
+                            StartProject(recentProject.ProjectFile, false, false);
                         });
                     }
                 }
             }
         }
 
-        private string CreateMenuText(int i, RecentProject prj)
+        private string CreateMenuText(int number, RecentProject recentProject)
         {
-            return i.ToString() + " " + PathHelper.ShortenPath(prj.ProjectFile, 60);
+            return number.ToString() + " " + PathHelper.ShortenPath(recentProject.ProjectFile, 60);
         }
 
-        public void StartProject(string fileName, bool useCurrentUrl, bool ovewwrite)
+        public void StartProject(string fileName, bool useCurrentUrl, bool overwrite)
         {
-            if (asnDriver == null || !this.Enabled)
+            if (asyncDriver == null || !this.Enabled)
             {
                 // the driver has not been started or is in wait mode
                 return;
@@ -247,9 +243,9 @@ namespace MelvoVia.Wpf.Forms
             try
             {
                 this.Enabled = false;
-                asnDriver.GetPageInfo((obj) =>
+                asyncDriver.GetPageInfo((state) =>
                 {
-                    var pageInfo = obj as PageInfo;
+                    var pageInfo = state as PageInfo;
                     this.Enabled = true;
                     if (pageInfo != null && !string.IsNullOrEmpty(pageInfo.Url))
                     {
@@ -259,7 +255,7 @@ namespace MelvoVia.Wpf.Forms
                         {
                             fileName = ProjectAccess.GetDefaultProjectFilename(pageInfo.Url);
                         }
-                        if (File.Exists(fileName) && ovewwrite)
+                        if (File.Exists(fileName) && overwrite)
                         {
                             File.Delete(fileName);
                             // project edit view will reload settings form Project object
@@ -277,9 +273,9 @@ namespace MelvoVia.Wpf.Forms
                             // deal with conflict project has different host than current url
                             if ((project.Host != Project.GetHostNameFromUrl(pageInfo.Url)) && useCurrentUrl)
                             {
-                                var dr = MessageBox.Show(this, "Project host does not match the current page! Do you want to change project domain?", "MelvoVia",
+                                var answer = MessageBox.Show(this, "Project host does not match the current page! Do you want to change project domain?", "MelvoVia",
                                     MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
-                                switch (dr)
+                                switch (answer)
                                 {
                                     case DialogResult.Yes:
                                         break;
@@ -300,8 +296,8 @@ namespace MelvoVia.Wpf.Forms
                             Project = project,
                             ProjectFile = fileName
                         };
-                        TemplateEditorView te = new TemplateEditorView(context, asnDriver);
-                        OpenMelvoViaForm((form) => form.OpenViewAsync(te));
+                        TemplateEditorView templateEditorView = new TemplateEditorView(context, asyncDriver);
+                        OpenMelvoViaForm((form) => form.OpenViewAsync(templateEditorView));
                     }
                 });
             }
@@ -330,7 +326,7 @@ namespace MelvoVia.Wpf.Forms
 
             HostForm = new WpfForm();
             HostForm.Show(this);       
-            HostForm.FormClosed += form_FormClosed;
+            HostForm.FormClosed += HostForm_FormClosed;
 
             this.BeginInvoke(new Action(() =>
             {
@@ -349,19 +345,19 @@ namespace MelvoVia.Wpf.Forms
             }));
         }
 
-        private void form_FormClosed(object sender, FormClosedEventArgs e)
+        private void HostForm_FormClosed(object sender, FormClosedEventArgs e)
         {
             if (HostForm != null)
             {
-                HostForm.FormClosed -= form_FormClosed;
+                HostForm.FormClosed -= HostForm_FormClosed;
             }
             HostForm = null;
 
-            if (asnDriver != null)
+            if (asyncDriver != null)
             {
-                asnDriver.GetPageInfo((obj) =>
+                asyncDriver.GetPageInfo((state) =>
                 {
-                    var pageInfo = obj as PageInfo;
+                    var pageInfo = state as PageInfo;
                     if (pageInfo != null && !string.IsNullOrEmpty(pageInfo.Url))
                     {
                         SaveBrowserSettings(pageInfo);
@@ -372,25 +368,25 @@ namespace MelvoVia.Wpf.Forms
 
         private void StartWebBrowser(string url)
         {
-            if (asnDriver != null)
+            if (asyncDriver != null)
             {
-                asnDriver.ExceptionThrown = null;
-                asnDriver.UnmanagedExit = null;
-                asnDriver.Dispose();
-                asnDriver = null;
+                asyncDriver.ExceptionThrown = null;
+                asyncDriver.UnmanagedExit = null;
+                asyncDriver.Dispose();
+                asyncDriver = null;
             }
 
             try
             {
                 var settings = AppSettingsAccess.Read();
-                asnDriver = new AsyncWebDriver(SynchronizationContext.Current);
+                asyncDriver = new AsyncWebDriver(SynchronizationContext.Current);
 
-                asnDriver.ExceptionThrown = new SendOrPostCallback(asnDriver_WebDriverError);
-                asnDriver.UnmanagedExit = new SendOrPostCallback(asnDriver_UnmanagedExit);
+                asyncDriver.ExceptionThrown = new SendOrPostCallback(asyncDriver_WebDriverError);
+                asyncDriver.UnmanagedExit = new SendOrPostCallback(asyncDriver_UnmanagedExit);
 
-                asnDriver.Start(settings.WebBrowserType, settings.BrowserSettings, (startState) =>
+                asyncDriver.Start(settings.WebBrowserType, settings.BrowserSettings, (startState) =>
                 {
-                    if (asnDriver != null)
+                    if (asyncDriver != null)
                     {
                         browserWindowHandle = (IntPtr)startState;
                         if (browserWindowHandle != IntPtr.Zero)
@@ -400,7 +396,7 @@ namespace MelvoVia.Wpf.Forms
                             if (extensionMenu != null)
                             {
                                 var menuJson = JsonConvert.SerializeObject(extensionMenu);
-                                asnDriver.PerformAction((driver) =>
+                                asyncDriver.PerformAction((driver) =>
                                 {
                                     if (url.Contains("localhost"))
                                     {
@@ -445,12 +441,12 @@ namespace MelvoVia.Wpf.Forms
 
         private void RestartWebBrowser(WebBrowserType newWebBrowser)
         {
-            if (asnDriver == null)
+            if (asyncDriver == null)
                 return;
 
-            asnDriver.GetPageInfo((obj) =>
+            asyncDriver.GetPageInfo((state) =>
             {
-                var pageInfo = obj as PageInfo;
+                var pageInfo = state as PageInfo;
                 if (pageInfo != null && !string.IsNullOrEmpty(pageInfo.Url))
                 {
                     // restart browser with the same urls
@@ -464,7 +460,7 @@ namespace MelvoVia.Wpf.Forms
             });
         }
 
-        private void asnDriver_UnmanagedExit(object state)
+        private void asyncDriver_UnmanagedExit(object state)
         {
             // close WPF host form
             if (HostForm != null)
@@ -481,7 +477,7 @@ namespace MelvoVia.Wpf.Forms
             // driver does not need to be disposed as process has exited
         }
 
-        private void asnDriver_WebDriverError(object state)
+        private void asyncDriver_WebDriverError(object state)
         {
             var ex = state as Exception;
             if (ex is WebDriverException && ex.InnerException != null && ex.InnerException is WebException)
@@ -524,14 +520,14 @@ namespace MelvoVia.Wpf.Forms
 
         private void NewCustomProject(object sender, EventArgs e)
         {
-            var od = new OpenFileDialog();
-            od.Filter = ProjectFilter;
-            od.CheckFileExists = false;
-            od.CheckPathExists = false;
-            od.Title = "Create new web scraping project";
-            if (od.ShowDialog() == DialogResult.OK)
+            var dialog = new OpenFileDialog();
+            dialog.Filter = ProjectFilter;
+            dialog.CheckFileExists = false;
+            dialog.CheckPathExists = false;
+            dialog.Title = "Create new web scraping project";
+            if (dialog.ShowDialog() == DialogResult.OK)
             {
-                StartProject(od.FileName, true, true); // overwite
+                StartProject(dialog.FileName, true, true); // overwite
             }
         }
 
@@ -546,13 +542,13 @@ namespace MelvoVia.Wpf.Forms
         }
         private void OpenCustomProject()
         {
-            var od = new OpenFileDialog();
-            od.Filter = ProjectFilter;
-            od.CheckFileExists = true;
-            od.Title = "Open web scraping project";
-            if (od.ShowDialog() == DialogResult.OK)
+            var dialog = new OpenFileDialog();
+            dialog.Filter = ProjectFilter;
+            dialog.CheckFileExists = true;
+            dialog.Title = "Open web scraping project";
+            if (dialog.ShowDialog() == DialogResult.OK)
             {
-                StartProject(od.FileName, false, false);
+                StartProject(dialog.FileName, false, false);
             }
         }
 
@@ -568,13 +564,13 @@ namespace MelvoVia.Wpf.Forms
 
         private void OpenCustomProjectFromCurrentUrl()
         {
-            var od = new OpenFileDialog();
-            od.Filter = ProjectFilter;
-            od.CheckFileExists = true;
-            od.Title = "Open web scraping project";
-            if (od.ShowDialog() == DialogResult.OK)
+            var dialog = new OpenFileDialog();
+            dialog.Filter = ProjectFilter;
+            dialog.CheckFileExists = true;
+            dialog.Title = "Open web scraping project";
+            if (dialog.ShowDialog() == DialogResult.OK)
             {
-                StartProject(od.FileName, true, false);
+                StartProject(dialog.FileName, true, false);
             }
         }
 
@@ -590,14 +586,14 @@ namespace MelvoVia.Wpf.Forms
 
         private void viewCollectedMelvoViaStripMenuItem_Click(object sender, EventArgs e)
         {
-            var od = new OpenFileDialog();
-            od.Filter = DataFilter;
-            od.CheckFileExists = true;
-            od.Title = "Open file with collected data";
-            od.InitialDirectory = Locations.AppDataProductFolder;
-            if (od.ShowDialog() == DialogResult.OK)
+            var dialog = new OpenFileDialog();
+            dialog.Filter = DataFilter;
+            dialog.CheckFileExists = true;
+            dialog.Title = "Open file with collected data";
+            dialog.InitialDirectory = Locations.AppDataProductFolder;
+            if (dialog.ShowDialog() == DialogResult.OK)
             {
-                OpenMelvoViaForm((form) => form.OpenViewAsync(new ShowDataView(od.FileName)));
+                OpenMelvoViaForm((form) => form.OpenViewAsync(new ShowDataView(dialog.FileName)));
             }
         }
 
@@ -608,9 +604,8 @@ namespace MelvoVia.Wpf.Forms
 
         private void DeleteCookies()
         {
-            asnDriver.PerformAction((st) =>
+            asyncDriver.PerformAction((driver) =>
             {
-                var driver = st as IWebDriver;
                 if (driver != null)
                 {
                     driver.Manage().Cookies.DeleteAllCookies();
@@ -656,13 +651,13 @@ namespace MelvoVia.Wpf.Forms
         }
         private void ReplicateProject()
         {
-            var od = new OpenFileDialog();
-            od.Filter = ProjectFilter;
-            od.CheckFileExists = true;
-            od.Title = "Select source project";
-            if (od.ShowDialog() == DialogResult.OK)
+            var dialog = new OpenFileDialog();
+            dialog.Filter = ProjectFilter;
+            dialog.CheckFileExists = true;
+            dialog.Title = "Select source project";
+            if (dialog.ShowDialog() == DialogResult.OK)
             {
-                OpenMelvoViaForm((form) => form.OpenViewAsync(new ProjectCopyToolView(od.FileName)));
+                OpenMelvoViaForm((form) => form.OpenViewAsync(new ProjectCopyToolView(dialog.FileName)));
             }
         }
 

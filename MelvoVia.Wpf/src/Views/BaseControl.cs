@@ -51,12 +51,12 @@ namespace MelvoVia.Wpf.Views
             if (HostForm != null)
             {
                 // Removed first, so a control loaded again is subscribed once.
-                HostForm.FormClosed -= ParentWpfForm_FormClosed;
-                HostForm.FormClosed += ParentWpfForm_FormClosed;
+                HostForm.FormClosed -= HostForm_FormClosed;
+                HostForm.FormClosed += HostForm_FormClosed;
             }
         }
 
-        private void ParentWpfForm_FormClosed(object sender, WinForms.FormClosedEventArgs e)
+        private void HostForm_FormClosed(object sender, WinForms.FormClosedEventArgs e)
         {
             if (HostClosed != null)
             {
@@ -144,13 +144,13 @@ namespace MelvoVia.Wpf.Views
 
                 // Without a host form, the default result is returned and no box is shown. With a
                 // host form, its title is used as the caption.
-                viewModel.ShowMessageBox = (msg, btns, def) =>
+                viewModel.ShowMessageBox = (message, buttons, defaultResult) =>
                 {
                     return (HostForm == null) ?
-                        def : MessageBox.Show(msg, HostForm.Text, btns, MessageBoxImage.Warning, def);
+                        defaultResult : MessageBox.Show(message, HostForm.Text, buttons, MessageBoxImage.Warning, defaultResult);
                 };
 
-                viewModel.ShowSaveFileDialog = (filter, fileName, func) =>
+                viewModel.ShowSaveFileDialog = (filter, fileName, onFileChosen) =>
                 {
                     var dlg = new SaveFileDialog();
                     dlg.Filter = filter;
@@ -160,16 +160,16 @@ namespace MelvoVia.Wpf.Views
                     // callback receives the chosen path.
                     if (dlg.ShowDialog() == true)
                     {
-                        if (func != null)
+                        if (onFileChosen != null)
                         {
-                            func(dlg.FileName);
+                            onFileChosen(dlg.FileName);
                             return true;
                         }
                     }
                     return false;
                 };
 
-                viewModel.ShowOpenFileDialog = (filter, fileName, func) =>
+                viewModel.ShowOpenFileDialog = (filter, fileName, onFileChosen) =>
                 {
                     var dlg = new OpenFileDialog();
                     dlg.Filter = filter;
@@ -177,42 +177,42 @@ namespace MelvoVia.Wpf.Views
 
                     if (dlg.ShowDialog() == true)
                     {
-                        if (func != null)
+                        if (onFileChosen != null)
                         {
-                            func(dlg.FileName);
+                            onFileChosen(dlg.FileName);
                             return true;
                         }
                     }
                     return false;
                 };
 
-                viewModel.ShowToast = (mesage, duration) =>
+                viewModel.ShowToast = (message, duration) =>
                 {
-                    ShowToast(mesage, duration);
+                    ShowToast(message, duration);
                 };
 
                 // StartFileProcess starts nothing unless the name is an existing file or a
                 // well-formed URI. StartProcess skips that check.
-                viewModel.StartFileProcess = x =>
+                viewModel.StartFileProcess = fileName =>
                 {
-                    StartProcess(x, null, true);
+                    StartProcess(fileName, null, true);
                 };
 
-                viewModel.StartProcess = (x, y) =>
+                viewModel.StartProcess = (fileName, args) =>
                 {
-                    StartProcess(x, y, false);
+                    StartProcess(fileName, args, false);
                 };
 
-                viewModel.ClipboardSetText = x =>
+                viewModel.ClipboardSetText = text =>
                 {
-                    Clipboard.SetText(x);
+                    Clipboard.SetText(text);
                 };
 
-                viewModel.SetTopMostWindow = (x) =>
+                viewModel.SetTopMostWindow = (topMost) =>
                 {
                     // TopMost is assigned only when it would change.
-                    if (HostForm != null && HostForm.TopMost != x)
-                        HostForm.TopMost = x;
+                    if (HostForm != null && HostForm.TopMost != topMost)
+                        HostForm.TopMost = topMost;
                 };
 
                 viewModel.GetTopMostWindow = () =>

@@ -17,7 +17,7 @@ namespace MelvoVia.Wpf.Helpers {
         private static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private HttpCommandDispatcher mCmdDispatcher;
         private bool listenerActive;
-        private Action<string> ProcessSelectedElement;
+        private Action<string> selectedElementHandler;
 
         public MouseListener(AsyncWebDriver driver) {
             Driver = driver;
@@ -39,8 +39,8 @@ namespace MelvoVia.Wpf.Helpers {
             if (Driver == null || this.listenerActive) {
                 return;
             }
-            this.ProcessSelectedElement = processSelectedElement;
-            var cm = new SendOrPostCallback((s) => {
+            this.selectedElementHandler = processSelectedElement;
+            var onListenersAdded = new SendOrPostCallback((s) => {
                 // Set only when the driver reports that its listeners were added, not when
                 // StartListener is called.
                 listenerActive = true;
@@ -50,10 +50,10 @@ namespace MelvoVia.Wpf.Helpers {
             });
             // The same port goes to the driver and the dispatcher, so the page's requests reach
             // this process.
-            var p = PortUtilities.FindFreePort();
-            Driver.AddListeners(p, cm);
+            var port = PortUtilities.FindFreePort();
+            Driver.AddListeners(port, onListenersAdded);
 
-            StartHttpCommandDispatcher(p);
+            StartHttpCommandDispatcher(port);
         }
 
         public void HideSelection() {
@@ -65,12 +65,12 @@ namespace MelvoVia.Wpf.Helpers {
                 return;
             }
 
-            var cm = new SendOrPostCallback((s) => {
+            var onHidden = new SendOrPostCallback((s) => {
                 if (completeMethod != null) {
                     completeMethod(new object());
                 }
             });
-            Driver.HideSelection(cm);
+            Driver.HideSelection(onHidden);
         }
 
         public void StopListener() {
@@ -80,7 +80,7 @@ namespace MelvoVia.Wpf.Helpers {
         public void StopListener(SendOrPostCallback completeMethod) {
             // The callback is cleared and the dispatcher stopped before the early returns, so both
             // happen even without a driver or an active listener.
-            ProcessSelectedElement = null;
+            selectedElementHandler = null;
             StopHttpCommandDispatcher();
             if (Driver == null) {
                 return;
@@ -93,13 +93,13 @@ namespace MelvoVia.Wpf.Helpers {
                 return;
             }
 
-            var cm = new SendOrPostCallback((s) => {
+            var onListenersRemoved = new SendOrPostCallback((s) => {
                 listenerActive = false;
                 if (completeMethod != null) {
                     completeMethod(new object());
                 }
             });
-            Driver.RemoveListeners(cm);
+            Driver.RemoveListeners(onListenersRemoved);
         }
 
         private void StartHttpCommandDispatcher(int port) {
@@ -118,8 +118,8 @@ namespace MelvoVia.Wpf.Helpers {
                     if (parameters.Count == 0) {
                         return;
                     }
-                    if ((parameters[0] == "click") && (ProcessSelectedElement != null)) {
-                        ProcessSelectedElement(Uri.UnescapeDataString(parameters["parameter"]));
+                    if ((parameters[0] == "click") && (selectedElementHandler != null)) {
+                        selectedElementHandler(Uri.UnescapeDataString(parameters["parameter"]));
                     }
                 } catch (Exception ex) {
                     // Errors from the callback are logged here and do not propagate into the

@@ -50,12 +50,12 @@ namespace MelvoVia.Wpf.Views
         /// </summary>
         private void showDataGrid_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
         {
-            var dv = showDataGrid.ItemsSource as DataView;
-            if (dv != null)
+            var dataView = showDataGrid.ItemsSource as DataView;
+            if (dataView != null)
             {
                 try
                 {
-                    var table = dv.Table;
+                    var table = dataView.Table;
                     if (table != null && table.Columns.Contains(e.PropertyName))
                     {
                         var dc = table.Columns[e.PropertyName];
@@ -63,20 +63,20 @@ namespace MelvoVia.Wpf.Views
                         // cell's value is bound as an Image source and also as its tooltip.
                         if (IsImage(dc))
                         {
-                            var c = new DataGridTemplateColumn();
-                            c.Header = dc.ColumnName;
+                            var imageColumn = new DataGridTemplateColumn();
+                            imageColumn.Header = dc.ColumnName;
 
-                            var tv = new FrameworkElementFactory(typeof(Image));
-                            var bdg = new Binding(dc.ColumnName) { Mode = BindingMode.OneWay };
-                            tv.SetValue(Image.SourceProperty, bdg);
-                            tv.SetValue(FrameworkElement.ToolTipProperty, bdg);
+                            var imageFactory = new FrameworkElementFactory(typeof(Image));
+                            var binding = new Binding(dc.ColumnName) { Mode = BindingMode.OneWay };
+                            imageFactory.SetValue(Image.SourceProperty, binding);
+                            imageFactory.SetValue(FrameworkElement.ToolTipProperty, binding);
 
-                            DataTemplate dt = new DataTemplate();
-                            dt.VisualTree = tv;
+                            DataTemplate cellTemplate = new DataTemplate();
+                            cellTemplate.VisualTree = imageFactory;
 
-                            c.CellTemplate = dt;
+                            imageColumn.CellTemplate = cellTemplate;
 
-                            e.Column = c;
+                            e.Column = imageColumn;
                             // The width is set after the swap, so it applies to the new template
                             // column rather than the generated one.
                             e.Column.Width = 32;
@@ -84,14 +84,14 @@ namespace MelvoVia.Wpf.Views
                         else
                         {
                             e.Column.Width = 100;
-                            var bdg = new Binding(dc.ColumnName) { Mode = BindingMode.OneWay };
+                            var binding = new Binding(dc.ColumnName) { Mode = BindingMode.OneWay };
                             // Other columns show the full cell value as a tooltip, since text may
                             // be cut off at this width.
                             e.Column.CellStyle = new Style
                             {
                                 Setters =
                                     {
-                                    new Setter(FrameworkElement.ToolTipProperty, bdg),
+                                    new Setter(FrameworkElement.ToolTipProperty, binding),
                                     }
                             };
 

@@ -86,10 +86,10 @@ namespace MelvoVia.Wpf.Forms
                 var dataCollector = DataCollector.Create(project.DataCollectorType);
                 var crawled = Crawler.ProcessProject(driver, project, dataCollector);
 
-                var oc = dataCollector.GetOutputContext();
-                if (string.IsNullOrEmpty(oc.OutputSettings.DataFile))
+                var outputContext = dataCollector.GetOutputContext();
+                if (string.IsNullOrEmpty(outputContext.OutputSettings.DataFile))
                 {
-                    oc.OutputSettings.DataFile = Path.Combine(
+                    outputContext.OutputSettings.DataFile = Path.Combine(
                         Path.GetDirectoryName(Path.GetFullPath(projectFile)),
                         Path.GetFileNameWithoutExtension(projectFile) + ".csv");
                 }

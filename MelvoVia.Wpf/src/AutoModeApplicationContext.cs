@@ -10,17 +10,15 @@ namespace MelvoVia.Wpf
             // ExitThread ends this context's message loop, so the application closes once the
             // executor calls this handler.
             System.Action exitHandler = () => ExitThread();
-            var projectExecutor = new ProjectExecutor(
+            // The returned task is not awaited; the constructor returns and the message loop keeps
+            // running meanwhile.
+            new ProjectExecutor(
                             options.ProjectFile,
                             options.HeadlessMode,
                             options.DisableImages,
                             options.Browser,
                             options.BrowserWindowSize,
-                            exitHandler);
-            
-            // The returned task is not awaited; the constructor returns and the message loop keeps
-            // running meanwhile.
-            projectExecutor.ExecuteAsync();
+                            exitHandler).ExecuteAsync();
         }
     }
 }

@@ -43,8 +43,7 @@ namespace MelvoVia.Wpf.Views
         /// </summary>
         private void TabControl_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            var headerClicked = IsUnderTabHeader(e.OriginalSource as DependencyObject);
-            if (headerClicked)
+            if (IsUnderTabHeader(e.OriginalSource as DependencyObject))
             {
                 CommitTables(DataGridDataTags);
                 CommitTables(DataGridActions);

@@ -40,7 +40,7 @@ namespace MelvoVia.Tests
                 template.DataGroups.Add(group);
                 ProjectAccess.Save(new Project { StartUrl = server.BaseUrl, Template = template }, projectFile);
 
-                // The command line a scheduled run gets (ProjectEditorViewModel.SchedularCommandArguments).
+                // The command line a scheduled run gets (ProjectEditorViewModel.SchedulerCommandArguments).
                 var args = new[] { "-c", "-i", projectFile, "-b", "Chrome", "-h", "-w", "10,20,800,600" };
                 var options = ((Parsed<ProgramOptions>)Parser.Default.ParseArguments<ProgramOptions>(args)).Value;
                 Assert.Equal(new object[] { true, projectFile, "Chrome", true, false, "10,20,800,600" },

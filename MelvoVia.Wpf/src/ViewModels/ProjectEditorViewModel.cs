@@ -37,7 +37,7 @@ namespace MelvoVia.Wpf.ViewModels
                 projectFile = value;
                 // Only the derived arguments are notified here. Callers that need the ProjectFile
                 // binding refreshed raise it themselves, as SelectProjectFileName does.
-                RaisePropertyChanged(() => SchedularCommandArguments);
+                RaisePropertyChanged(() => SchedulerCommandArguments);
             }
         }
         public string DataFile { get; set; }
@@ -46,8 +46,8 @@ namespace MelvoVia.Wpf.ViewModels
         public bool IgnoreCrossDomainFrames { get; set; }
         public DataCollectorType DataCollectorType { get; set; }
         public string DataCollectorPluginFile { get; set; }
-        public string SchedularCommand { get; set; }
-        public string SchedularCommandArguments
+        public string SchedulerCommand { get; set; }
+        public string SchedulerCommandArguments
         {
             get
             {
@@ -73,7 +73,7 @@ namespace MelvoVia.Wpf.ViewModels
                 {
                     webBrowserType = value;
                     RaisePropertyChanged(() => WebBrowserType);
-                    RaisePropertyChanged(() => SchedularCommandArguments);
+                    RaisePropertyChanged(() => SchedulerCommandArguments);
                 }
             }
         }
@@ -88,7 +88,7 @@ namespace MelvoVia.Wpf.ViewModels
                 {
                     headlessBrowser = value;
                     RaisePropertyChanged(() => HeadlessBrowser);
-                    RaisePropertyChanged(() => SchedularCommandArguments);
+                    RaisePropertyChanged(() => SchedulerCommandArguments);
                 }
             }
         }
@@ -104,7 +104,7 @@ namespace MelvoVia.Wpf.ViewModels
                     windowSizeInCommandMode = value;
                     // The window size appears only inside the scheduler arguments, so that is the
                     // one notification raised.
-                    RaisePropertyChanged(() => SchedularCommandArguments);
+                    RaisePropertyChanged(() => SchedulerCommandArguments);
                 }
             }
         }
@@ -161,13 +161,13 @@ namespace MelvoVia.Wpf.ViewModels
             Schedules = new ExtendedObservableCollection<Schedule>(projectContext.Project.Schedules);
             var appSettings = MelvoVia.DataAccess.AppSettingsAccess.Read();
             WebBrowserType = appSettings.WebBrowserType;
-            SchedularCommand = "";
+            SchedulerCommand = "";
 
             using (var process = Process.GetCurrentProcess())
             {
                 // Quoted so a path with spaces stays one token on the copied command line.
                 // CreateScheduledTask strips these quotes again.
-                SchedularCommand = @"""" + process.MainModule.FileName + @"""";
+                SchedulerCommand = @"""" + process.MainModule.FileName + @"""";
             }
 
             // The auto-properties set above raise nothing themselves, so everything is announced
@@ -496,8 +496,8 @@ namespace MelvoVia.Wpf.ViewModels
             // and the start time as HH:mm from the same StartDateTime, with these separators in
             // any culture.
             string arguments = string.Format(CultureInfo.InvariantCulture, @"/Create  /TR ""'{0}' {1}"" /SC {2} /MO {3}  /SD {4:MM/dd/yyyy} /ST {4:HH:mm} /TN ""{5}""",
-                SchedularCommand.Replace(@"""", ""),
-                SchedularCommandArguments.Replace(@"""", @"'"),
+                SchedulerCommand.Replace(@"""", ""),
+                SchedulerCommandArguments.Replace(@"""", @"'"),
                 schedule.Frequency.ToString().ToUpperInvariant(),
                 schedule.Interval,
                 schedule.StartDateTime,
@@ -560,7 +560,7 @@ namespace MelvoVia.Wpf.ViewModels
         {
             // The result is the same command line that CreateScheduledTask registers, with the
             // original double quotes kept.
-            ClipboardSetText(SchedularCommand + " " + SchedularCommandArguments);
+            ClipboardSetText(SchedulerCommand + " " + SchedulerCommandArguments);
         }
 
     }

@@ -159,8 +159,7 @@ namespace MelvoVia.Wpf.ViewModels
             // A new collection over the project's schedules. Adds and removes reach the project
             // only on save.
             Schedules = new ExtendedObservableCollection<Schedule>(projectContext.Project.Schedules);
-            var appSettings = MelvoVia.DataAccess.AppSettingsAccess.Read();
-            WebBrowserType = appSettings.WebBrowserType;
+            WebBrowserType = MelvoVia.DataAccess.AppSettingsAccess.Read().WebBrowserType;
             SchedulerCommand = "";
 
             using (var process = Process.GetCurrentProcess())

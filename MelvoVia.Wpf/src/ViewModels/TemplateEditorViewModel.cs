@@ -152,7 +152,7 @@ namespace MelvoVia.Wpf.ViewModels
             {
                 if (templateEditorMode != value)
                 {
-                    var tmpMode = templateEditorMode;
+                    var oldMode = templateEditorMode;
                     templateEditorMode = value;
                     if(listener != null)
                     {
@@ -163,7 +163,7 @@ namespace MelvoVia.Wpf.ViewModels
                             // current tree and the running listener. When listener is still null,
                             // as during SetActiveTemplate inside Start, nothing is fetched here
                             // and Start does that work itself.
-                            if (tmpMode == TemplateEditorMode.Off)
+                            if (oldMode == TemplateEditorMode.Off)
                             {
                                 IsWorking = true;
                                 // The listener is started only after the new tree has arrived.
@@ -340,9 +340,9 @@ namespace MelvoVia.Wpf.ViewModels
                 case ActionType.Link:
                 case ActionType.Iterator:
                     driver?.GetPageInfo((pi) => {
-                        var pageinfo = (PageInfo)pi;
-                        projectContext.Project.AddCookies(pageinfo.DomainCookies);
-                        PageTitles.Insert(0, pageinfo);
+                        var pageInfo = (PageInfo)pi;
+                        projectContext.Project.AddCookies(pageInfo.DomainCookies);
+                        PageTitles.Insert(0, pageInfo);
                     });
                     break;
                 case ActionType.BrowserBack:
@@ -577,9 +577,9 @@ namespace MelvoVia.Wpf.ViewModels
             RemoveDataTag(dataTagItem);
         }
 
-        private void RemoveDataTag(DataTag dti)
+        private void RemoveDataTag(DataTag dataTag)
         {
-            if (dti != null)
+            if (dataTag != null)
             {
                 try
                 {
@@ -587,17 +587,17 @@ namespace MelvoVia.Wpf.ViewModels
                     // The actions bound to the tag must be collected from the template and removed
                     // from the view list before RemoveAll drops them from the model. Afterwards
                     // they can no longer be found.
-                    ActiveTemplate.TemplateActions.Where(ta => ta.Element != null && ta.Element.Id == dti.Id)
+                    ActiveTemplate.TemplateActions.Where(ta => ta.Element != null && ta.Element.Id == dataTag.Id)
                         .ToList()
                         .ForEach(ta => TemplateActions.Remove(ta));
-                    ActiveTemplate.TemplateActions.RemoveAll(ta => ta.Element != null && ta.Element.Id == dti.Id);
+                    ActiveTemplate.TemplateActions.RemoveAll(ta => ta.Element != null && ta.Element.Id == dataTag.Id);
 
-                    ActiveTemplate.TemplateActions.Where(ta => ta.Element != null && ta.Element.Id == dti.Id)
+                    ActiveTemplate.TemplateActions.Where(ta => ta.Element != null && ta.Element.Id == dataTag.Id)
                         .ToList()
                         .ForEach(ta => TemplateActions.Remove(ta));
 
-                    DataTagListView.RemoveAt(DataTagListView.IndexOf(dti));
-                    ActiveTemplate.DataGroups.ForEach(g => g.DataTags.Remove(dti));
+                    DataTagListView.RemoveAt(DataTagListView.IndexOf(dataTag));
+                    ActiveTemplate.DataGroups.ForEach(g => g.DataTags.Remove(dataTag));
                 }
                 catch (Exception ex)
                 {
@@ -649,37 +649,37 @@ namespace MelvoVia.Wpf.ViewModels
             Up, Down
         }
 
-        private void MoveDataTag(DataTag dt1, MoveDirection direction)
+        private void MoveDataTag(DataTag dataTag, MoveDirection direction)
         {
-            if (dt1 != null)
+            if (dataTag != null)
             {
-                DataTag dt2 = null;
+                DataTag neighbour = null;
                 if (direction == MoveDirection.Down)
                 {
                     // Priorities are swapped with the nearest neighbour in the given direction.
                     // For example, with priorities 0, 1 and 3, moving 3 up swaps it with 1. The
                     // first or last tag has no neighbour, so nothing changes. Tags with equal
                     // priority are never swapped.
-                    dt2 = dt1.DataGroup.DataTags.Where(dt => dt.Priority > dt1.Priority)
+                    neighbour = dataTag.DataGroup.DataTags.Where(dt => dt.Priority > dataTag.Priority)
                                                         .OrderBy(dt => dt.Priority)
                                                         .FirstOrDefault();
                 }
                 else
                 {
-                    dt2 = dt1.DataGroup.DataTags.Where(dt => dt.Priority < dt1.Priority)
+                    neighbour = dataTag.DataGroup.DataTags.Where(dt => dt.Priority < dataTag.Priority)
                                                         .OrderByDescending(dt => dt.Priority)
                                                         .FirstOrDefault();
 
                 }
 
-                if (dt2 != null) //swap value for priority property
+                if (neighbour != null) //swap value for priority property
                 {
-                    var tmp = dt1.Priority;
-                    dt1.Priority = dt2.Priority;
-                    dt2.Priority = tmp;
+                    var tmp = dataTag.Priority;
+                    dataTag.Priority = neighbour.Priority;
+                    neighbour.Priority = tmp;
                     // The list is reassigned in the new order so that the model order matches the
                     // priorities.
-                    dt1.DataGroup.DataTags = dt1.DataGroup.DataTags.OrderBy(it => it.Priority).ToList();
+                    dataTag.DataGroup.DataTags = dataTag.DataGroup.DataTags.OrderBy(it => it.Priority).ToList();
                     RefreshDataTagListView();
                 }
             }
@@ -713,28 +713,28 @@ namespace MelvoVia.Wpf.ViewModels
             MoveDataGroup((DataGroup)parameter, MoveDirection.Down);
         }
 
-        private void MoveDataGroup(DataGroup dt1, MoveDirection direction)
+        private void MoveDataGroup(DataGroup dataGroup, MoveDirection direction)
         {
-            if (dt1 != null)
+            if (dataGroup != null)
             {
-                DataGroup dt2 = null;
+                DataGroup neighbour = null;
                 if (direction == MoveDirection.Down)
                 {
                     // This uses the same nearest-neighbour swap as MoveDataTag. The bound
                     // collection is then rebuilt from the reordered model list.
-                    dt2 = (ActiveTemplate.DataGroups.Where(dt => dt.Priority > dt1.Priority)).OrderBy(dt => dt.Priority).FirstOrDefault();
+                    neighbour = (ActiveTemplate.DataGroups.Where(dg => dg.Priority > dataGroup.Priority)).OrderBy(dg => dg.Priority).FirstOrDefault();
                 }
                 else
                 {
-                    dt2 = (ActiveTemplate.DataGroups.Where(dt => dt.Priority < dt1.Priority)).OrderByDescending(dt => dt.Priority).FirstOrDefault();
+                    neighbour = (ActiveTemplate.DataGroups.Where(dg => dg.Priority < dataGroup.Priority)).OrderByDescending(dg => dg.Priority).FirstOrDefault();
                 }
 
-                if (dt2 != null) //swap value for priority property
+                if (neighbour != null) //swap value for priority property
                 {
-                    var tmp = dt1.Priority;
-                    dt1.Priority = dt2.Priority;
-                    dt2.Priority = tmp;
-                    ActiveTemplate.DataGroups = ActiveTemplate.DataGroups.OrderBy(dt => dt.Priority).ToList();
+                    var tmp = dataGroup.Priority;
+                    dataGroup.Priority = neighbour.Priority;
+                    neighbour.Priority = tmp;
+                    ActiveTemplate.DataGroups = ActiveTemplate.DataGroups.OrderBy(dg => dg.Priority).ToList();
                     DataGroups = new ObservableCollection<DataGroup>(ActiveTemplate.DataGroups);
                     RaisePropertyChanged(() => DataGroups);
                     RefreshDataTagListView();
@@ -809,11 +809,11 @@ namespace MelvoVia.Wpf.ViewModels
         private void RefreshDataGroupsRowCount()
         {
 
-            var bg = new System.ComponentModel.BackgroundWorker();
+            var worker = new System.ComponentModel.BackgroundWorker();
             // The selectors run on a worker thread and read documentTree and ActiveTemplate there.
             // RowCount is written from that thread as well. The ToList takes a snapshot of the
             // groups before counting starts.
-            bg.DoWork += (sender, e) =>
+            worker.DoWork += (sender, e) =>
             {
                 try
                 {
@@ -833,7 +833,7 @@ namespace MelvoVia.Wpf.ViewModels
             // BackgroundWorker raises this on the SynchronizationContext that was current at
             // RunWorkerAsync. Started from the UI thread, the view refresh therefore runs on the
             // UI thread.
-            bg.RunWorkerCompleted += (sender, e) =>
+            worker.RunWorkerCompleted += (sender, e) =>
             {
                 try
                 {
@@ -844,7 +844,7 @@ namespace MelvoVia.Wpf.ViewModels
                     log.Error(ex);
                 }
             };
-            bg.RunWorkerAsync();
+            worker.RunWorkerAsync();
         }
         #endregion // Refresh Data Groups Row Count 
 
@@ -1245,8 +1245,7 @@ namespace MelvoVia.Wpf.ViewModels
 
         private void ExecuteAddDataGroup(object parameter)
         {
-            bool isList = true;
-            AddDataGroup(isList);
+            AddDataGroup(isList: true);
             
         }
 
@@ -1283,9 +1282,9 @@ namespace MelvoVia.Wpf.ViewModels
 
         private void ExecuteAddTemplateAction(object parameter)
         {
-            BrowserCommand bc = BrowserCommand.NavigateBack;
-            Enum.TryParse(parameter?.ToString(), out bc);
-            AddActionWithoutDataTag(bc);           
+            BrowserCommand browserCommand = BrowserCommand.NavigateBack;
+            Enum.TryParse(parameter?.ToString(), out browserCommand);
+            AddActionWithoutDataTag(browserCommand);           
         } 
         #endregion // Add Template Action
 
@@ -1353,7 +1352,7 @@ namespace MelvoVia.Wpf.ViewModels
             }
         }
 
-        #region Preform Template Action
+        #region Perform Template Action
         public ICommand PerformTemplateActionCommand
         {
             get
@@ -1531,8 +1530,7 @@ namespace MelvoVia.Wpf.ViewModels
                 // paths. Stored paths are tried in order only when there is no resolved path.
                 if (ActualPaths != null && ActualPaths.ContainsKey(templateAction.Element.Id))
                 {
-                    var path = ActualPaths[templateAction.Element.Id];
-                    node = documentTree.GetTreeNode(path);
+                    node = documentTree.GetTreeNode(ActualPaths[templateAction.Element.Id]);
                 }
                 else
                 {
@@ -1575,8 +1573,7 @@ namespace MelvoVia.Wpf.ViewModels
                            templateAction.Urls.Count > 0)
                         {
                             // Only the first stored URL is opened.
-                            var url = templateAction.Urls.FirstOrDefault();
-                            action = new NavigationAction(templateAction, url);
+                            action = new NavigationAction(templateAction, templateAction.Urls.FirstOrDefault());
                         }
                         break;
                     default:
@@ -1585,7 +1582,7 @@ namespace MelvoVia.Wpf.ViewModels
             }
             return action;
         }
-        #endregion // Preform Template Action
+        #endregion // Perform Template Action
 
         #region Restore
         public ICommand RestoreCommand
@@ -1901,7 +1898,7 @@ namespace MelvoVia.Wpf.ViewModels
             /// <summary>
             /// This exposes the protected RefreshOverride of ListCollectionView.
             /// </summary>
-            public void RefreshOveride()
+            public void CallRefreshOverride()
             {
                 base.RefreshOverride();
             }

@@ -23,10 +23,10 @@ namespace MelvoVia.Wpf.ViewModels {
         }
 
         private static Project GetDesignTimeProject() {
-            var tests = new Project();
+            var project = new Project();
             var template = new Template();
-            tests.Template = template;
-            tests.StartUrl = "about:blank";
+            project.Template = template;
+            project.StartUrl = "about:blank";
 
             // Two list groups and one single group are created, so both group layouts appear in
             // the designer.
@@ -36,8 +36,8 @@ namespace MelvoVia.Wpf.ViewModels {
             var singleGroup = new DataGroup() { GroupName = template.GetGroupName(), IsList = false };
             template.DataGroups.Add(singleGroup);
 
-            var ListGroupExtra = new DataGroup() { GroupName = template.GetGroupName(), IsList = true };
-            template.DataGroups.Add(ListGroupExtra);
+            var listGroupExtra = new DataGroup() { GroupName = template.GetGroupName(), IsList = true };
+            template.DataGroups.Add(listGroupExtra);
 
             var nameElement = new DataTag(PathElement.ParseXcPath("/html[1]/body[1]/div[2]/div[3]/div[3]/div[2]/div[1]/div[1]/div[1]/div[1]/div[1]/div[2]/h4[1]/a[1]")) {
                 FieldName = "Field 01",
@@ -96,7 +96,7 @@ namespace MelvoVia.Wpf.ViewModels {
             // Init runs last, once all groups, tags and actions are in place.
             template.Init();
 
-            return tests;
+            return project;
         }
     }
 }

@@ -47,11 +47,11 @@ namespace MelvoVia.Wpf.ViewModels
             this.asyncDriver = asyncWebDriver;
         }
 
-        public void Start(ProjectContext prjContext)
+        public void Start(ProjectContext context)
         {
-            log.Debug("Starting project " + prjContext.ProjectFile);
-            projectContext = prjContext;
-            Messages = "Starting the crawler. Project: " + prjContext.ProjectFile + Environment.NewLine;
+            log.Debug("Starting project " + context.ProjectFile);
+            projectContext = context;
+            Messages = "Starting the crawler. Project: " + context.ProjectFile + Environment.NewLine;
 
             if (this.asyncDriver != null)
             {
@@ -62,13 +62,13 @@ namespace MelvoVia.Wpf.ViewModels
 
                     // Captured before crawling so the finally block can restore the browser even
                     // when the crawl throws or is cancelled.
-                    BrowserState bs = BrowserState.Capture(driver);
-                    ResponseType getType = ResponseType.FULL;
+                    BrowserState browserState = BrowserState.Capture(driver);
+                    ResponseType restoreResponseType = ResponseType.FULL;
                     // When the browser already sits on the project's start URL, the restore uses
                     // EXCLUDE_TEMPLATE instead of FULL.
                     if (projectContext.Project.StartUrl == driver.Url)
                     {
-                        getType = ResponseType.EXCLUDE_TEMPLATE;
+                        restoreResponseType = ResponseType.EXCLUDE_TEMPLATE;
                     }
 
                     try
@@ -98,7 +98,7 @@ namespace MelvoVia.Wpf.ViewModels
                         // replace an exception from the crawl.
                         try
                         {
-                            bs.Restore(driver, getType, projectContext.Project.Template.Delay);
+                            browserState.Restore(driver, restoreResponseType, projectContext.Project.Template.Delay);
                         }
                         catch (Exception ex)
                         {

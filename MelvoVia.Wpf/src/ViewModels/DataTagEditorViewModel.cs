@@ -37,7 +37,7 @@ namespace MelvoVia.Wpf.ViewModels
         private MelvoVia.DataModel.DocumentTree.TreeNode documentTree;
         private AsyncWebDriver driver;
 
-        private List<string> History = new List<string>();
+        private List<string> history = new List<string>();
 
         private string[] regexSamples = new string[]
         {
@@ -63,7 +63,7 @@ namespace MelvoVia.Wpf.ViewModels
             {
                 if (dataTagEditorSelectionMode != value)
                 {
-                    var k = dataTagEditorSelectionMode;
+                    var oldMode = dataTagEditorSelectionMode;
 
                     dataTagEditorSelectionMode = value;
 
@@ -73,7 +73,7 @@ namespace MelvoVia.Wpf.ViewModels
                         {
                             listener.StopListener();
                         }
-                        else if (k == DataTagEditorSelectionMode.Off)
+                        else if (oldMode == DataTagEditorSelectionMode.Off)
                         {
                             // Stays true until the listener reports that it has started.
                             IsWorking = true;
@@ -212,7 +212,7 @@ namespace MelvoVia.Wpf.ViewModels
                 {
                     if (string.IsNullOrEmpty(xcPath) == false)
                     {
-                        History.Add(xcPath);
+                        history.Add(xcPath);
                     }
 
                     xcPath = value;
@@ -266,8 +266,7 @@ namespace MelvoVia.Wpf.ViewModels
             {
                 if (string.IsNullOrEmpty(Data) == false)
                 {
-                    string[] dataLines = Data.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                    return dataLines.Length;
+                    return Data.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
                 }
 
                 return 0;
@@ -409,17 +408,17 @@ namespace MelvoVia.Wpf.ViewModels
 
         /// <summary>
         /// Order matters here. The index is taken before the assignment, and the assignment itself
-        /// pushes the current path onto History. RemoveRange then drops both the restored entry and
-        /// that push. Example: History [a, b] with current c gives index 1; the setter makes it [a,
+        /// pushes the current path onto history. RemoveRange then drops both the restored entry and
+        /// that push. Example: history [a, b] with current c gives index 1; the setter makes it [a,
         /// b, c], and RemoveRange(1, 2) leaves [a].
         /// </summary>
         private void ExecuteUndoXpathCommand(object obj)
         {
-            if (History.Count > 0)
+            if (history.Count > 0)
             {
-                int index = History.Count - 1;
-                XcPath = History[index];
-                History.RemoveRange(index, History.Count - index);
+                int index = history.Count - 1;
+                XcPath = history[index];
+                history.RemoveRange(index, history.Count - index);
 
                 RefreshData();
                 this.RaisePropertyChanged(null);
@@ -469,7 +468,7 @@ namespace MelvoVia.Wpf.ViewModels
             if (nodeViewModel != null)
             {
 
-                bool takeParentIfText = false;
+                bool tookParentOfText = false;
 
                 // A text node is replaced by its parent element, which is then read through a
                 // different GetPath overload. A text node without a parent is used as it is.
@@ -478,7 +477,7 @@ namespace MelvoVia.Wpf.ViewModels
                     if (nodeViewModel.Parent != null) // does not have sense for parent none.
                     {
                         nodeViewModel = nodeViewModel.Parent;
-                        takeParentIfText = true;
+                        tookParentOfText = true;
                     }
                 }
 
@@ -487,7 +486,7 @@ namespace MelvoVia.Wpf.ViewModels
                 // An empty path leaves XcPath unchanged.
                 if (path.Count > 0)
                 {
-                    if (takeParentIfText)
+                    if (tookParentOfText)
                     {
                         path = nodeViewModel.Node.GetPath(false, false, true);
                     }
@@ -612,9 +611,9 @@ namespace MelvoVia.Wpf.ViewModels
                 if (Node != null)
                 {
                     var requestedNode = Node;
-                    var xpath = Node.GetPath();
+                    var nodePath = Node.GetPath();
 
-                    driver.GetOuterHtml(new List<List<PathElement>>() { xpath },
+                    driver.GetOuterHtml(new List<List<PathElement>>() { nodePath },
                     s =>
                     {
                         // A later XcPath change has reset or replaced Node, so this result is
@@ -801,8 +800,7 @@ namespace MelvoVia.Wpf.ViewModels
                 // The path is taken again from the resolved node, so stored paths have the tree's
                 // own form. That also lets AddPath's duplicate check compare like with like.
                 path = treeNode.GetPath();
-                string xpathFromNode = PathElement.XcPath(path);
-                AddPath(xpathFromNode);
+                AddPath(PathElement.XcPath(path));
             }
             else
             {
@@ -812,15 +810,15 @@ namespace MelvoVia.Wpf.ViewModels
 
         /// <summary>
         /// Duplicates are detected by exact string match against the existing lines. Appending goes
-        /// through the XcPath setter, so it is recorded in History and triggers a refresh.
+        /// through the XcPath setter, so it is recorded in history and triggers a refresh.
         /// </summary>
-        private void AddPath(string xp)
+        private void AddPath(string xpath)
         {
             var list = new List<string>(Regex.Split(this.XcPath, Environment.NewLine));
-            if (!list.Contains(xp))
+            if (!list.Contains(xpath))
             {
                 // only if not exists append to the list
-                this.XcPath = this.XcPath + (string.IsNullOrEmpty(this.XcPath) ? xp : Environment.NewLine + xp);
+                this.XcPath = this.XcPath + (string.IsNullOrEmpty(this.XcPath) ? xpath : Environment.NewLine + xpath);
             }
             else
             {
@@ -960,9 +958,7 @@ namespace MelvoVia.Wpf.ViewModels
 
         private void ExecuteGetInputValuesFileCommand(object obj)
         {
-            string filter = "Text|*.txt";
-
-            ShowOpenFileDialog.Invoke(filter, null,
+            ShowOpenFileDialog.Invoke("Text|*.txt", null,
                 fileName =>
                 {
                     InputValuesFile = fileName;

@@ -19,7 +19,7 @@ namespace MelvoVia.Wpf.ViewModels
 
         private BrowserCommand browserCommand;
         private bool isWorking;
-        private TemplateAction TemplateAction;
+        private TemplateAction templateAction;
         private AsyncWebDriver driver;
 
         public ActionType ActionType { get; set; }
@@ -56,14 +56,14 @@ namespace MelvoVia.Wpf.ViewModels
                 {
                     new KeyValuePair<Guid?, string>(null, "(None)")
                 };
-                if (TemplateAction != null && TemplateAction.Template != null)
+                if (templateAction != null && templateAction.Template != null)
                 {
                     result.AddRange(
-                        TemplateAction.Template.DataGroups
+                        templateAction.Template.DataGroups
                             .SelectMany(dg => dg.DataTags)
                             .Select(dt => new KeyValuePair<Guid?, string>(dt.Id, dt.FieldNameData))
                             .Distinct()
-                            .OrderBy(dt => dt.Value)
+                            .OrderBy(kv => kv.Value)
                             .ToList());
                 }
                 return result;
@@ -81,8 +81,8 @@ namespace MelvoVia.Wpf.ViewModels
                 if (Templates != null)
                 {
                     result.AddRange(
-                        Templates.Select(dt => new KeyValuePair<Guid?, string>(dt.Id, dt.TemplateName))
-                            .OrderBy(dt => dt.Value)
+                        Templates.Select(t => new KeyValuePair<Guid?, string>(t.Id, t.TemplateName))
+                            .OrderBy(kv => kv.Value)
                             .ToList());
                 }
                 return result;
@@ -107,45 +107,45 @@ namespace MelvoVia.Wpf.ViewModels
 
         public TemplateActionEditorViewModel()
         {
-            TemplateAction = new TemplateAction();
+            templateAction = new TemplateAction();
             Templates = new List<Template>();
         }
 
         public TemplateActionEditorViewModel(AsyncWebDriver asyncWebDriver)
         {
             driver = asyncWebDriver;
-            TemplateAction = new TemplateAction();
+            templateAction = new TemplateAction();
             Templates = new List<Template>();
         }
 
         /// <summary>
         /// Starts the editing session for a template action
         /// </summary>
-        /// <param name="TemplateAction">Action to edit</param>
+        /// <param name="templateAction">Action to edit</param>
         /// <param name="project">Project the action belongs to</param>
-        public void Start(TemplateAction TemplateAction, Project project)
+        public void Start(TemplateAction templateAction, Project project)
         {
-            this.TemplateAction = TemplateAction;
+            this.templateAction = templateAction;
             this.CurrentProject = project;
-            ActionType = TemplateAction.ActionType;
-            BrowserCommand = TemplateAction.BrowserCommand;
+            ActionType = templateAction.ActionType;
+            BrowserCommand = templateAction.BrowserCommand;
             if (CurrentProject != null)
             {
                 // Without a project, Templates keeps its previous list.
                 Templates = CurrentProject.GetTemplates();
             }
-            ElementId = TemplateAction.Element?.Id;
-            ChildTemplateId = TemplateAction.ChildTemplate?.Id;
-            ResponseType = TemplateAction.ResponseType;
-            OpenNewTab = TemplateAction.OpenNewTab;
+            ElementId = templateAction.Element?.Id;
+            ChildTemplateId = templateAction.ChildTemplate?.Id;
+            ResponseType = templateAction.ResponseType;
+            OpenNewTab = templateAction.OpenNewTab;
             // Joined with the same separator that saving splits on, so the URL list makes the
             // round trip unchanged.
-            Urls = string.Join(Environment.NewLine, TemplateAction.Urls);
-            Script = TemplateAction.Script;
-            MaxActions = TemplateAction.MaxActions;
-            ActionDelay = TemplateAction.ActionDelay;
+            Urls = string.Join(Environment.NewLine, templateAction.Urls);
+            Script = templateAction.Script;
+            MaxActions = templateAction.MaxActions;
+            ActionDelay = templateAction.ActionDelay;
             // Advanced options start open only for ExecuteScript.
-            AdvancedOptionsVisible = TemplateAction.BrowserCommand == BrowserCommand.ExecuteScript;
+            AdvancedOptionsVisible = templateAction.BrowserCommand == BrowserCommand.ExecuteScript;
             // The plain properties raise no change events of their own, so a null name refreshes
             // every binding at once.
             RaisePropertyChanged(null);
@@ -179,24 +179,24 @@ namespace MelvoVia.Wpf.ViewModels
 
         private void ExecuteSaveTemplateActionCommand(object obj)
         {
-            TemplateAction.ActionType = ActionType;
-            TemplateAction.BrowserCommand = BrowserCommand;
+            templateAction.ActionType = ActionType;
+            templateAction.BrowserCommand = BrowserCommand;
             // ElementId null, or an id not found among the template's tags, clears the target
             // field.
-            TemplateAction.Element = TemplateAction.Template.DataGroups.SelectMany(dg => dg.DataTags).Where(dt => dt.Id == ElementId).FirstOrDefault();
+            templateAction.Element = templateAction.Template.DataGroups.SelectMany(dg => dg.DataTags).Where(dt => dt.Id == ElementId).FirstOrDefault();
             // A Click action never keeps a follow-on template. With no selection, or an id that
             // matches no loaded template, FirstOrDefault leaves it null.
-            TemplateAction.ChildTemplate = ChildTemplateId == null || ActionType == ActionType.Click ? null : Templates.Where(t => t.Id == ChildTemplateId).FirstOrDefault();
-            TemplateAction.ResponseType = ResponseType;
-            TemplateAction.OpenNewTab = OpenNewTab;
+            templateAction.ChildTemplate = ChildTemplateId == null || ActionType == ActionType.Click ? null : Templates.Where(t => t.Id == ChildTemplateId).FirstOrDefault();
+            templateAction.ResponseType = ResponseType;
+            templateAction.OpenNewTab = OpenNewTab;
             // Each line becomes one URL and blank lines are dropped, so "a", "", "b" saves as two
             // URLs. Null text saves an empty list.
-            TemplateAction.Urls = Urls != null ? Urls.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).ToList() : new List<string>();
+            templateAction.Urls = Urls != null ? Urls.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).ToList() : new List<string>();
             // The script is stored only for the two script commands; any other command saves it as
             // null, so switching away from a script command discards the text.
-            TemplateAction.Script = browserCommand == BrowserCommand.ClientScript || browserCommand == BrowserCommand.ExecuteScript ? Script : null;
-            TemplateAction.MaxActions = MaxActions;
-            TemplateAction.ActionDelay = ActionDelay;
+            templateAction.Script = browserCommand == BrowserCommand.ClientScript || browserCommand == BrowserCommand.ExecuteScript ? Script : null;
+            templateAction.MaxActions = MaxActions;
+            templateAction.ActionDelay = ActionDelay;
 
             // Runs after every value is written back, so the project refreshes from the saved
             // choices.

@@ -51,7 +51,7 @@ namespace MelvoVia.Wpf.ViewModels
                             {
                                 IsWorking = false;
                             },
-                            new Action<string>(MouseClickHandler));
+                            MouseClickHandler);
                         }
                     }
 
@@ -128,14 +128,14 @@ namespace MelvoVia.Wpf.ViewModels
             }
         }
 
-        private DataGroup DataGroup;
+        private DataGroup dataGroup;
 
         /// <summary>
         /// No listener is created here, so selection mode changes only store the value.
         /// </summary>
         public DataGroupEditorViewModel()
         {
-            DataGroup = new DataGroup();
+            dataGroup = new DataGroup();
         }
 
         private AsyncWebDriver driver;
@@ -147,7 +147,7 @@ namespace MelvoVia.Wpf.ViewModels
 
         public void Start(DataGroup dataGroup)
         {
-            DataGroup = dataGroup;
+            this.dataGroup = dataGroup;
 
             AddColumnMethod = dataGroup.AddColumnMethod;
             SaveDataMethod = dataGroup.SaveDataMethod;
@@ -181,21 +181,21 @@ namespace MelvoVia.Wpf.ViewModels
 
         private void ExecuteSaveDataGroupCommand(object obj)
         {
-            DataGroup.AddColumnMethod = AddColumnMethod;
-            DataGroup.SaveDataMethod = SaveDataMethod;
-            DataGroup.TableName = TableName;
-            DataGroup.GroupName = GroupName;
-            DataGroup.IsList = IsList;
-            DataGroup.MinDataQuality = MinDataQuality;
-            DataGroup.SaveUrl = SaveUrl;
+            dataGroup.AddColumnMethod = AddColumnMethod;
+            dataGroup.SaveDataMethod = SaveDataMethod;
+            dataGroup.TableName = TableName;
+            dataGroup.GroupName = GroupName;
+            dataGroup.IsList = IsList;
+            dataGroup.MinDataQuality = MinDataQuality;
+            dataGroup.SaveUrl = SaveUrl;
 
             // The area path is written back only once the document tree has loaded and holds a
             // node for the path. Otherwise the group keeps its old area, while the other settings
             // are still saved. A group without an area gets one for the path.
             if (documentTree != null && documentTree.GetTreeNode(PathElement.ParseXcPath(XcPath)) != null)
             {
-                DataGroup.AreaElement = DataGroup.AreaElement ?? new PathContainer();
-                DataGroup.AreaElement.XcPath = XcPath;
+                dataGroup.AreaElement = dataGroup.AreaElement ?? new PathContainer();
+                dataGroup.AreaElement.XcPath = XcPath;
             }
 
             BackToEdit();
@@ -227,9 +227,9 @@ namespace MelvoVia.Wpf.ViewModels
             });
         }
 
-        private void SetScope(string xp)
+        private void SetScope(string xpath)
         {
-            XcPath = xp;
+            XcPath = xpath;
         }
 
         /// <summary>

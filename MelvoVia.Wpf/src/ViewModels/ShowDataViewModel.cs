@@ -269,8 +269,7 @@ namespace MelvoVia.Wpf.ViewModels
             {
                 try
                 {
-                    DataSaver dataSaver = new DataSaver(this.collectedDataSet, this.OutputContext.OutputSettings, this.OutputContext.DownloadFolder);
-                    dataSaver.Save();
+                    new DataSaver(this.collectedDataSet, this.OutputContext.OutputSettings, this.OutputContext.DownloadFolder).Save();
                     Thread.Sleep(1000);
                     UIAction.Invoke(() =>
                     {
@@ -354,7 +353,7 @@ namespace MelvoVia.Wpf.ViewModels
         private bool SelectDataFileName()
         {
             var fileTypes = @"CSV Unicode|*.csv|Excel|*.xlsx|SQL script|*.sql|XML|*.xml|HTML|*.html";
-            Action<string> OnFileSelected = (fileName) =>
+            Action<string> onFileSelected = (fileName) =>
             {
                 this.OutputContext.OutputSettings.DataFile = fileName;
                 // Raises OutputContext itself so bindings to the nested DataFile refresh.
@@ -365,11 +364,11 @@ namespace MelvoVia.Wpf.ViewModels
             // dialog.
             if (this.OutputContext.OutputSettings.Append)
             {
-                return ShowOpenFileDialog(fileTypes, null, OnFileSelected);
+                return ShowOpenFileDialog(fileTypes, null, onFileSelected);
             }
             else
             {
-                return ShowSaveFileDialog(fileTypes, null, OnFileSelected);
+                return ShowSaveFileDialog(fileTypes, null, onFileSelected);
             }
         }
 

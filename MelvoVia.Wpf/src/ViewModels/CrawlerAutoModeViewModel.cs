@@ -51,25 +51,25 @@ namespace MelvoVia.Wpf.ViewModels
         {
 
             Messages = "";
-            BackgroundWorker bw = new BackgroundWorker();
+            BackgroundWorker worker = new BackgroundWorker();
 
             // Runs on a worker thread. A failed save is logged and passed on to the completion,
             // which shows it before the view closes.
-            bw.DoWork += (sender, e) =>
+            worker.DoWork += (sender, e) =>
             {
                 try
                 {
                     // If no data file is set yet, the project path with a .csv extension is used:
                     // project file shop.xml in folder D gives D\shop.csv. Later saves reuse that
                     // name.
-                    var oc = dataCollector.GetOutputContext();
+                    var outputContext = dataCollector.GetOutputContext();
 
                     // this is the first time Save is called, so no filename chosen yet
 
-                    if (string.IsNullOrEmpty(oc.OutputSettings.DataFile))
+                    if (string.IsNullOrEmpty(outputContext.OutputSettings.DataFile))
                     {
                         // create filename csv based on project filename.                      
-                        oc.OutputSettings.DataFile = Path.Combine(
+                        outputContext.OutputSettings.DataFile = Path.Combine(
                             Path.GetDirectoryName(projectContext.ProjectFile), 
                             Path.GetFileNameWithoutExtension(projectContext.ProjectFile) + ".csv");
                     }
@@ -83,7 +83,7 @@ namespace MelvoVia.Wpf.ViewModels
                 }
             };
 
-            bw.RunWorkerCompleted += (sender, e) =>
+            worker.RunWorkerCompleted += (sender, e) =>
             {
                 this.UIAction(() =>
                 {
@@ -99,7 +99,7 @@ namespace MelvoVia.Wpf.ViewModels
             // IsWorking is set before the worker starts and cleared only through UIAction after it
             // completes, so it covers the whole save.
             IsWorking = true;
-            bw.RunWorkerAsync();
+            worker.RunWorkerAsync();
         }
     }
 }

@@ -41,10 +41,8 @@ namespace MelvoVia.Wpf.ViewModels
 
                 if (driver.Url != projectContext.Project.StartUrl)
                 {
-                    var text = $"data:text/html,<head><title>MelvoVia Crawler</title></head>" +
-                        $"<body>Starting the crawler...</body>";
-
-                    CrawlerAction.OpenAndSwitchToWindow(driver, text);
+                    CrawlerAction.OpenAndSwitchToWindow(driver, $"data:text/html,<head><title>MelvoVia Crawler</title></head>" +
+                        $"<body>Starting the crawler...</body>");
                 }
             }
             catch

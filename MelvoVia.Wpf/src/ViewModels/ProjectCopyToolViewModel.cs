@@ -204,30 +204,30 @@ namespace MelvoVia.Wpf.ViewModels
 
             dataGroup.DataTags.Add(dt3);
 
-            var tpl = new Template() { AsyncScriptDelay = 0 };
-            var ta = new TemplateAction()
+            var childTemplate = new Template() { AsyncScriptDelay = 0 };
+            var clickAction = new TemplateAction()
             {
                 BrowserCommand = BrowserCommand.Click,
                 Element = dt3,
                 ActionType = ActionType.Child,
                 ResponseType = ResponseType.Sync,
-                ChildTemplate = tpl
+                ChildTemplate = childTemplate
             };
 
-            template.TemplateActions.Add(ta);
+            template.TemplateActions.Add(clickAction);
 
-            DataGroup dataGroup1 = new DataGroup() { GroupName = "List2", IsList = false };
+            DataGroup childGroup = new DataGroup() { GroupName = "List2", IsList = false };
 
-            tpl.DataGroups.Add(dataGroup1);
+            childTemplate.DataGroups.Add(childGroup);
 
-            var dt =
+            var dt4 =
                 new DataTag(PathElement.ParseXcPath("/html/body/p/img"))
                 {
                     FieldName = "f4",
                     DataCaptureType = DataCaptureType.Link,
                     Data = "test"
                 };
-            dataGroup1.DataTags.Add(dt);
+            childGroup.DataTags.Add(dt4);
 
             // Called after the whole tree is built, including the child template and its action.
             project.Init();

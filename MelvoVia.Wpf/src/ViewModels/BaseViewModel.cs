@@ -58,39 +58,39 @@ namespace MelvoVia.Wpf.ViewModels
                 return defaultResult;
             };
 
-            this.ShowSaveFileDialog = (arg1, arg2, func) =>
+            this.ShowSaveFileDialog = (filter, fileName, onFileChosen) =>
             {
                 // ignore
                 return false;
             };
 
-            this.ShowOpenFileDialog = (arg1, arg2, func) =>
+            this.ShowOpenFileDialog = (filter, fileName, onFileChosen) =>
             {
                 // ignore
                 return false;
             };
 
-            this.StartFileProcess = arg1 =>
+            this.StartFileProcess = fileName =>
             {
                 // ignore
             };
 
-            this.ClipboardSetText = arg1 =>
+            this.ClipboardSetText = text =>
             {
                 // ignore
             };
 
-            this.StartProcess = (arg1, arg2) =>
+            this.StartProcess = (fileName, args) =>
             {
                 // ignore
             };
 
-            this.ShowToast = (arg1, arg2) =>
+            this.ShowToast = (message, duration) =>
             {
                 // ignore
             };
 
-            this.SetTopMostWindow = arg1 =>
+            this.SetTopMostWindow = topMost =>
             {
                 // ignore
             };

@@ -19,8 +19,8 @@ namespace MelvoVia.Wpf.Forms
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ToolbarForm));
             this.contextMenuStrip1 = new System.Windows.Forms.ContextMenuStrip(this.components);
             this.newToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.defaultProjectToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.customProjectToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.newDefaultProjectToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.newCustomProjectToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.openToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.openDefaultProjectToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.openCustomProjectToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
@@ -75,25 +75,25 @@ namespace MelvoVia.Wpf.Forms
             // newToolStripMenuItem
             // 
             this.newToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
-            this.defaultProjectToolStripMenuItem,
-            this.customProjectToolStripMenuItem});
+            this.newDefaultProjectToolStripMenuItem,
+            this.newCustomProjectToolStripMenuItem});
             this.newToolStripMenuItem.Name = "newToolStripMenuItem";
             this.newToolStripMenuItem.Size = new System.Drawing.Size(259, 22);
             this.newToolStripMenuItem.Text = "New";
             // 
-            // defaultProjectToolStripMenuItem
+            // newDefaultProjectToolStripMenuItem
             // 
-            this.defaultProjectToolStripMenuItem.Name = "defaultProjectToolStripMenuItem";
-            this.defaultProjectToolStripMenuItem.Size = new System.Drawing.Size(165, 22);
-            this.defaultProjectToolStripMenuItem.Text = "Default Project";
-            this.defaultProjectToolStripMenuItem.Click += new System.EventHandler(this.NewDefaultProject);
+            this.newDefaultProjectToolStripMenuItem.Name = "newDefaultProjectToolStripMenuItem";
+            this.newDefaultProjectToolStripMenuItem.Size = new System.Drawing.Size(165, 22);
+            this.newDefaultProjectToolStripMenuItem.Text = "Default Project";
+            this.newDefaultProjectToolStripMenuItem.Click += new System.EventHandler(this.NewDefaultProject);
             // 
-            // customProjectToolStripMenuItem
+            // newCustomProjectToolStripMenuItem
             // 
-            this.customProjectToolStripMenuItem.Name = "customProjectToolStripMenuItem";
-            this.customProjectToolStripMenuItem.Size = new System.Drawing.Size(165, 22);
-            this.customProjectToolStripMenuItem.Text = "Custom Project...";
-            this.customProjectToolStripMenuItem.Click += new System.EventHandler(this.NewCustomProject);
+            this.newCustomProjectToolStripMenuItem.Name = "newCustomProjectToolStripMenuItem";
+            this.newCustomProjectToolStripMenuItem.Size = new System.Drawing.Size(165, 22);
+            this.newCustomProjectToolStripMenuItem.Text = "Custom Project...";
+            this.newCustomProjectToolStripMenuItem.Click += new System.EventHandler(this.NewCustomProject);
             // 
             // openToolStripMenuItem
             // 
@@ -348,8 +348,8 @@ namespace MelvoVia.Wpf.Forms
         private System.Windows.Forms.ToolStripSeparator toolStripMenuItem3;
         private System.Windows.Forms.ToolStripMenuItem deleteCookiesToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem newToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem defaultProjectToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem customProjectToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem newDefaultProjectToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem newCustomProjectToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem openDefaultProjectToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem openCustomProjectToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem openForCurrentPageToolStripMenuItem;

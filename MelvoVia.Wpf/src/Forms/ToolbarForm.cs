@@ -527,7 +527,7 @@ namespace MelvoVia.Wpf.Forms
             dialog.Title = "Create new web scraping project";
             if (dialog.ShowDialog() == DialogResult.OK)
             {
-                StartProject(dialog.FileName, true, true); // overwite
+                StartProject(dialog.FileName, true, true); // overwrite
             }
         }
 

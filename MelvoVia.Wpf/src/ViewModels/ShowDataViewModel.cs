@@ -145,8 +145,8 @@ namespace MelvoVia.Wpf.ViewModels
         {
             this.Messages = "Converting Data to Table Format..." + Environment.NewLine + connectionString;
 
-            var bw = new System.ComponentModel.BackgroundWorker();
-            bw.DoWork += (sender, e) =>
+            var worker = new System.ComponentModel.BackgroundWorker();
+            worker.DoWork += (sender, e) =>
             {
                 try
                 {
@@ -193,14 +193,14 @@ namespace MelvoVia.Wpf.ViewModels
 
             // Runs after DoWork whether or not conversion failed, because DoWork catches its own
             // exceptions.
-            bw.RunWorkerCompleted += (sender, e) =>
+            worker.RunWorkerCompleted += (sender, e) =>
             {
                 UIAction.Invoke(() => { IsWorking = false; });
                 this.Messages = "";
             };
 
             IsWorking = true;
-            bw.RunWorkerAsync();
+            worker.RunWorkerAsync();
         }
 
         public override void OnDetached()
@@ -264,8 +264,8 @@ namespace MelvoVia.Wpf.ViewModels
         private void SaveData()
         {
             this.Messages = "";
-            var bw = new System.ComponentModel.BackgroundWorker();
-            bw.DoWork += (sender, e) =>
+            var worker = new System.ComponentModel.BackgroundWorker();
+            worker.DoWork += (sender, e) =>
             {
                 try
                 {
@@ -298,7 +298,7 @@ namespace MelvoVia.Wpf.ViewModels
             // to 14 days left it gets the days-remaining notice (for example, 7 days and 50 rows
             // gives "7 days remaining in trial"). Any other unpaid case with at least one table
             // gets the expired notice.
-            bw.RunWorkerCompleted += (sender, e) =>
+            worker.RunWorkerCompleted += (sender, e) =>
             {
                 UIAction.Invoke(() => 
                 {
@@ -327,7 +327,7 @@ namespace MelvoVia.Wpf.ViewModels
             };
 
             IsWorking = true;
-            bw.RunWorkerAsync();
+            worker.RunWorkerAsync();
         }
 
         public ICommand GetFileNameCommand
